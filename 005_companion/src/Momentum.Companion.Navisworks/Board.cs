@@ -1,6 +1,6 @@
 namespace ZenvoFen.Companion.Navisworks
 {
-    internal enum BoardAction { None, Stop, TryAgain, Choose, ReadNow, OpenCompanion }
+    internal enum BoardAction { None, Stop, TryAgain, Choose, ReadNow, ReadClashes, OpenCompanion }
     internal enum BoardTone { Muted, Accent, Success, Warn }
 
     internal static class AutoState

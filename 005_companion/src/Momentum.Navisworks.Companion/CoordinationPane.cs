@@ -580,7 +580,8 @@ namespace ZenvoFen.Companion.Navisworks
             {
                 case BoardAction.Stop: AutoImport.Cancel(); break;
                 case BoardAction.TryAgain:
-                case BoardAction.ReadNow: AutoImport.Launch(true); break;
+                case BoardAction.ReadNow:
+                case BoardAction.ReadClashes: AutoImport.Launch(true); break;
                 case BoardAction.Choose: ShowChooser(); break;
                 case BoardAction.OpenCompanion: return OpenCompanionAsync();
             }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZenvoFen.Companion.Shared;
+using Autodesk.Navisworks.Api.Clash;
 using NW = Autodesk.Navisworks.Api;
 using Clash = Autodesk.Navisworks.Api.Clash;
 

@@ -7,65 +7,6 @@ using ZenvoFen.Companion.Shared;
 
 namespace ZenvoFen.Companion.Navisworks
 {
-    internal enum BoardTone
-    {
-        Muted,
-        Accent,
-        Success,
-        Warn
-    }
-
-    internal enum BoardAction
-    {
-        None,
-        Choose,
-        Stop,
-        TryAgain,
-        ReadClashes,
-        OpenCompanion
-    }
-
-    internal sealed class BoardInput
-    {
-        public string Connection;
-        public string ConnectionMessage;
-        public bool CompanionMissing;
-        public bool HasDocument;
-        public string DocumentTitle;
-        public string Eligibility;
-        public string EligibilityMessage;
-        public string AutoState;
-        public string AutoMessage;
-        public int AutoCount;
-        public int AutoTotal;
-        public double AutoFraction;
-        public int ClashCount;
-        public bool RevitConnected;
-        public string RevitTitle;
-        // Read only to label what is open instead of calling it a model.
-        public string DocumentKind;
-    }
-
-    internal sealed class BoardStatus
-    {
-        public string Text;
-        public BoardTone Tone;
-        public bool ShowProgress;
-        public double Fraction;
-        public BoardAction Action;
-        public string ActionLabel;
-        public string FileName;
-        public string EmptyHint;
-    }
-
-    // One line of the details column. Kind picks its color and typography.
-    internal sealed class DetailLine
-    {
-        public string Kind;
-        public string Text;
-        public DetailLine(string kind, string text) { this.Kind = kind; this.Text = text; }
-    }
-
     // Every word the Navisworks board shows.
     internal static class BoardText
     {

@@ -5,15 +5,6 @@ using ZenvoFen.Companion.Shared;
 
 namespace ZenvoFen.Companion.Navisworks
 {
-    // An item of a row list, or the word that labels a band.
-    internal sealed class BoardRow
-    {
-        public bool IsHeader;
-        public int Count;
-        public string Header;
-        public CoordinationIssue Issue;
-    }
-
     // Arranges what the file holds for the board. Kept apart from the Autodesk Navisworks API.
     internal static class ClashOrder
     {

@@ -1,0 +1,57 @@
+using System;
+using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.Clash;
+
+namespace NavisworksHost
+{
+    // A small coordination model: an architectural and a structural Revit model, one clash test with
+    // clashes and a clash group, and a saved viewpoint.
+    internal static class SampleModel
+    {
+        public static Document Build(string fileName)
+        {
+            var document = new Document(fileName);
+            ModelItem[] walls = AddModel(document, "Architecture.rvt", "Walls", new[] { "Basic Wall 200", "Basic Wall 300", "Curtain Wall" }, 310100);
+            ModelItem[] beams = AddModel(document, "Structure.rvt", "Structural Framing", new[] { "UB 406x178", "UB 305x165", "HEA 200" }, 520200);
+
+            var test = new ClashTest("Walls vs Beams");
+            test.Children.Add(Clash("Clash1", walls[0], beams[0], ClashResultStatus.New));
+            test.Children.Add(Clash("Clash2", walls[1], beams[0], ClashResultStatus.Active));
+            var group = new ClashResultGroup("Level 2 curtain wall") { Status = ClashResultStatus.Reviewed };
+            group.Children.Add(Clash("Clash3", walls[2], beams[1], ClashResultStatus.Reviewed));
+            group.Children.Add(Clash("Clash4", walls[2], beams[2], ClashResultStatus.New));
+            test.Children.Add(group);
+            test.Children[0].Comments.Add(new Comment("Move the beam down 100 mm.", CommentStatus.Active) { Author = "Coordinator", Id = 1 });
+            document.GetClash().TestsData.Tests.Add(test);
+
+            document.SavedViewpoints.Value.Add(new SavedViewpoint("Level 2 overview", new Viewpoint { Position = new Point3D(10, -20, 15) }));
+            return document;
+        }
+
+        private static ModelItem[] AddModel(Document document, string file, string category, string[] names, int firstId)
+        {
+            var root = new ModelItem(file) { InstanceGuid = Guid.NewGuid() };
+            document.Models.Add(new Model(root) { FileName = file, SourceFileName = file, PublishProperties = new PublishProperties { Publisher = "Coordination Ltd", Author = "Coordinator" } });
+            var level = root.Add(new ModelItem("Level 2") { InstanceGuid = Guid.NewGuid() });
+            var items = new ModelItem[names.Length];
+            for (int i = 0; i < names.Length; i++)
+            {
+                var element = level.Add(new ModelItem(names[i]) { InstanceGuid = Guid.NewGuid() });
+                var id = new PropertyCategory(PropertyCategoryNames.RevitElementId, "Element ID");
+                id.Properties.Add(new DataProperty(DataPropertyNames.RevitElementIdValue, "Value", VariantData.FromInt32(firstId + i)));
+                var data = new PropertyCategory("LcRevitData_Element", "Element");
+                data.Properties.Add(new DataProperty("LcRevitPropertyElementCategory", "Category", VariantData.FromDisplayString(category)));
+                data.Properties.Add(new DataProperty("LcRevitPropertyElementUniqueId", "UniqueId", VariantData.FromDisplayString(Guid.NewGuid().ToString("D") + "-" + (firstId + i).ToString("x8"))));
+                element.PropertyCategories.Add(id);
+                element.PropertyCategories.Add(data);
+                items[i] = element.Add(new ModelItem("Solid") { InstanceGuid = Guid.NewGuid() });
+            }
+            return items;
+        }
+
+        private static ClashResult Clash(string name, ModelItem first, ModelItem second, ClashResultStatus status)
+        {
+            return new ClashResult(name, first, second) { Status = status, Center = new Point3D(4.2, 7.5, 3.1) };
+        }
+    }
+}
