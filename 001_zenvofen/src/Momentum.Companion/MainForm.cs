@@ -211,7 +211,7 @@ namespace ZenvoFen.Companion
                 packages = broker.Store.PackageHeaders();
                 bindings = broker.Store.Bindings();
             }
-            return HomeState.Compute(broker.Hosts(), packages, bindings);
+            return HomeState.Compute(broker.Hosts(), packages, bindings, null);
         }
 
         public void RefreshNow()
