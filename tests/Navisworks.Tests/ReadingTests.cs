@@ -38,6 +38,17 @@ namespace Navisworks.Tests
             }
         }
 
+        // The source stamp FingerprintAsync takes of the open document, after its Beta date check.
+        static SourceStamp Stamp(Document document)
+        {
+            return new SourceStamp
+            {
+                Document = document, Path = document.FileName, SavedVersion = document.DocumentInfo.Value.FileVersionGuid.ToString("D"),
+                Generation = LiveDocumentState.Capture(document), GeometryRevision = LiveDocumentState.GeometryRevision,
+                SourceGuid = document.DocumentInfo.Value.SourceGuid.ToString("D"), Units = document.Units.ToString()
+            };
+        }
+
         // The batches the automatic reading sends for the open document (AutoImport's reading, after
         // the Beta date check that ends it today).
         static List<CoordinationPackage> ReadBatches(Document document)
@@ -45,12 +56,7 @@ namespace Navisworks.Tests
             Host.Open(document);
             return OnHostThread(async () =>
             {
-                var source = new SourceStamp
-                {
-                    Document = document, Path = document.FileName, SavedVersion = document.DocumentInfo.Value.FileVersionGuid.ToString("D"),
-                    Generation = LiveDocumentState.Capture(document), GeometryRevision = LiveDocumentState.GeometryRevision,
-                    SourceGuid = document.DocumentInfo.Value.SourceGuid.ToString("D"), Units = document.Units.ToString()
-                };
+                SourceStamp source = Stamp(document);
                 CoordinationPackage header = NativeDocumentReader.BatchHeader(source, ImportPolicy.DefaultProject(source.Path), ImportPolicy.DefaultSupplier("Coordination Ltd", null));
                 var batches = new List<CoordinationPackage>();
                 await NativeDocumentReader.ReadBatchesAsync(source, header, (batch, index) => { batches.Add(batch); return Task.CompletedTask; }, CancellationToken.None, null);
@@ -151,6 +157,27 @@ namespace Navisworks.Tests
                 Assert.Equal(LiveSnapshotIdentity.Compute(batch), batch.Id);
                 Assert.All(batch.Issues, issue => Assert.Equal(ImportPolicy.IssueId(batch.Id, issue.SourceId), issue.Id));
             }
+        }
+
+        [Fact]
+        public void ChosenTestsAreReadAsOnePackageTheCompanionAccepts()
+        {
+            ModelItem level;
+            Document document = NewDocument(out level);
+            ModelItem first = Solid(level, "Wall", new[] { PropertyCategoryNames.RevitElementId, "Value", "1001" }), second = Solid(level, "Beam");
+            ClashTest chosen = AddTest(document, new ClashResult("Clash1", first, second), new ClashResult("Clash2", second, first));
+            AddTest(document, new ClashResult("Clash3", first, second));
+            document.SavedViewpoints.Value.Add(new SavedViewpoint("Overview", new Viewpoint()));
+            Host.Open(document);
+
+            CoordinationPackage package = OnHostThread(() => NativeDocumentReader.ExtractAsync(new PreviewData { Source = Stamp(document) },
+                new HashSet<string> { NativeDocumentReader.Key(chosen) }, "Tower", "Coordination Ltd", CancellationToken.None, null));
+            Assert.Equal(new[] { "Clash1", "Clash2" }, package.Issues.Select(i => i.Title));
+            Assert.Equal("Selected", package.ImportMode);
+            ImportPolicy.ValidateImport(package);
+            package.Issues[0].Title = "Renamed";
+            Assert.Equal("The open model changed while its clashes were read. Momentum will read it again.",
+                Assert.Throws<InvalidDataException>(() => ImportPolicy.ValidateImport(package)).Message);
         }
 
         [Fact]
