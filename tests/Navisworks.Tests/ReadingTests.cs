@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Xunit;
+using ZenvoFen.Companion;
 using ZenvoFen.Companion.Navisworks;
 using ZenvoFen.Companion.Shared;
 using Host = Autodesk.Navisworks.Api.Application;
@@ -50,18 +51,21 @@ namespace Navisworks.Tests
         }
 
         // The batches the automatic reading sends for the open document (AutoImport's reading, after
-        // the Beta date check that ends it today).
-        static List<CoordinationPackage> ReadBatches(Document document)
+        // the Beta date check that ends it today), and the header it begins with.
+        static List<CoordinationPackage> ReadBatches(Document document, out CoordinationPackage sentHeader)
         {
             Host.Open(document);
-            return OnHostThread(async () =>
+            CoordinationPackage begun = null;
+            List<CoordinationPackage> read = OnHostThread(async () =>
             {
                 SourceStamp source = Stamp(document);
-                CoordinationPackage header = NativeDocumentReader.BatchHeader(source, ImportPolicy.DefaultProject(source.Path), ImportPolicy.DefaultSupplier("Coordination Ltd", null));
+                CoordinationPackage header = begun = NativeDocumentReader.BatchHeader(source, ImportPolicy.DefaultProject(source.Path), ImportPolicy.DefaultSupplier("Coordination Ltd", null));
                 var batches = new List<CoordinationPackage>();
                 await NativeDocumentReader.ReadBatchesAsync(source, header, (batch, index) => { batches.Add(batch); return Task.CompletedTask; }, CancellationToken.None, null);
                 return batches;
             });
+            sentHeader = begun;
+            return read;
         }
 
         static Document NewDocument(out ModelItem level)
@@ -106,7 +110,7 @@ namespace Navisworks.Tests
             ModelItem missing = Solid(level, "Duct");
             AddTest(document, new ClashResult("Clash1", clear, missing), new ClashResult("Clash2", ambiguous, missing));
 
-            CoordinationPackage batch = ReadBatches(document).Single();
+            CoordinationPackage batch = ReadBatches(document, out _).Single();
             ElementReference wall = batch.Issues[0].Participants[0], duct = batch.Issues[0].Participants[1], beam = batch.Issues[1].Participants[0];
             Assert.Equal(new[] { "Matched", "1001", UniqueA, "1" }, new[] { wall.IdentityStatus, wall.RevitElementId, wall.RevitUniqueId, wall.IdentityOwnerDepth.ToString() });
             Assert.Equal("Ambiguous", beam.IdentityStatus);
@@ -124,7 +128,7 @@ namespace Navisworks.Tests
             ModelItem first = Solid(level, "Wall"), second = Solid(level, "Beam");
             AddTest(document, new ClashResult("Clash1", first, second));
 
-            ElementReference[] elements = ReadBatches(document).Single().Issues[0].Participants.ToArray();
+            ElementReference[] elements = ReadBatches(document, out _).Single().Issues[0].Participants.ToArray();
             Assert.Equal("path:0.0.0.0", elements[0].NativeKey);
             Assert.Same(first, document.Models.ResolveIndexPath(ImportPolicy.ParsePath(elements[0].NativeKey)));
             Assert.Same(second, document.Models.ResolveIndexPath(ImportPolicy.ParsePath(elements[1].NativeKey)));
@@ -132,11 +136,11 @@ namespace Navisworks.Tests
         }
 
         [Fact]
-        public void LargeChunksArriveAsFinishedBatchesWithinTheWireLimits()
+        public void LargeReadingArrivesInBatchesTheCompanionAppends()
         {
             ModelItem level;
             Document document = NewDocument(out level);
-            ModelItem first = Solid(level, "Wall"), second = Solid(level, "Beam");
+            ModelItem first = Solid(level, "Wall", new[] { PropertyCategoryNames.RevitElementId, "Value", "1001" }), second = Solid(level, "Beam");
             var results = new List<ClashResult>();
             for (int i = 0; i < 300; i++)
             {
@@ -147,16 +151,15 @@ namespace Navisworks.Tests
             }
             AddTest(document, results.ToArray());
 
-            List<CoordinationPackage> batches = ReadBatches(document);
+            List<CoordinationPackage> batches = ReadBatches(document, out CoordinationPackage header);
             Assert.True(batches.Count > 2);
-            Assert.Equal(300, batches.Sum(b => b.Issues.Count));
-            foreach (CoordinationPackage batch in batches)
-            {
-                Assert.InRange(System.Text.Encoding.UTF8.GetByteCount(JsonCodec.Write(batch)), 1, BatchLimits.MaxBytes);
-                Assert.True(batch.Complete);
-                Assert.Equal(LiveSnapshotIdentity.Compute(batch), batch.Id);
-                Assert.All(batch.Issues, issue => Assert.Equal(ImportPolicy.IssueId(batch.Id, issue.SourceId), issue.Id));
-            }
+            var store = new LocalStore(Path.Combine(Path.GetTempPath(), "companion-" + Guid.NewGuid().ToString("N")));
+            string transfer = store.BeginReading(header);
+            for (int i = 0; i < batches.Count; i++)
+                Assert.Equal(i + 1, store.AppendReading(transfer, i, batches[i]).NextBatchIndex);
+            CoordinationPackage committed = store.CommitReading(transfer, batches.Count, 300);
+            Assert.Equal(300, committed.IssueCount);
+            Assert.Equal(committed.Id, committed.SourceHash);
         }
 
         [Fact]
