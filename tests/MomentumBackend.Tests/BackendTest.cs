@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using Momentum.Core;
+using MomentumServer;
+using Xunit;
+
+// The add-in keeps its state in per-user folders and one monitoring acknowledgement: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MomentumBackend.Tests
+{
+    /// <summary>
+    /// A scratch home (AppData, LocalAppData, logs, monitoring acknowledgement) and the stand-in backend,
+    /// seeded with one company, started on a free 127.0.0.1 port; the settings point the add-in at it and
+    /// a legacy tenant key file holds the seat's key.
+    /// </summary>
+    public abstract class BackendTest : IDisposable
+    {
+        protected const string Jane = "jane@ws1";
+        protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "momentum-backend-tests", Guid.NewGuid().ToString("N"));
+        protected readonly BackendServer Server;
+
+        protected BackendTest()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "local"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "roaming"));
+            Logger.Init(Path.Combine(Dir, "logs"));
+            MonitoringAck.FilePath = Path.Combine(Dir, "monitoring-ack.json");
+            File.WriteAllText(Path.Combine(Dir, "seed.json"), JsonMini.Serialize(Seed()));
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            Server = new BackendServer(port, Path.Combine(Dir, "seed.json"));
+            Server.Start();
+            Settings.PointAt(Server.BaseAddress);
+        }
+
+        /// <summary>A broker the way the add-in finds one: from a tenant-api-key.txt.</summary>
+        protected TenantTokenBroker BrokerFor(string key)
+        {
+            string path = Path.Combine(Dir, Guid.NewGuid().ToString("N"), "tenant-api-key.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "# Momentum tenant key\n" + key + "\n");
+            return TenantTokenBroker.TryLoadFromFile(path);
+        }
+
+        /// <summary>A document as the stand-in holds it (tenants/acme/...), or null.</summary>
+        protected Dictionary<string, object> Stored(TenantTokenBroker broker, string path)
+        {
+            using (var http = new HttpClient())
+            using (var request = new HttpRequestMessage(HttpMethod.Get, Server.BaseAddress + "v1/projects/momentum/databases/(default)/documents/" + path))
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", broker.GetIdTokenAsync().GetAwaiter().GetResult());
+                var response = http.SendAsync(request).GetAwaiter().GetResult();
+                return response.IsSuccessStatusCode ? JsonMini.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult()) as Dictionary<string, object> : null;
+            }
+        }
+
+        protected static string Field(Dictionary<string, object> document, string name)
+        {
+            var fields = (Dictionary<string, object>)document["fields"];
+            if (!fields.TryGetValue(name, out object value)) return null;
+            foreach (var typed in (Dictionary<string, object>)value) return Convert.ToString(typed.Value, CultureInfo.InvariantCulture);
+            return null;
+        }
+
+        protected static string Day(int offset) { return DateTime.Now.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+
+        private static object Seed()
+        {
+            return new
+            {
+                tenants = new object[]
+                {
+                    new
+                    {
+                        tenantId = "acme", captureRequired = true, access = "", requiredMinTier = 1,
+                        trackingPolicy = new { schemaVersion = 1, tenantId = "acme", revisionId = new string('a', 64), inactivityMinutes = 15, issuedUtc = "2026-11-01T00:00:00Z" },
+                        documents = new
+                        {
+                            projects = new object[]
+                            {
+                                new { id = "p-tower", name = "Harbour Tower", projectNumber = "2041", matchTerms = new[] { "Harbour Tower" }, aliases = new[] { "HT" },
+                                    assignedModelerIds = new[] { Jane }, isArchived = false,
+                                    checklist = new object[] { new { id = "c1", text = "[Setup] Shared coordinates", done = false, doneBy = "" },
+                                                               new { id = "c2", text = "[Setup] Worksets", done = true, doneBy = "Lead" } } },
+                                new { id = "p-depot", name = "Bus Depot", projectNumber = "2042", isArchived = false }
+                            },
+                            tasks = new object[]
+                            {
+                                new { id = "t1", assigneeId = Jane, title = "Route level 3 ducts", priority = "High", status = "Pending", kanbanStatus = "Todo",
+                                      projectId = "p-tower", createdBy = "Lead", createdUtc = "2026-12-01T09:00:00Z", costCode = "M-300", workReason = "Original" },
+                                new { id = "t2", assigneeId = "sam@ws2", title = "Not Jane's", priority = "Low", status = "Pending", projectId = "p-tower", createdUtc = "2026-12-01T09:00:00Z" }
+                            },
+                            schedule_items = new object[]
+                            {
+                                new { id = "s-due", projectId = "p-tower", scheduleType = "submittal", label = "Duct shop drawings", startDate = Day(-5), endDate = Day(-1), status = "open", draft = false },
+                                new { id = "s-soon", projectId = "p-tower", scheduleType = "coordination", label = "Clash meeting", startDate = Day(1), status = "open", draft = false },
+                                new { id = "s-later", projectId = "p-tower", scheduleType = "submittal", label = "Later", startDate = Day(10), endDate = Day(12), status = "open", draft = false },
+                                new { id = "s-bim", projectId = "p-tower", scheduleType = "BIM", label = "Model drop", startDate = Day(-3), status = "open", draft = false },
+                                new { id = "s-draft", projectId = "p-tower", scheduleType = "submittal", label = "Draft", startDate = Day(-3), status = "open", draft = true },
+                                new { id = "s-done", projectId = "p-tower", scheduleType = "submittal", label = "Done", startDate = Day(-3), status = "done", draft = false },
+                                new { id = "s-depot", projectId = "p-depot", scheduleType = "submittal", label = "Other project", startDate = Day(-3), status = "open", draft = false }
+                            }
+                        }
+                    }
+                },
+                keys = new object[] { new { key = "acme-seat-key-1", tenantId = "acme", seatId = "seat-1", memberUid = "member-jane" } }
+            };
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+}
