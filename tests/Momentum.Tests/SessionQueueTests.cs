@@ -36,7 +36,7 @@ namespace Momentum.Tests
             int calls = 0;
             var outbox = new SessionOutbox(Dir, (id, payload) =>
                 ++calls == 1 ? Task.FromResult<SessionAcknowledgement>(null) : Ack(id),
-                null, retry: TimeSpan.FromMilliseconds(50));
+                null, interval: TimeSpan.FromMilliseconds(50), retry: TimeSpan.FromMilliseconds(50));
             outbox.Enqueue("s1", "{}", urgent: true);
 
             Assert.True(outbox.Finish(Wait));
