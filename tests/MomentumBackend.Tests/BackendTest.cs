@@ -39,7 +39,8 @@ namespace MomentumBackend.Tests
             free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
             Server = new BackendServer(port, Path.Combine(Dir, "seed.json"));
             Server.Start();
-            Settings.PointAt(Server.BaseAddress);
+            TrackerSettings.FilePath = Path.Combine(Dir, "settings.json");
+            new TrackerSettings { BackendAddress = Server.BaseAddress }.Save();
         }
 
         /// <summary>A broker the way the add-in finds one: from a tenant-api-key.txt.</summary>
