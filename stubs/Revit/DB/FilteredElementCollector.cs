@@ -10,7 +10,10 @@ namespace Autodesk.Revit.DB
     {
         private IEnumerable<Element> elements;
         public FilteredElementCollector(Document document) { elements = document.Elements.ToList(); }
+        // The elements seen in a view; the stand-in hides nothing, so every element but the views themselves.
+        public FilteredElementCollector(Document document, ElementId viewId) { elements = document.Elements.Where(e => !(e is View)).ToList(); }
         public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType).ToList(); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() { elements = elements.Where(e => !(e is ElementType)).ToList(); return this; }
         public IList<Element> ToElements() => elements.ToList();
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
