@@ -12,6 +12,8 @@ namespace Autodesk.Revit.UI
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+        // The Revit main window; the stand-in has none.
+        public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<IdlingEventArgs> Idling;
 
         public UIDocument OpenAndActivateDocument(string path)
@@ -19,7 +21,7 @@ namespace Autodesk.Revit.UI
             ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
             return ActiveUIDocument;
         }
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        public void RaiseIdling() { Idling?.Invoke(this, new IdlingEventArgs()); ExternalEvent.RunRaised(this); }
     }
 
     public partial class UIControlledApplication
