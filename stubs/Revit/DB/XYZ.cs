@@ -31,8 +31,6 @@ namespace Autodesk.Revit.DB
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public XYZ OfPoint(XYZ point) => Origin.Add(OfVector(point));
         public XYZ OfVector(XYZ vector) => BasisX.Multiply(vector.X).Add(BasisY.Multiply(vector.Y)).Add(BasisZ.Multiply(vector.Z));
-        public Transform Multiply(Transform right)
-            => new Transform { Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ) };
     }
 
     public partial class BoundingBoxXYZ

@@ -12,8 +12,6 @@ namespace Autodesk.Revit.UI
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
-        // The Revit main window; the stand-in has none.
-        public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<IdlingEventArgs> Idling;
 
         public UIDocument OpenAndActivateDocument(string path)
