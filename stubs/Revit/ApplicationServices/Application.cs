@@ -17,6 +17,7 @@ namespace Autodesk.Revit.ApplicationServices
         {
             var document = NewProjectDocument(null);
             document.PathName = path; document.Title = System.IO.Path.GetFileNameWithoutExtension(path);
+            Opened(document);
             return document;
         }
         public Document NewProjectDocument(string templateFileName)
