@@ -53,11 +53,13 @@ namespace MomentumBackend.Tests
             var log = NewSession(firebase);
             log.Append(ActivityEvent.Now(ActivityKind.SessionEnd));
             Assert.False(firebase.FinishSessionSync(TimeSpan.FromSeconds(2)));
+            Assert.True(firebase.WaitForSessionSyncStop(Wait));
 
             MonitoringAck.Acknowledge(MonitoringTier.HoursOnly);
             firebase = FirebaseSync.FromBroker(firebase.Broker);
             Assert.False(firebase.FinishSessionSync(TimeSpan.FromSeconds(2)));
             Assert.Null(firebase.SessionSyncState.LastAcknowledgement);
+            Assert.Equal(1, firebase.SessionSyncState.PendingSessions);
             Assert.Equal(1, firebase.RequiredMinTier);
         }
 
