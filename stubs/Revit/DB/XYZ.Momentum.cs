@@ -1,5 +1,5 @@
 // Stands in for the Revit API (RevitAPI.dll): the rest of the point and transform arithmetic 003 uses
-// (difference, length, unit vector, inverting a transform), and planar UV points and boxes.
+// (difference, length, unit vector, composing and inverting transforms), and planar UV points and boxes.
 using System;
 
 namespace Autodesk.Revit.DB
@@ -18,6 +18,10 @@ namespace Autodesk.Revit.DB
 
     public partial class Transform
     {
+        // this × right: applies right first, then this.
+        public Transform Multiply(Transform right)
+            => new Transform { Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ) };
+
         public Transform Inverse
         {
             get

@@ -54,6 +54,7 @@ namespace Autodesk.Revit.UI
     public partial class UIApplication
     {
         internal readonly Dictionary<DockablePaneId, DockablePane> Panes = new Dictionary<DockablePaneId, DockablePane>();
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
 
         public DockablePane GetDockablePane(DockablePaneId id)
         {
