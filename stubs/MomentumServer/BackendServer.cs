@@ -3,7 +3,7 @@
 // FirebaseSync reads and writes (sessions, tasks, projects with checklists, schedule_items), drawings and
 // project files, the workspace token, the capture API (CaptureDeliveryService) and the device-link poll and
 // cancel (BrowserConnectionService), plus the approve steps a browser and an administrator take.
-// It starts from a seed file (tenants, keys, documents), keeps what it is sent and answers from that.
+// It starts from a seed file (tenants, keys, documents, project files), keeps what it is sent and answers from that.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -57,6 +57,9 @@ namespace MomentumServer
             {
                 string tenantId = Text(tenant, "tenantId");
                 _tenants[tenantId] = tenant;
+                foreach (var file in List(tenant, "files").OfType<Dictionary<string, object>>())
+                    _files[tenantId + "/" + Text(file, "projectId") + "/" + Text(file, "fileId")] = new Dictionary<string, object>(file)
+                        { ["tenantId"] = tenantId, ["bytes"] = Encoding.UTF8.GetBytes(Text(file, "content") ?? ""), ["access"] = Guid.NewGuid().ToString("N") };
                 var documents = tenant.TryGetValue("documents", out object value) ? value as Dictionary<string, object> : null;
                 if (documents == null) continue;
                 foreach (var collection in documents)

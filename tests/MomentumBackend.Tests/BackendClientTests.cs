@@ -138,6 +138,19 @@ namespace MomentumBackend.Tests
         }
 
         [Fact]
+        public void RejectedTaskAttachmentOpensFromItsProjectFileAddress()
+        {
+            var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));
+            var task = firebase.QueryTasksByAssigneeAsync(Jane).GetAwaiter().GetResult().Single().Task;
+            Assert.True(task.IsRejected);
+
+            string url = firebase.GetProjectFileUrlAsync(task.ProjectId, task.RejectFileId).GetAwaiter().GetResult();
+            using (var http = new System.Net.Http.HttpClient())
+                Assert.Equal("%PDF-1.7 markup", http.GetStringAsync(url).GetAwaiter().GetResult());
+            Assert.Null(firebase.GetProjectFileUrlAsync(task.ProjectId, "f-missing").GetAwaiter().GetResult());
+        }
+
+        [Fact]
         public void ScheduleListenerAnnouncesOnlyTheLinkedProjectsDueItemsOnce()
         {
             var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));

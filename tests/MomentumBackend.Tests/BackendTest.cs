@@ -83,6 +83,7 @@ namespace MomentumBackend.Tests
                     new
                     {
                         tenantId = "acme", captureRequired = true, access = "", requiredMinTier = 1,
+                        files = new object[] { new { projectId = "p-tower", fileId = "f-markup", fileName = "M1.01 markup.pdf", content = "%PDF-1.7 markup" } },
                         trackingPolicy = new { schemaVersion = 1, tenantId = "acme", revisionId = new string('a', 64), inactivityMinutes = 15, issuedUtc = "2026-11-01T00:00:00Z" },
                         documents = new
                         {
@@ -97,7 +98,8 @@ namespace MomentumBackend.Tests
                             tasks = new object[]
                             {
                                 new { id = "t1", assigneeId = Jane, title = "Route level 3 ducts", priority = "High", status = "Pending", kanbanStatus = "Todo",
-                                      projectId = "p-tower", createdBy = "Lead", createdUtc = "2026-12-01T09:00:00Z", costCode = "M-300", workReason = "Original" },
+                                      projectId = "p-tower", createdBy = "Lead", createdUtc = "2026-12-01T09:00:00Z", costCode = "M-300", workReason = "Original",
+                                      isRejected = true, rejectedBy = "Lead", rejectReason = "Wrong level", rejectFileId = "f-markup" },
                                 new { id = "t2", assigneeId = "sam@ws2", title = "Not Jane's", priority = "Low", status = "Pending", projectId = "p-tower", createdUtc = "2026-12-01T09:00:00Z" }
                             },
                             schedule_items = new object[]
