@@ -437,7 +437,7 @@ namespace Momentum
                 try
                 {
                     if (AddinUpdateService.InstallOnExit && AddinUpdateService.UpdateReady)
-                        AddinUpdateService.RunStagedInstaller(showToast: false);
+                        AddinUpdateService.RunStagedInstaller(closeRevitNow: false);
                 }
                 catch (Exception ex) { Logger.Warn("OnShutdown: update hand-off failed", ex); }
 
@@ -670,7 +670,7 @@ namespace Momentum
             else if ((int)res == 1002)
             {
                 Logger.Info("Update " + v + ": install now");
-                AddinUpdateService.RunStagedInstaller(showToast: true);
+                AddinUpdateService.RunStagedInstaller(closeRevitNow: true);
             }
             else if ((int)res == 1003)
             {
@@ -1258,7 +1258,7 @@ namespace Momentum
         {
             try
             {
-                if (Tasks != null && task.GetStatus() == MomentumTaskStatus.New)
+                if (Tasks != null && task.GetStatus() == MomentumTaskStatus.Pending)
                     Tasks.UpdateTaskStatus(task, MomentumTaskStatus.Seen);
                 Log?.Append(new ActivityEvent
                 {

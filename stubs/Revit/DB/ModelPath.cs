@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         internal Guid ModelGuid { get; }
         public Guid GetProjectGUID() => ProjectGuid;
         public Guid GetModelGUID() => ModelGuid;
+        public bool CloudPath => ModelGuid != Guid.Empty;
     }
 
     public static partial class ModelPathUtils

@@ -304,7 +304,7 @@ namespace Momentum.UI
         void OnToggleThisModel(object sender, RoutedEventArgs e)  { _thisModelOnly = ThisModelBox.IsChecked == true; Refresh(); }
 
         void OnDoneClick(object sender, RoutedEventArgs e)        { Act(sender, MomentumTaskStatus.Done); }
-        void OnDismissClick(object sender, RoutedEventArgs e)     { Act(sender, MomentumTaskStatus.Seen); }
+        void OnDismissClick(object sender, RoutedEventArgs e)     { Act(sender, MomentumTaskStatus.Dismissed); }
         void OnSnooze15Click(object sender, RoutedEventArgs e)    { Snooze(sender, TimeSpan.FromMinutes(15)); }
         void OnSnooze1hClick(object sender, RoutedEventArgs e)    { Snooze(sender, TimeSpan.FromHours(1)); }
 

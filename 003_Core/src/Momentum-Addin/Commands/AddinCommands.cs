@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Momentum.Core;
+using Momentum.UI;
+
+namespace Momentum.Commands
+{
+    // ────────────────────────  Connection and tasks  ────────────────────────
+    [Transaction(TransactionMode.Manual)]
+    public class ConnectMomentumCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        {
+            var app = TrackerApplication.Current;
+            if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
+            var win = new ConnectMomentumWindow(app.Connection, app.SyncConnectionAsync);
+            new System.Windows.Interop.WindowInteropHelper(win).Owner = Process.GetCurrentProcess().MainWindowHandle;
+            win.ShowDialog();
+            return Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class OpenMyTasksCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        {
+            var app = TrackerApplication.Current;
+            if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
+            MyTasksWindow.ShowOrFocus(app);
+            return Result.Succeeded;
+        }
+    }
+
+    // ────────────────────────  Project  ────────────────────────
+    [Transaction(TransactionMode.Manual)]
+    public class OpenChecklistCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        {
+            return ProjectWindow.Open(data.Application, ProjectWindowMode.Checklist, "Project Checklist");
+        }
+    }
+
+    [Transaction(TransactionMode.Manual)]
+    public class LinkProjectCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        {
+            return Open(data.Application);
+        }
+
+        /// <summary>The link picker without command data: also opened from the link-invite ExternalEvent.</summary>
+        public static Result Open(UIApplication uiapp)
+        {
+            return ProjectWindow.Open(uiapp, ProjectWindowMode.Link, "Sync / Link Project");
+        }
+    }
+
+    /// <summary>Opens the project window (checklist or link) the way Project Schedule does.</summary>
+    internal static class ProjectWindow
+    {
+        internal static Result Open(UIApplication uiapp, ProjectWindowMode mode, string what)
+        {
+            var app = TrackerApplication.Current;
+            if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
+            if (app.Firebase == null)
+            {
+                TaskDialog.Show("Momentum", "Momentum isn't connected to your studio workspace (no tenant key found), so " + what + " isn't available on this PC.");
+                return Result.Succeeded;
+            }
+            try
+            {
+                var doc = uiapp?.ActiveUIDocument?.Document;
+                var userEmail = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserId) ? app.Log.AutodeskUserId : Environment.UserName;
+                var userName = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserName) ? app.Log.AutodeskUserName
+                    : !string.IsNullOrWhiteSpace(app.Log?.UserName) ? app.Log.UserName
+                    : Environment.UserName;
+                var win = new ProjectScheduleWindow(app.Firebase, app.Projects, doc, userEmail, userName, mode);
+                new System.Windows.Interop.WindowInteropHelper(win).Owner = Process.GetCurrentProcess().MainWindowHandle;
+                win.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(what + " failed", ex);
+                TaskDialog.Show("Momentum", "Couldn't open " + what + ":\n" + ex.Message);
+            }
+            return Result.Succeeded;
+        }
+    }
+
+    // ────────────────────────  Family library  ────────────────────────
+    [Transaction(TransactionMode.Manual)]
+    public class OpenFamilyLibraryCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        {
+            if (TrackerApplication.Current == null)
+            {
+                TaskDialog.Show("Momentum", "Momentum isn't running in this session.");
+                return Result.Cancelled;
+            }
+            try
+            {
+                SheetPane.Instance.ShowFamilyLibrary(OpenSheetsCommand.HandleBridgeMessage);
+                cd.Application.GetDockablePane(SheetPane.PaneId).Show();
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+                Logger.Warn("OpenFamilyLibraryCommand failed", ex);
+                return Result.Failed;
+            }
+        }
+    }
+}
