@@ -58,6 +58,12 @@ namespace RevitHost
                     }
                     catch (Exception ex)
                     {
+                        // Mono has no WPF: a start-up that names WPF types cannot be compiled here, so the add-in cannot start.
+                        if (ex.GetBaseException() is FileNotFoundException wpf && (wpf.FileName ?? "").StartsWith("Presentation", StringComparison.Ordinal))
+                        {
+                            Console.WriteLine(className + ".OnStartup uses WPF (" + wpf.FileName.Split(',')[0] + "), which Mono does not have: the add-in cannot start here.");
+                            return 3;
+                        }
                         Console.WriteLine("Could not load " + className + ": " + (ex.GetBaseException().Message));
                     }
                 }
