@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Momentum.Core;
 using Xunit;
 
@@ -34,6 +35,24 @@ namespace Momentum.Tests
             Assert.Contains("idle 2m 0s", report.PlainText);
             Assert.Contains("Timeline", report.PlainText);
             Assert.Contains("Tower.rvt", report.Html);
+        }
+
+        [Fact]
+        public void ReportMailReachesTheReceiverWithSubjectHtmlAndText()
+        {
+            var report = ReportBuilder.Build(LogWithWork(), includeTimeline: false, reason: "Revit close");
+            using (var server = EmailTests.Receiver())
+            {
+                var result = EmailSender.Send(EmailTests.MailSettings(server), "adsk-1", report.Subject, report.Html, report.PlainText, connectTimeoutMs: 5000);
+                Assert.True(result.Success, result.Error);
+
+                var mail = server.Messages.Single();
+                Assert.Contains("\r\nSubject: [Momentum] " + report.Subject + "\r\n", mail);
+                Assert.Contains("multipart/alternative", mail);
+                var parts = mail.Split(new[] { "content-type: " }, StringSplitOptions.None);
+                Assert.Contains(parts, p => p.StartsWith("text/plain") && p.Contains("Documents opened : 1"));
+                Assert.Contains(parts, p => p.StartsWith("text/html") && p.Contains("Tower.rvt"));
+            }
         }
     }
 }
