@@ -1,0 +1,35 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Momentum;
+using Momentum.Core;
+using Momentum.UI;
+using Xunit;
+
+namespace MomentumAddin.Tests
+{
+    public class TaskPopUpTests : BackendTest
+    {
+        [Fact]
+        public void NewTaskIsMarkedSeenAndThePopUpsButtonsWriteSnoozeAndDone()
+        {
+            var app = new TrackerApplication();
+            typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(Firebase, () => Jane, t => { }));
+            lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
+
+            typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, new object[] { StoredTask("t1") });
+
+            Assert.Equal("Seen", StoredTask("t1").Status);
+            var notice = TaskNotificationWindow.Pending.Single();
+            Assert.True(notice.Snooze(notice.Task, TimeSpan.FromMinutes(15)));
+            Assert.InRange(StoredTask("t1").SnoozeUntilUtc.Value, DateTime.UtcNow.AddMinutes(14), DateTime.UtcNow.AddMinutes(16));
+            Assert.True(notice.SetStatus(notice.Task, MomentumTaskStatus.Done));
+            var done = StoredTask("t1");
+            Assert.Equal("Done", done.Status);
+            Assert.Equal("Done", done.KanbanStatus);
+
+            Server.Dispose();                                                  // a write that fails keeps the pop-up open
+            Assert.False(notice.SetStatus(notice.Task, MomentumTaskStatus.Dismissed));
+        }
+    }
+}
