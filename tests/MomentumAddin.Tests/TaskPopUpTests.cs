@@ -17,9 +17,10 @@ namespace MomentumAddin.Tests
             typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(Firebase, () => Jane, t => { }));
             lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
 
-            typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, new object[] { StoredTask("t1") });
-
+            var handleNewTask = typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic);
+            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });
             Assert.Equal("Seen", StoredTask("t1").Status);
+            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });     // the Seen write reads back as an edit
             var notice = TaskNotificationWindow.Pending.Single();
             Assert.True(notice.Snooze(notice.Task, TimeSpan.FromMinutes(15)));
             Assert.InRange(StoredTask("t1").SnoozeUntilUtc.Value, DateTime.UtcNow.AddMinutes(14), DateTime.UtcNow.AddMinutes(16));

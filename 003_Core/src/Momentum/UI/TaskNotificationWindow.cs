@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -23,11 +24,17 @@ namespace Momentum.UI
 
         internal static readonly Queue<Notice> Pending = new Queue<Notice>();
         private static bool _open;
+        private static string _openId;
 
         public static void ShowTask(TaskRecord task, Func<TaskRecord, MomentumTaskStatus, bool> setStatus, Func<TaskRecord, TimeSpan, bool> snooze)
         {
             if (task == null) return;
-            lock (Pending) Pending.Enqueue(new Notice { Task = task, SetStatus = setStatus, Snooze = snooze });
+            lock (Pending)
+            {
+                // A task already on screen or waiting (its own Seen write reads back as an edit) is not queued twice.
+                if (task.Id != null && (task.Id == _openId || Pending.Any(p => p.Task.Id == task.Id))) return;
+                Pending.Enqueue(new Notice { Task = task, SetStatus = setStatus, Snooze = snooze });
+            }
             var dispatcher = TrackerApplication.UiDispatcher;
             if (dispatcher == null) { Logger.Warn("Task pop-up waits: no Revit window thread yet"); return; }
             dispatcher.BeginInvoke((Action)ShowNext);
@@ -41,9 +48,10 @@ namespace Momentum.UI
                 if (_open || Pending.Count == 0) return;
                 next = Pending.Dequeue();
                 _open = true;
+                _openId = next.Task.Id;
             }
             try { Open(next); }
-            catch (Exception ex) { _open = false; Logger.Warn("Task pop-up failed", ex); }
+            catch (Exception ex) { _open = false; _openId = null; Logger.Warn("Task pop-up failed", ex); }
         }
 
         private static void Open(Notice n)
@@ -81,7 +89,7 @@ namespace Momentum.UI
             stack.Children.Add(message);
             stack.Children.Add(buttons);
             w.Content = stack;
-            w.Closed += (s, e) => { _open = false; ShowNext(); };
+            w.Closed += (s, e) => { _open = false; _openId = null; ShowNext(); };
             w.Show();
         }
     }
