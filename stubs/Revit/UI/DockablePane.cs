@@ -16,7 +16,6 @@ namespace Autodesk.Revit.UI
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
         public int MinimumWidth { get; set; }
-        public int MinimumHeight { get; set; }
     }
 
     public partial class DockablePaneProviderData
@@ -37,18 +36,11 @@ namespace Autodesk.Revit.UI
 
     public partial class DockablePane
     {
-        internal DockablePane(DockablePaneId id, string title, DockablePaneProviderData data)
-        {
-            Id = id; Title = title; Data = data; shown = data.VisibleByDefault;
-        }
+        internal DockablePane(DockablePaneId id, DockablePaneProviderData data) { Id = id; shown = data.VisibleByDefault; }
         private bool shown;
         public DockablePaneId Id { get; }
-        internal string Title { get; }
-        internal DockablePaneProviderData Data { get; }
-        public string GetTitle() => Title;
         public bool IsShown() => shown;
         public void Show() => shown = true;
-        public void Hide() => shown = false;
     }
 
     public partial class UIApplication
@@ -70,7 +62,7 @@ namespace Autodesk.Revit.UI
             if (application.Panes.ContainsKey(id)) throw new ArgumentException("A dockable pane with id " + id.Guid + " is already registered.");
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            application.Panes[id] = new DockablePane(id, title, data);
+            application.Panes[id] = new DockablePane(id, data);
         }
     }
 }

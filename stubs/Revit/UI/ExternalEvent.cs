@@ -20,8 +20,6 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
-        public bool IsPending { get { lock (raised) return raised.Contains(this); } }
-
         public ExternalEventRequest Raise()
         {
             lock (raised)

@@ -63,6 +63,5 @@ namespace Autodesk.Revit.UI
             return button;
         }
         public void AddSeparator() { }
-        public IList<RibbonItem> GetItems() => new List<RibbonItem>(items);
     }
 }
