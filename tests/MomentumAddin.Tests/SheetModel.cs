@@ -31,7 +31,7 @@ namespace MomentumAddin.Tests
             Sheet = new ViewSheet { Id = new ElementId(11), Name = "Level 3 Mechanical Plan", SheetNumber = "M1.01", Outline = new BoundingBoxUV(0, 0, 3, 2) };
             var viewport = new Viewport
             {
-                Id = new ElementId(12), SheetId = Sheet.Id, ViewId = Plan.Id,
+                Id = new ElementId(12), ViewId = Plan.Id,
                 BoxOutline = new Outline(new XYZ(1, 0.5, 0), new XYZ(2, 1.5, 0)),
                 ProjectionToSheet = Transform.CreateTranslation(new XYZ(1.5, 1.0, 0))
             };

@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Viewport : Element
     {
-        public ElementId SheetId { get; set; }
         public ElementId ViewId { get; set; }
         // Where the viewport sits on its sheet and how the view's projection maps onto the paper.
         public Outline BoxOutline { get; set; }
