@@ -86,6 +86,13 @@ namespace Companion.Tests
                 var stretch = recorder.Today().Single();
                 Assert.Equal("Active", stretch.State);
                 Assert.Equal("Navisworks", stretch.Application);
+
+                // The Revit add-in asks the Broker for the same evidence.
+                Assert.False(broker.Handle(new WireRequest { Operation = "work-evidence" }, 0).Success);
+                broker.WorkEvidence = provider.Read;
+                var answer = JsonCodec.Read<Dictionary<string, string>>(broker.Handle(new WireRequest { Operation = "work-evidence" }, 0).Message);
+                Assert.Equal("true", answer["isEligible"]);
+                Assert.True(DateTime.Parse(answer["expiresUtc"], null, System.Globalization.DateTimeStyles.RoundtripKind) > DateTime.UtcNow);
             }
         }
 

@@ -45,6 +45,9 @@ namespace ZenvoFen.Companion
         public int MessageSerial { get; private set; }
         public DateTime LastMessageUtc { get; private set; } = DateTime.UtcNow;
 
+        // The foreground work evidence the Revit add-in asks for ("work-evidence"); set by Program.
+        internal Func<ForegroundWorkEvidence> WorkEvidence;
+
         public Broker(LocalStore store)
         {
             Store = store;
@@ -217,6 +220,16 @@ namespace ZenvoFen.Companion
                     show = request.IssueId ?? "";
                     return ok;
                 case "selection-result":
+                    return ok;
+                case "work-evidence":
+                    var evidence = WorkEvidence?.Invoke() ?? throw new InvalidOperationException("Momentum Companion is not observing the foreground work application.");
+                    ok.Message = JsonCodec.Write(new Dictionary<string, string> {
+                        ["isEligible"] = evidence.Eligible ? "true" : "false",
+                        ["observedUtc"] = evidence.ObservedUtc.ToString("o", CultureInfo.InvariantCulture),
+                        ["eligibleFromUtc"] = evidence.EligibleFromUtc.ToString("o", CultureInfo.InvariantCulture),
+                        ["expiresUtc"] = evidence.ExpiresUtc.ToString("o", CultureInfo.InvariantCulture),
+                        ["continuityKey"] = evidence.ContinuityKey,
+                        ["reason"] = evidence.Reason });
                     return ok;
                 default:
                     throw new InvalidOperationException("Momentum Companion does not know the request \"" + request.Operation + "\".");

@@ -54,6 +54,7 @@ namespace ZenvoFen.Companion
                 using (var trayText = new System.Windows.Forms.Timer { Interval = 3000 })
                 {
                     var handle = form.Handle;
+                    broker.WorkEvidence = evidence.Read;
                     Action<string> open = issueId =>
                     {
                         form.Show();
