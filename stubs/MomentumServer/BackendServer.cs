@@ -2,8 +2,10 @@
 // Momentum add-in (003_Core) calls: the token exchange (TenantTokenBroker), the Firestore documents that
 // FirebaseSync reads and writes (sessions, tasks, projects with checklists, schedule_items), drawings and
 // project files, the workspace token, the capture API (CaptureDeliveryService) and the device-link poll and
-// cancel (BrowserConnectionService), plus the approve steps a browser and an administrator take.
-// It starts from a seed file (tenants, keys, documents, project files), keeps what it is sent and answers from that.
+// cancel (BrowserConnectionService), plus the approve steps a browser and an administrator take. For the Sheets
+// pane's page (webui-dist/workspace/revit.html, origin https://momentum-sheets.local) it lists a project's files
+// and the family library to the workspace token.
+// It starts from a seed file (tenants, keys, documents, project files, library), keeps what it is sent and answers from that.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +24,7 @@ namespace MomentumServer
     {
         private const string Root = "/v1/projects/momentum/databases/(default)/documents/";
         private const string NamePrefix = "projects/momentum/databases/(default)/documents/";
+        private const string PaneOrigin = "https://momentum-sheets.local";
 
         private sealed class Refusal : Exception
         {
@@ -42,6 +45,7 @@ namespace MomentumServer
         private readonly Dictionary<string, Dictionary<string, object>> _files = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _links = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _webTokens = new Dictionary<string, Dictionary<string, object>>();
+        private readonly Dictionary<string, List<object>> _library = new Dictionary<string, List<object>>();
         private readonly List<Dictionary<string, object>> _health = new List<Dictionary<string, object>>();
 
         public string BaseAddress { get; }
@@ -60,6 +64,12 @@ namespace MomentumServer
                 foreach (var file in List(tenant, "files").OfType<Dictionary<string, object>>())
                     _files[tenantId + "/" + Text(file, "projectId") + "/" + Text(file, "fileId")] = new Dictionary<string, object>(file)
                         { ["tenantId"] = tenantId, ["bytes"] = Encoding.UTF8.GetBytes(Text(file, "content") ?? ""), ["access"] = Guid.NewGuid().ToString("N") };
+                _library[tenantId] = List(tenant, "library").OfType<Dictionary<string, object>>().Select(family => (object)new Dictionary<string, object>
+                {
+                    ["name"] = Text(family, "name"), ["category"] = Text(family, "category"), ["modelNumber"] = Text(family, "modelNumber"),
+                    ["url"] = LibraryFile(tenantId, Text(family, "name") + ".rfa", Text(family, "content")),
+                    ["sidecarUrl"] = Text(family, "typeCatalog") == null ? null : LibraryFile(tenantId, Text(family, "name") + ".txt", Text(family, "typeCatalog"))
+                }).ToList();
                 var documents = tenant.TryGetValue("documents", out object value) ? value as Dictionary<string, object> : null;
                 if (documents == null) continue;
                 foreach (var collection in documents)
@@ -91,6 +101,15 @@ namespace MomentumServer
         private void Serve(HttpListenerContext context)
         {
             int status = 200; object answer; byte[] raw = null;
+            if (context.Request.Headers["Origin"] == PaneOrigin) context.Response.AddHeader("Access-Control-Allow-Origin", PaneOrigin);
+            if (context.Request.HttpMethod == "OPTIONS")
+            {
+                context.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST");
+                context.Response.AddHeader("Access-Control-Allow-Headers", "Authorization, Content-Type");
+                context.Response.StatusCode = 204;
+                context.Response.Close();
+                return;
+            }
             try
             {
                 string text;
@@ -132,9 +151,11 @@ namespace MomentumServer
             if (method == "POST" && path == "/api/token")
             {
                 string token = Guid.NewGuid().ToString("N");
-                _webTokens[token] = claims;
+                _webTokens[token] = new Dictionary<string, object>(claims) { ["exp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 240 };
                 return new Dictionary<string, object> { ["token"] = token, ["expiresIn"] = 240 };
             }
+            if (method == "GET" && path == "/api/library")
+                return new Dictionary<string, object> { ["families"] = _library.TryGetValue(tenant, out var families) ? families : new List<object>() };
             if (path.StartsWith("/capture/", StringComparison.Ordinal) && method == "POST") return Capture(path.Substring(9), claims, body);
             string[] parts = path.Trim('/').Split('/');
             if (parts.Length >= 4 && parts[0] == "api" && parts[1] == "projects")
@@ -143,6 +164,12 @@ namespace MomentumServer
                 if (!_documents.ContainsKey(projectPath)) throw new Refusal(404, "NOT_FOUND", "No such project.");
                 if (method == "POST" && parts.Length == 5 && parts[3] == "checklist") return Tick(projectPath, parts[4], body);
                 if (method == "POST" && parts.Length == 4 && parts[3] == "drawings") return Upload(tenant, parts[2], body);
+                if (method == "GET" && parts.Length == 4 && parts[3] == "files")
+                    return new Dictionary<string, object>
+                    {
+                        ["files"] = _files.Values.Where(f => Text(f, "tenantId") == tenant && Text(f, "projectId") == parts[2]).OrderBy(f => Text(f, "fileName"), StringComparer.OrdinalIgnoreCase)
+                            .Select(f => f.Where(p => p.Key != "bytes" && p.Key != "access" && p.Key != "content" && p.Key != "tenantId").ToDictionary(p => p.Key, p => p.Value)).ToList()
+                    };
                 if (method == "GET" && parts.Length == 6 && parts[3] == "files" && parts[5] == "url")
                 {
                     _files.TryGetValue(tenant + "/" + parts[2] + "/" + parts[4], out var file);
@@ -178,10 +205,14 @@ namespace MomentumServer
             };
         }
 
+        // The add-in's id token, or a workspace token handed out by POST /api/token (the Sheets pane's page).
         private Dictionary<string, object> Authorize(HttpListenerRequest request)
         {
             string header = request.Headers["Authorization"] ?? "";
             string[] parts = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header.Substring(7).Split('.') : new string[0];
+            if (parts.Length == 1 && _webTokens.TryGetValue(parts[0], out var web))
+                return Convert.ToInt64(web["exp"], CultureInfo.InvariantCulture) < DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                    ? throw new Refusal(401, "UNAUTHENTICATED", "The workspace token expired.") : web;
             if (parts.Length != 3 || parts[2] != Base64Url(new HMACSHA256(_secret).ComputeHash(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))))
                 throw new Refusal(401, "UNAUTHENTICATED", "A valid id token is required.");
             string payload = parts[1].Replace('-', '+').Replace('_', '/');
@@ -288,6 +319,15 @@ namespace MomentumServer
                 };
             }
             return new Dictionary<string, object> { ["uploaded"] = uploaded, ["replaced"] = replaced, ["errors"] = errors };
+        }
+
+        // A library family or type catalog, served like a project file at files/{access}.
+        private string LibraryFile(string tenantId, string fileName, string content)
+        {
+            string access = Guid.NewGuid().ToString("N");
+            _files[tenantId + "/library/" + fileName] = new Dictionary<string, object>
+                { ["tenantId"] = tenantId, ["fileName"] = fileName, ["bytes"] = Encoding.UTF8.GetBytes(content ?? ""), ["access"] = access };
+            return BaseAddress + "files/" + access;
         }
 
         // ---- capture API ----------------------------------------------------------------------

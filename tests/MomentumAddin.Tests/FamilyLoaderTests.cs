@@ -3,12 +3,16 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Momentum.Commands;
 using Momentum.Core;
+using MomentumBackend.Tests;
 using Xunit;
 
 namespace MomentumAddin.Tests
 {
     public class FamilyLoaderTests : BackendTest
     {
+        string FileUrl(string fileId)
+            => FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1")).GetProjectFileUrlAsync("p-tower", fileId).GetAwaiter().GetResult();
+
         [Fact]
         public void LibraryFamilyLoadsWithEveryTypeOfItsCatalog()
         {

@@ -4,6 +4,7 @@ using System.Reflection;
 using Momentum;
 using Momentum.Core;
 using Momentum.UI;
+using MomentumBackend.Tests;
 using Xunit;
 
 namespace MomentumAddin.Tests
@@ -13,8 +14,10 @@ namespace MomentumAddin.Tests
         [Fact]
         public void NewTaskIsMarkedSeenAndThePopUpsButtonsWriteSnoozeAndDone()
         {
+            var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));
+            TaskRecord StoredTask(string id) => firebase.QueryTasksByAssigneeAsync(Jane).GetAwaiter().GetResult().Select(r => r.Task).Single(t => t.Id == id);
             var app = new TrackerApplication();
-            typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(Firebase, () => Jane, t => { }));
+            typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(firebase, () => Jane, t => { }));
             lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
 
             var handleNewTask = typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic);

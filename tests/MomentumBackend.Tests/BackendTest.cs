@@ -17,8 +17,9 @@ namespace MomentumBackend.Tests
 {
     /// <summary>
     /// A scratch home (AppData, LocalAppData, logs, monitoring acknowledgement) and the stand-in backend,
-    /// seeded with one company, started on a free 127.0.0.1 port; the settings point the add-in at it and
-    /// a legacy tenant key file holds the seat's key.
+    /// seeded with one company (among the project's files a family with its type catalog), started on a free
+    /// 127.0.0.1 port; the settings point the add-in at it and a legacy tenant key file holds the seat's key.
+    /// MomentumAddin.Tests compiles this file too.
     /// </summary>
     public abstract class BackendTest : IDisposable
     {
@@ -83,7 +84,13 @@ namespace MomentumBackend.Tests
                     new
                     {
                         tenantId = "acme", captureRequired = true, access = "", requiredMinTier = 1,
-                        files = new object[] { new { projectId = "p-tower", fileId = "f-markup", fileName = "M1.01 markup.pdf", content = "%PDF-1.7 markup" } },
+                        files = new object[]
+                        {
+                            new { projectId = "p-tower", fileId = "f-markup", fileName = "M1.01 markup.pdf", content = "%PDF-1.7 markup" },
+                            new { projectId = "p-tower", fileId = "fam-pump", fileName = "Inline Pump.rfa", content = "RFA inline pump" },
+                            new { projectId = "p-tower", fileId = "fam-pump-types", fileName = "Inline Pump.txt",
+                                  content = ",Flow##other##GPM,Head##length##feet\nPump-50,50,20\nPump-75,75,30\n\"Pump-100\",100,40\n" }
+                        },
                         trackingPolicy = new { schemaVersion = 1, tenantId = "acme", revisionId = new string('a', 64), inactivityMinutes = 15, issuedUtc = "2026-11-01T00:00:00Z" },
                         documents = new
                         {

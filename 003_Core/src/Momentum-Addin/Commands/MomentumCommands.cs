@@ -140,7 +140,7 @@ namespace Momentum.Commands
                     if (fb == null) throw new InvalidOperationException("Momentum isn't connected to the workspace on this machine (no tenant key).");
                     var token = fb.GetApiTokenAsync().GetAwaiter().GetResult();
                     if (string.IsNullOrEmpty(token)) throw new InvalidOperationException("Couldn't get a workspace token — check the network and the tenant key.");
-                    return new System.Collections.Generic.Dictionary<string, object> { ["token"] = token, ["expiresIn"] = 240 };
+                    return new System.Collections.Generic.Dictionary<string, object> { ["token"] = token, ["expiresIn"] = 240, ["backend"] = fb.Broker.BaseAddress };
                 }
                 case "whoami":
                 {
