@@ -124,7 +124,6 @@ namespace Autodesk.Navisworks.Api.Plugins
 
         public string Id { get; }
         public Type Type { get; }
-        public Plugin LoadedPlugin { get { return loaded; } }
 
         public Plugin LoadPlugin()
         {
@@ -144,8 +143,6 @@ namespace Autodesk.Navisworks.Api.ApplicationParts
     public sealed class ApplicationPlugins
     {
         private readonly Dictionary<string, PluginRecord> records = new Dictionary<string, PluginRecord>(StringComparer.Ordinal);
-
-        public IEnumerable<PluginRecord> PluginRecords { get { return records.Values; } }
 
         // The record of "Name.DeveloperId", or null.
         public PluginRecord FindPlugin(string id)

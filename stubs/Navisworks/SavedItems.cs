@@ -34,11 +34,6 @@ namespace Autodesk.Navisworks.Api
         }
     }
 
-    public sealed class FolderItem : GroupItem
-    {
-        public FolderItem(string displayName) : base(displayName) { }
-    }
-
     public sealed class SavedViewpoint : SavedItem
     {
         public SavedViewpoint(string displayName, Viewpoint viewpoint) : base(displayName) { Viewpoint = viewpoint; }

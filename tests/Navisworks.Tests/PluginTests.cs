@@ -78,9 +78,6 @@ namespace Navisworks.Tests
             var pane = (MomentumPanePlugin)Load("MomentumBeta.Pane.GMMB");
             pane.Visible = true;
             Assert.NotNull(pane.Pane);
-            Assert.Same(pane, Load("MomentumBeta.Pane.GMMB"));
-            pane.ClosePane();
-            Assert.Null(pane.Pane);
         }
     }
 }

@@ -20,7 +20,6 @@ public sealed class CoordinationApplication : IExternalApplication
     internal readonly ModelCatalog Catalog = new();
     internal readonly ReceiptOutbox Outbox = new();
     internal readonly string ClientId = "revit-" + Guid.NewGuid().ToString("N");
-    private UIControlledApplication? _application;
     private Task<FocusRequest?>? _exchange;
     private DateTime _nextExchangeUtc;
     private string? _activeIssue;
@@ -40,7 +39,6 @@ public sealed class CoordinationApplication : IExternalApplication
         application.ControlledApplication.DocumentChanged += OnDocumentChanged;
         application.ControlledApplication.DocumentClosing += OnDocumentClosing;
         application.Idling += OnIdling;
-        _application = application;
         Current = this;
         return Result.Succeeded;
     }
@@ -51,7 +49,6 @@ public sealed class CoordinationApplication : IExternalApplication
         application.ControlledApplication.DocumentChanged -= OnDocumentChanged;
         application.ControlledApplication.DocumentClosing -= OnDocumentClosing;
         _exchange?.Wait(TimeSpan.FromSeconds(3));
-        _application = null;
         Current = null;
         return Result.Succeeded;
     }

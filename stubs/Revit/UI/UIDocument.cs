@@ -36,10 +36,6 @@ namespace Autodesk.Revit.UI.Selection
         private List<ElementId> ids = new List<ElementId>();
         private List<Reference> references = new List<Reference>();
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(ids);
-        public void SetElementIds(ICollection<ElementId> elementIds)
-        {
-            ids = new List<ElementId>(elementIds); references = ids.ConvertAll(id => (Reference)null);
-        }
         public IList<Reference> GetReferences() => new List<Reference>(references);
         public void SetReferences(IList<Reference> references)
         {
