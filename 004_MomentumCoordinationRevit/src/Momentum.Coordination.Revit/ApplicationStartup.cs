@@ -11,7 +11,9 @@ namespace ZenvoFen.Companion.Revit;
 /// while Revit waits for the user, tells the Companion which models are
 /// open (heartbeat), asks it for a clash to show (poll), shows it in the
 /// Revit API context and returns the receipt. The pipe exchange runs off
-/// Revit's thread, one at a time; Revit is only touched on Idling.
+/// Revit's thread, one at a time; Revit is only touched on Idling, and on an
+/// external event a timer raises, since Revit stops raising Idling while the
+/// user works in another window (the Companion or Navisworks).
 /// </summary>
 public sealed class CoordinationApplication : IExternalApplication
 {
@@ -21,6 +23,7 @@ public sealed class CoordinationApplication : IExternalApplication
     internal readonly ReceiptOutbox Outbox = new();
     internal readonly string ClientId = "revit-" + Guid.NewGuid().ToString("N");
     private Task<FocusRequest?>? _exchange;
+    private System.Threading.Timer? _timer;
     private DateTime _nextExchangeUtc;
     private string? _activeIssue;
     private string? _notice;
@@ -39,12 +42,15 @@ public sealed class CoordinationApplication : IExternalApplication
         application.ControlledApplication.DocumentChanged += OnDocumentChanged;
         application.ControlledApplication.DocumentClosing += OnDocumentClosing;
         application.Idling += OnIdling;
+        ExternalEvent wake = ExternalEvent.Create(new Wake(this));
+        _timer = new System.Threading.Timer(_ => wake.Raise(), null, HeartbeatInterval, HeartbeatInterval);
         Current = this;
         return Result.Succeeded;
     }
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        _timer?.Dispose();
         application.Idling -= OnIdling;
         application.ControlledApplication.DocumentChanged -= OnDocumentChanged;
         application.ControlledApplication.DocumentClosing -= OnDocumentClosing;
@@ -71,7 +77,15 @@ public sealed class CoordinationApplication : IExternalApplication
 
     private void OnIdling(object? sender, IdlingEventArgs e)
     {
-        if (sender is not UIApplication app || _exchange is { IsCompleted: false })
+        if (sender is UIApplication app)
+        {
+            Tick(app);
+        }
+    }
+
+    private void Tick(UIApplication app)
+    {
+        if (_exchange is { IsCompleted: false })
         {
             return;
         }
@@ -99,6 +113,13 @@ public sealed class CoordinationApplication : IExternalApplication
         _nextExchangeUtc = DateTime.UtcNow + HeartbeatInterval;
         HostContext context = Catalog.Capture(app, ClientId, _activeIssue);
         _exchange = Task.Run(() => Exchange(context));
+    }
+
+    private sealed class Wake(CoordinationApplication owner) : IExternalEventHandler
+    {
+        public void Execute(UIApplication app) => owner.Tick(app);
+
+        public string GetName() => "Momentum Companion heartbeat";
     }
 
     /// <summary>
