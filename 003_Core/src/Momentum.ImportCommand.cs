@@ -83,7 +83,7 @@ namespace Momentum.Commands
                     var shape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
                     shape.ApplicationId = "Momentum";
                     shape.ApplicationDataId = "DesignCompanion:" + part["id"];
-                    shape.Name = "Design Companion - " + part["name"];
+                    shape.SetName("Design Companion - " + part["name"]);
                     shape.SetShape(geometry);
                     shapes.Add(shape);
                 }

@@ -31,6 +31,9 @@ namespace MomentumAddin.Tests
             var done = StoredTask("t1");
             Assert.Equal("Done", done.Status);
             Assert.Equal("Done", done.KanbanStatus);
+            Assert.NotNull(done.DoneUtc);
+            Assert.Equal("Route level 3 ducts", done.Title);
+            Assert.Empty(app.Tasks.ListMyTasks());
 
             Server.Dispose();                                                  // a write that fails keeps the pop-up open
             Assert.False(notice.SetStatus(notice.Task, MomentumTaskStatus.Dismissed));

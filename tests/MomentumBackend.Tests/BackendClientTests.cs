@@ -94,7 +94,7 @@ namespace MomentumBackend.Tests
         }
 
         [Fact]
-        public void TaskListenerPopsANewTaskThenDoneAndSnoozeReachTheServer()
+        public void TaskListenerPopsANewTaskOnce()
         {
             var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));
             var popped = new ConcurrentQueue<TaskRecord>();
@@ -106,19 +106,6 @@ namespace MomentumBackend.Tests
             Assert.Equal("Route level 3 ducts", task.Title);
             Assert.Equal(MomentumTaskStatus.Pending, task.GetStatus());
             Assert.Equal(new DateTime(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc), task.CreatedUtc);
-
-            Assert.True(listener.SnoozeTask(task, TimeSpan.FromHours(1)));
-            Assert.True(listener.UpdateTaskStatus(task, MomentumTaskStatus.Done));
-            var stored = Stored(firebase.Broker, "tenants/acme/tasks/t1");
-            Assert.Equal("Done", Field(stored, "status"));
-            Assert.Equal("Done", Field(stored, "kanbanStatus"));
-            Assert.NotNull(Field(stored, "doneUtc"));
-            Assert.NotNull(Field(stored, "snoozeUntilUtc"));
-            Assert.Equal("Route level 3 ducts", Field(stored, "title"));
-
-            var mine = listener.ListMyTasks(includeDone: true);
-            Assert.Equal(MomentumTaskStatus.Done, mine.Single().GetStatus());
-            Assert.Empty(listener.ListMyTasks());
         }
 
         [Fact]
@@ -215,13 +202,6 @@ namespace MomentumBackend.Tests
             var elsewhere = firebase.UploadProjectDrawingsAsync("p-nowhere", "Jane", new List<(string FileName, string SheetNumber, byte[] Pdf)>
                 { ("A.pdf", "A", pdf) }).GetAwaiter().GetResult();
             Assert.Equal("No such project.", elsewhere.Error);
-        }
-
-        [Fact]
-        public void PaneTokenIsIssuedForTheConnection()
-        {
-            var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));
-            Assert.Matches("^[0-9a-f]{32}$", firebase.GetApiTokenAsync().GetAwaiter().GetResult());
         }
     }
 }

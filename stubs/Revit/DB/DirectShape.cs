@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
         }
         public string ApplicationId { get; set; }
         public string ApplicationDataId { get; set; }
+        public void SetName(string name) { Name = name; }
         public void SetShape(IList<GeometryObject> shape)
         {
             if (!Document.IsModifiable) throw new InvalidOperationException("Attempt to modify the model outside of transaction.");
@@ -38,9 +39,8 @@ namespace Autodesk.Revit.DB
 
     public partial class TessellatedFace
     {
-        public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { Vertices = outerLoopVertices.ToList(); MaterialId = materialId; }
+        public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { Vertices = outerLoopVertices.ToList(); }
         internal List<XYZ> Vertices { get; }
-        public ElementId MaterialId { get; }
     }
 
     public partial class TessellatedShapeBuilder

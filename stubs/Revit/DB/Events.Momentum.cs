@@ -49,11 +49,10 @@ namespace Autodesk.Revit.UI.Events
 {
     public partial class ViewActivatedEventArgs : EventArgs
     {
-        public ViewActivatedEventArgs(Autodesk.Revit.DB.View previous, Autodesk.Revit.DB.View current)
+        public ViewActivatedEventArgs(Autodesk.Revit.DB.View current)
         {
-            PreviousActiveView = previous; CurrentActiveView = current; Document = current?.Document;
+            CurrentActiveView = current; Document = current?.Document;
         }
-        public Autodesk.Revit.DB.View PreviousActiveView { get; }
         public Autodesk.Revit.DB.View CurrentActiveView { get; }
         public Autodesk.Revit.DB.Document Document { get; }
     }

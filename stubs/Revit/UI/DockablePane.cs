@@ -36,11 +36,9 @@ namespace Autodesk.Revit.UI
 
     public partial class DockablePane
     {
-        internal DockablePane(DockablePaneId id, DockablePaneProviderData data) { Id = id; shown = data.VisibleByDefault; }
-        private bool shown;
+        internal DockablePane(DockablePaneId id) { Id = id; }
         public DockablePaneId Id { get; }
-        public bool IsShown() => shown;
-        public void Show() => shown = true;
+        public void Show() { }
     }
 
     public partial class UIApplication
@@ -62,7 +60,7 @@ namespace Autodesk.Revit.UI
             if (application.Panes.ContainsKey(id)) throw new ArgumentException("A dockable pane with id " + id.Guid + " is already registered.");
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            application.Panes[id] = new DockablePane(id, data);
+            application.Panes[id] = new DockablePane(id);
         }
     }
 }

@@ -10,19 +10,19 @@ namespace Momentum.UI
 {
     /// <summary>
     /// The monitoring disclosure: what Momentum records, and the modeler's choice of detail
-    /// (tier) within the company floor. Shown once per Revit session while the notice is not
-    /// acknowledged or the saved tier shares less than the company requires; otherwise a
-    /// cheap no-op, since it runs on every idle pass.
+    /// (tier) within the company floor. Shown once per Revit session and company floor while the
+    /// notice is not acknowledged or the saved tier shares less than the company requires; otherwise
+    /// a cheap no-op, since it runs on every idle pass.
     /// </summary>
     internal static class MonitoringNoticeWindow
     {
-        private static bool _shownThisSession;
+        private static int _shownFor = -1;
 
         internal static void ShowIfNeeded(int minTier)
         {
-            if (_shownThisSession) return;
+            if (_shownFor == minTier) return;
             if (MonitoringAck.IsAcknowledged() && MonitoringAck.IsTierCompliant(minTier)) return;
-            _shownThisSession = true;
+            _shownFor = minTier;
             Show(minTier);
         }
 

@@ -8,9 +8,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public partial class Schema
     {
         private static readonly Dictionary<Guid, Schema> schemas = new Dictionary<Guid, Schema>();
-        internal Schema(Guid guid, string name, Dictionary<string, Type> fields) { GUID = guid; SchemaName = name; Fields = fields; }
+        internal Schema(Guid guid, Dictionary<string, Type> fields) { GUID = guid; Fields = fields; }
         public Guid GUID { get; }
-        public string SchemaName { get; }
         internal Dictionary<string, Type> Fields { get; }
         public static Schema Lookup(Guid guid) { lock (schemas) return schemas.TryGetValue(guid, out var s) ? s : null; }
         internal static Schema Register(Schema schema)
@@ -27,11 +26,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid guid;
         private readonly Dictionary<string, Type> fields = new Dictionary<string, Type>();
-        private string name;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetSchemaName(string schemaName) => this;
         public void AddSimpleField(string fieldName, Type fieldType) => fields.Add(fieldName, fieldType);
-        public Schema Finish() => Schema.Register(new Schema(guid, name, new Dictionary<string, Type>(fields)));
+        public Schema Finish() => Schema.Register(new Schema(guid, new Dictionary<string, Type>(fields)));
     }
 
     public partial class Entity
