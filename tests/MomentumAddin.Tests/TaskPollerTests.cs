@@ -22,7 +22,7 @@ namespace MomentumAddin.Tests
         {
             File.WriteAllText(Path.Combine(_dir, id + ".json"), JsonMini.Serialize(new Dictionary<string, object>
             {
-                ["id"] = id, ["assignee"] = assignee, ["title"] = title, ["priority"] = priority, ["status"] = status,
+                ["id"] = id, ["assigneeId"] = assignee, ["title"] = title, ["priority"] = priority, ["status"] = status,
                 ["createdUtc"] = "2026-12-01T09:00:00Z", ["dueUtc"] = due, ["projectId"] = "p-tower"
             }));
         }
@@ -67,7 +67,7 @@ namespace MomentumAddin.Tests
             Assert.Single(_popped);
             var stored = (Dictionary<string, object>)JsonMini.Parse(File.ReadAllText(Path.Combine(_dir, "t1.json")));
             Assert.Equal("Seen", stored["status"]);
-            Assert.Equal("jane@ws1", stored["assignee"]);
+            Assert.Equal("jane@ws1", stored["assigneeId"]);
 
             Write("t1", "jane@ws1", "Route ducts on level 3");
             File.SetLastWriteTimeUtc(Path.Combine(_dir, "t1.json"), DateTime.UtcNow.AddSeconds(5));

@@ -8,8 +8,8 @@ namespace Momentum.Core
 {
     /// <summary>
     /// The shared-folder task queue used when no Momentum Workspace connection exists: one
-    /// JSON file per task ({id}.json, the task document's fields in camelCase plus its
-    /// "assignee") in Settings.SharedTasksDir. Pops new and edited tasks addressed to the
+    /// JSON file per task ({id}.json, the task document as the Workspace holds it, camelCase, with its
+    /// "assigneeId") in Settings.SharedTasksDir. Pops new and edited tasks addressed to the
     /// current user and writes Seen / Done / Dismissed or a snooze time back into the file.
     /// </summary>
     public sealed class TaskPoller : ITaskQueue
@@ -110,7 +110,7 @@ namespace Momentum.Core
                 try
                 {
                     var map = JsonMini.Parse(File.ReadAllText(path)) as Dictionary<string, object>;
-                    if (map == null || !string.Equals(CaptureProtocol.Text(map, "assignee")?.Trim(), me.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
+                    if (map == null || !string.Equals(CaptureProtocol.Text(map, "assigneeId")?.Trim(), me.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
                     var task = ToTask(map);
                     if (string.IsNullOrEmpty(task.Id)) task.Id = Path.GetFileNameWithoutExtension(path);
                     result.Add(new TaskFile { Task = task, WrittenUtc = File.GetLastWriteTimeUtc(path) });
