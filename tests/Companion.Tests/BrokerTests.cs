@@ -98,11 +98,13 @@ namespace Companion.Tests
             Assert.Contains("not matched", broker.Handle(new WireRequest { Operation = "focus", IssueId = issue, TargetHost = "Revit" }, 0).Error);
 
             Heartbeat(broker, Revit("revit-1", "key-mep"));
-            Send(broker, new WireRequest { Operation = "bind", Binding = new ModelBinding { PackageId = reading.Id, SourceModelId = "model:mep", TargetClientId = "revit-1", TargetModelKey = "key-mep", TargetRevision = "r5" } });
+            Send(broker, new WireRequest { Operation = "bind", Binding = new ModelBinding { PackageId = reading.Id, SourceModelId = "model:mep", TargetClientId = "revit-1", TargetModelKey = "key-mep", TargetRevision = "r5", AllowNumericIds = true } });
             Send(broker, new WireRequest { Operation = "focus", IssueId = issue, TargetHost = "Revit" });
             var focus = Send(broker, new WireRequest { Operation = "poll", ClientId = "revit-1" }).Focus;
             Assert.Equal("key-mep", focus.TargetModelKey);
             Assert.Equal("u-1", focus.Elements.Single().RevitUniqueId);
+            Assert.True(focus.AllowNumericIds);
+            Assert.Equal("r5", focus.TargetRevision);
             Send(broker, new WireRequest { Operation = "complete", Focus = focus, Status = "Succeeded", ResultMessage = "Selected 1 element in Revit." });
             Assert.False(broker.LastMessageIsProblem);
 

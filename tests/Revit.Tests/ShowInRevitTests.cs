@@ -78,5 +78,26 @@ namespace Revit.Tests
             receipt = ShowInRevit.Run(ui, catalog, Focus(key, wall), "revit-1");
             Assert.Equal("The matched Revit model is not open in this Revit window.", receipt.ResultMessage);
         }
+
+        [Fact]
+        public void ElementNumbersFindElementsOnlyWhenTheMatchAllowsThemAndTheModelIsUnchanged()
+        {
+            var ui = new UIApplication(new Application());
+            Document tower = ui.OpenAndActivateDocument("/models/Tower.rvt").Document;
+            Element wall = Box(tower, 600, 10);
+            var catalog = new ModelCatalog();
+            var model = catalog.Capture(ui, "revit-1", null).Models[0];
+            var focus = new FocusRequest { Id = "f2", IssueId = "i2", TargetHost = "Revit", TargetModelKey = model.Key, TargetRevision = model.Revision };
+            focus.Elements.Add(new ElementReference { RevitElementId = "600" });
+
+            Assert.Equal("None of this clash's elements are in Tower.", ShowInRevit.Run(ui, catalog, focus, "revit-1").ResultMessage);
+            focus.AllowNumericIds = true;
+            Assert.Equal("Revit shows 1 element in Tower.", ShowInRevit.Run(ui, catalog, focus, "revit-1").ResultMessage);
+
+            catalog.Changed(tower);
+            var receipt = ShowInRevit.Run(ui, catalog, focus, "revit-1");
+            Assert.Equal("Failed", receipt.Status);
+            Assert.StartsWith("Tower changed since its element numbers were confirmed.", receipt.ResultMessage);
+        }
     }
 }

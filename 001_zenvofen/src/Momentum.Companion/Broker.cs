@@ -288,6 +288,7 @@ namespace ZenvoFen.Companion
                 focus.TargetClientId = host.ClientId;
                 focus.TargetModelKey = binding.TargetModelKey;
                 focus.TargetRevision = binding.TargetRevision;
+                focus.AllowNumericIds = binding.AllowNumericIds;
                 focus.Elements = issue.Participants.Where(p => p.SourceModelId == binding.SourceModelId).ToList();
                 return focus;
             }

@@ -6,8 +6,9 @@ namespace ZenvoFen.Companion.Revit;
 
 /// <summary>
 /// "Show in Revit": selects the clash's elements in the Revit model the
-/// Companion matched (the open model or one of its links), by UniqueId, and
-/// zooms the active view to them. Runs in the Revit API context; the result
+/// Companion matched (the open model or one of its links), by UniqueId, or by
+/// element number where the match allows it for the confirmed model version,
+/// and zooms the active view to them. Runs in the Revit API context; the result
 /// becomes the complete receipt for the Companion.
 /// </summary>
 internal static class ShowInRevit
@@ -32,15 +33,20 @@ internal static class ShowInRevit
     {
         UIDocument ui = app.ActiveUIDocument
             ?? throw new InvalidOperationException("Open the matched Revit model to show this clash.");
-        if (!catalog.IsActive(app, true))
+        if (focus.AllowNumericIds || !catalog.IsActive(app, true))
         {
             catalog.Capture(app, clientId, focus.IssueId);
         }
         ModelCatalog.Target target = catalog.Targets.FirstOrDefault(t => t.Reference.Key == focus.TargetModelKey)
             ?? throw new InvalidOperationException("The matched Revit model is not open in this Revit window.");
+        if (focus.AllowNumericIds && target.Reference.Revision != focus.TargetRevision)
+        {
+            throw new InvalidOperationException(target.Reference.Name + " changed since its element numbers were confirmed. " +
+                "Choose Revit model in Momentum Companion to confirm it again.");
+        }
         List<Element> found = (focus.Elements ?? new())
-            .Where(e => !string.IsNullOrEmpty(e.RevitUniqueId))
-            .Select(e => target.Document.GetElement(e.RevitUniqueId))
+            .Select(e => !string.IsNullOrEmpty(e.RevitUniqueId) ? target.Document.GetElement(e.RevitUniqueId)
+                : focus.AllowNumericIds && long.TryParse(e.RevitElementId, out long number) ? target.Document.GetElement(new ElementId(number)) : null)
             .Where(e => e is not null).Distinct().ToList();
         if (found.Count == 0)
         {

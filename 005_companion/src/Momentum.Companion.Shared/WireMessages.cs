@@ -69,6 +69,8 @@ namespace ZenvoFen.Companion.Shared
         public string TargetModelKey { get; set; }
         public string TargetRevision { get; set; }
         public string NativeKey { get; set; }
+        // The match lets Revit find elements by their element numbers, in TargetRevision only.
+        public bool AllowNumericIds { get; set; }
         public List<ElementReference> Elements { get; set; } = new List<ElementReference>();
     }
 
