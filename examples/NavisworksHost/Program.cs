@@ -9,7 +9,7 @@ namespace NavisworksHost
 {
     // Does Navisworks' part for the Momentum plug-in: opens a coordination model, loads the plug-in DLL
     // and its [Plugin] classes, starts the startup watcher, shows the dock pane and runs one ribbon command.
-    //   mono NavisworksHost.exe [Clashes|Choose|Companion|Open] [file.nwd]
+    //   mono NavisworksHost.exe [Clashes|Choose|Companion|Open] [name.nwd]
     internal static class Program
     {
         [STAThread]
