@@ -108,9 +108,8 @@ public sealed class ActivityRecorder : IDisposable
     internal void Record(ForegroundWorkEvidence seen)
     {
         Detail = seen?.Reason;
-        var process = seen?.Foreground?.ProcessName;
-        if (seen == null || string.IsNullOrEmpty(process)) return;
-        var application = string.Equals(process, "Roamer", StringComparison.OrdinalIgnoreCase) ? "Navisworks" : process;
+        var application = ApplicationOf(seen);
+        if (string.IsNullOrEmpty(application)) return;
         var state = seen.Eligible ? "Active" : "Not confirmed";
         var document = seen.Eligible ? documentOf?.Invoke(seen.Foreground.ProcessId) : null;
         var at = seen.ObservedUtc.ToUniversalTime();
@@ -130,6 +129,13 @@ public sealed class ActivityRecorder : IDisposable
                 State = state, Document = document, Reason = seen.Reason
             });
         }
+    }
+
+    // The work application a reading saw in front: Navisworks runs as "Roamer".
+    internal static string ApplicationOf(ForegroundWorkEvidence seen)
+    {
+        var process = seen?.Foreground?.ProcessName;
+        return string.Equals(process, "Roamer", StringComparison.OrdinalIgnoreCase) ? "Navisworks" : process;
     }
 
     public IEnumerable<ActivitySegment> Today()

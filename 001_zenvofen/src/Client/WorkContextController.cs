@@ -87,13 +87,12 @@ public sealed class WorkContextController : IDisposable
 
     internal void Observed(ForegroundWorkEvidence seen)
     {
-        var process = seen.Foreground?.ProcessName;
         var document = seen.Eligible ? documentOf?.Invoke(seen.Foreground.ProcessId) : null;
         lock (gate)
             last = new WorkContextSnapshot
             {
                 Confirmed = seen.Eligible,
-                Application = string.Equals(process, "Roamer", StringComparison.OrdinalIgnoreCase) ? "Navisworks" : process,
+                Application = ActivityRecorder.ApplicationOf(seen),
                 DocumentBasename = string.IsNullOrWhiteSpace(document) ? null : LocalStore.DisplayName(document),
                 ObservedUtc = seen.ObservedUtc,
                 Message = seen.Reason
