@@ -214,7 +214,7 @@ namespace Momentum.Core
             return value != null && value.TryGetValue(name, out var child) ?
                 child as Dictionary<string, object> : null;
         }
-        private static string KeyFingerprint(IDictionary<string, object> key)
+        internal static string KeyFingerprint(IDictionary<string, object> key)
         {
             return CaptureProtocol.Hash("momentum-device-key-v1\n" + CaptureProtocol.Text(key, "n") +
                 "\n" + CaptureProtocol.Text(key, "e"));

@@ -36,7 +36,7 @@ namespace Momentum.Auth
             var publicKey = Map(start, "publicKey");
             if (CaptureProtocol.Number(start, "schemaVersion", -1) != 1 || !Guid.TryParseExact(CaptureProtocol.Text(start, "requestId"), "D", out unused) ||
                 CaptureProtocol.Text(start, "deviceInstallId") != key.DeviceInstallId || CaptureProtocol.Text(start, "fingerprint") != key.Fingerprint ||
-                CaptureProtocol.Hash("momentum-device-key-v1\n" + CaptureProtocol.Text(publicKey, "n") + "\n" + CaptureProtocol.Text(publicKey, "e")) != key.Fingerprint)
+                CaptureDeviceIdentity.KeyFingerprint(publicKey) != key.Fingerprint)
                 throw new InvalidDataException("The saved browser link request does not belong to this computer's link key.");
             DateTime created = Time(CaptureProtocol.Text(start, "createdUtc")), expires = Time(CaptureProtocol.Text(start, "expiresUtc"));
             if (expires <= created || expires - created > Lifetime) throw new InvalidDataException("The browser link request has an invalid lifetime.");
@@ -93,7 +93,7 @@ namespace Momentum.Auth
                 CaptureProtocol.Text(enrollment, "tenantId") != tenant || CaptureProtocol.Text(enrollment, "seatId") != seat ||
                 CaptureProtocol.Text(enrollment, "deviceInstallId") != key.DeviceInstallId ||
                 CaptureProtocol.Text(enrollment, "requestId") != CaptureProtocol.Text(start, "requestId") ||
-                CaptureProtocol.Hash("momentum-device-key-v1\n" + CaptureProtocol.Text(publicKey, "n") + "\n" + CaptureProtocol.Text(publicKey, "e")) != key.Fingerprint)
+                CaptureDeviceIdentity.KeyFingerprint(publicKey) != key.Fingerprint)
                 throw new InvalidDataException("The approved connection does not match this computer's request.");
             credential = key.DecryptLinkCredential(CaptureProtocol.Text(result, "credential"));
             if (string.IsNullOrWhiteSpace(credential)) throw new InvalidDataException("The approved connection carried no credential.");
