@@ -32,9 +32,6 @@ namespace ZenvoFen.Companion
         private readonly Dictionary<string, FocusRequest> handedOut = new Dictionary<string, FocusRequest>(StringComparer.Ordinal);
 
         public readonly object Gate = new object();
-        // The requests that touch neither the store nor the message: they run outside Gate.
-        private static readonly HashSet<string> HostWork = new HashSet<string>(StringComparer.Ordinal)
-            { "heartbeat", "poll", "request-import", "open-import", "show", "selection-result", "work-evidence" };
         public LocalStore Store { get; }
         public readonly WorkGate UpdateWork = new WorkGate();
 
@@ -114,9 +111,7 @@ namespace ZenvoFen.Companion
             try
             {
                 if (request == null) throw new InvalidDataException("Momentum Companion could not read this request.");
-                // Work with the host windows alone does not wait for the store.
-                if (HostWork.Contains(request.Operation)) response = Dispatch(request, processId, ref changed, ref hostsChanged, ref show);
-                else lock (Gate) response = Dispatch(request, processId, ref changed, ref hostsChanged, ref show);
+                lock (Gate) response = Dispatch(request, processId, ref changed, ref hostsChanged, ref show);
             }
             catch (Exception ex)
             {
