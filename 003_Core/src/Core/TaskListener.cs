@@ -207,6 +207,16 @@ namespace Momentum.Core
         /// </summary>
         public bool UpdateTaskStatus(TaskRecord task, MomentumTaskStatus newStatus)
         {
+            return WriteStatus(task, newStatus, updates => _firebase.PatchTaskAsync(task.Id, updates).GetAwaiter().GetResult());
+        }
+
+        /// <summary>
+        /// The status write itself, shared with the shared-folder TaskPoller: builds the
+        /// fields, hands them to <paramref name="patch"/> and, when it succeeds, sets them
+        /// on the task.
+        /// </summary>
+        internal static bool WriteStatus(TaskRecord task, MomentumTaskStatus newStatus, Func<Dictionary<string, object>, bool> patch)
+        {
             if (task == null || string.IsNullOrEmpty(task.Id)) return false;
 
             // Marking a task seen that is already complete or already seen skips the write.
@@ -236,7 +246,7 @@ namespace Momentum.Core
                         updates["dismissedUtc"] = nowUtc;
                         break;
                 }
-                var ok = _firebase.PatchTaskAsync(task.Id, updates).GetAwaiter().GetResult();
+                var ok = patch(updates);
                 if (ok)
                 {
                     task.Status = newStatus.ToString();
@@ -269,13 +279,20 @@ namespace Momentum.Core
             List<FirebaseSync.TaskQueryResult> all;
             try { all = _firebase.QueryTasksByAssigneeAsync(me).GetAwaiter().GetResult(); }
             catch (Exception ex) { Logger.Warn("TaskListener.ListMyTasks query failed", ex); return result; }
-            foreach (var r in all)
+            return Arrange(all.Select(r => r.Task), includeDone, includeDismissed);
+        }
+
+        /// <summary>The task list's filter and order, shared with the shared-folder TaskPoller.</summary>
+        internal static List<TaskRecord> Arrange(IEnumerable<TaskRecord> tasks, bool includeDone, bool includeDismissed)
+        {
+            var result = new List<TaskRecord>();
+            foreach (var task in tasks)
             {
-                if (r.Task == null) continue;
-                var s = r.Task.GetStatus();
+                if (task == null) continue;
+                var s = task.GetStatus();
                 if (!includeDone      && s == MomentumTaskStatus.Done)      continue;
                 if (!includeDismissed && s == MomentumTaskStatus.Dismissed) continue;
-                result.Add(r.Task);
+                result.Add(task);
             }
             // Sort: higher priority first, then earliest due date (none last), then
             // oldest createdUtc.

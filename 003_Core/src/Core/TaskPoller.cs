@@ -58,19 +58,7 @@ namespace Momentum.Core
 
         public bool UpdateTaskStatus(TaskRecord task, MomentumTaskStatus newStatus)
         {
-            if (task == null || string.IsNullOrEmpty(task.Id)) return false;
-            if (newStatus == MomentumTaskStatus.Seen && (task.IsComplete || task.SeenUtc != null)) return true;
-            var nowUtc = DateTime.UtcNow;
-            var updates = new Dictionary<string, object> { ["status"] = newStatus.ToString() };
-            if (newStatus == MomentumTaskStatus.Seen) updates["seenUtc"] = nowUtc;
-            if (newStatus == MomentumTaskStatus.Done) { updates["doneUtc"] = nowUtc; updates["kanbanStatus"] = "Done"; }
-            if (newStatus == MomentumTaskStatus.Dismissed) updates["dismissedUtc"] = nowUtc;
-            if (!Patch(task.Id, updates)) return false;
-            task.Status = newStatus.ToString();
-            if (newStatus == MomentumTaskStatus.Seen) task.SeenUtc = nowUtc;
-            if (newStatus == MomentumTaskStatus.Done) { task.DoneUtc = nowUtc; task.KanbanStatus = "Done"; }
-            if (newStatus == MomentumTaskStatus.Dismissed) task.DismissedUtc = nowUtc;
-            return true;
+            return TaskListener.WriteStatus(task, newStatus, updates => Patch(task.Id, updates));
         }
 
         public bool SnoozeTask(TaskRecord task, TimeSpan snoozeFor)
@@ -84,14 +72,7 @@ namespace Momentum.Core
 
         public List<TaskRecord> ListMyTasks(bool includeDone = false, bool includeDismissed = false)
         {
-            return ReadMine().Select(m => m.Task)
-                .Where(t => (includeDone || t.GetStatus() != MomentumTaskStatus.Done)
-                         && (includeDismissed || t.GetStatus() != MomentumTaskStatus.Dismissed))
-                .OrderByDescending(t => string.Equals(t.Priority, "High", StringComparison.OrdinalIgnoreCase) ? 2
-                                      : string.Equals(t.Priority, "Low", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                .ThenBy(t => t.DueUtc ?? DateTime.MaxValue)
-                .ThenBy(t => t.CreatedUtc)
-                .ToList();
+            return TaskListener.Arrange(ReadMine().Select(m => m.Task), includeDone, includeDismissed);
         }
 
         private sealed class TaskFile
