@@ -96,11 +96,8 @@ namespace Autodesk.Navisworks.Api
 
         private VariantData(object value, string kind) { this.value = value; this.kind = kind; }
 
-        public static VariantData FromIdentifierString(string value) { return new VariantData(value, "identifier"); }
         public static VariantData FromDisplayString(string value) { return new VariantData(value, "display"); }
-        public static VariantData FromInt64(long value) { return new VariantData(value, "int64"); }
         public static VariantData FromInt32(int value) { return new VariantData(value, "int32"); }
-        public static VariantData FromNamedConstant(NamedConstant value) { return new VariantData(value, "constant"); }
 
         public bool IsIdentifierString { get { return kind == "identifier"; } }
         public bool IsDisplayString { get { return kind == "display"; } }

@@ -117,7 +117,6 @@ namespace Autodesk.Navisworks.Api
     {
         private readonly double[,] values = { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
         public double Get(int row, int column) { return values[row, column]; }
-        public void Set(int row, int column, double value) { values[row, column] = value; }
     }
 
     public sealed class Transform3D
