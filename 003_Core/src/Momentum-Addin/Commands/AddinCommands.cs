@@ -41,7 +41,7 @@ namespace Momentum.Commands
     {
         public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
         {
-            return ProjectWindow.Open(data.Application, ProjectWindowMode.Checklist, "Project Checklist");
+            return OpenProjectScheduleCommand.Open(data.Application, ProjectWindowMode.Checklist, "Project Checklist isn't available", "Project Checklist");
         }
     }
 
@@ -56,39 +56,7 @@ namespace Momentum.Commands
         /// <summary>The link picker without command data: also opened from the link-invite ExternalEvent.</summary>
         public static Result Open(UIApplication uiapp)
         {
-            return ProjectWindow.Open(uiapp, ProjectWindowMode.Link, "Sync / Link Project");
-        }
-    }
-
-    /// <summary>Opens the project window (checklist or link) the way Project Schedule does.</summary>
-    internal static class ProjectWindow
-    {
-        internal static Result Open(UIApplication uiapp, ProjectWindowMode mode, string what)
-        {
-            var app = TrackerApplication.Current;
-            if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
-            if (app.Firebase == null)
-            {
-                TaskDialog.Show("Momentum", "Momentum isn't connected to your studio workspace (no tenant key found), so " + what + " isn't available on this PC.");
-                return Result.Succeeded;
-            }
-            try
-            {
-                var doc = uiapp?.ActiveUIDocument?.Document;
-                var userEmail = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserId) ? app.Log.AutodeskUserId : Environment.UserName;
-                var userName = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserName) ? app.Log.AutodeskUserName
-                    : !string.IsNullOrWhiteSpace(app.Log?.UserName) ? app.Log.UserName
-                    : Environment.UserName;
-                var win = new ProjectScheduleWindow(app.Firebase, app.Projects, doc, userEmail, userName, mode);
-                new System.Windows.Interop.WindowInteropHelper(win).Owner = Process.GetCurrentProcess().MainWindowHandle;
-                win.ShowDialog();
-            }
-            catch (Exception ex)
-            {
-                Logger.Warn(what + " failed", ex);
-                TaskDialog.Show("Momentum", "Couldn't open " + what + ":\n" + ex.Message);
-            }
-            return Result.Succeeded;
+            return OpenProjectScheduleCommand.Open(uiapp, ProjectWindowMode.Link, "Sync / Link Project isn't available", "Sync / Link Project");
         }
     }
 

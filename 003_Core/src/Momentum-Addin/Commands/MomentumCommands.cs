@@ -437,31 +437,37 @@ namespace Momentum.Commands
     {
         public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
         {
+            return Open(data.Application, ProjectWindowMode.Schedule, "project schedules aren't available", "the Project Schedule window");
+        }
+
+        /// <summary>The project window in any mode: Project Checklist and Sync / Link Project open it the same way.</summary>
+        internal static Result Open(UIApplication uiapp, ProjectWindowMode mode, string unavailable, string window)
+        {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
             // Project Schedule is a Firebase-only feature — there's no email counterpart.
             if (app.Firebase == null)
             {
-                TaskDialog.Show("Momentum", "Momentum isn't connected to your studio workspace (no tenant key found), so project schedules aren't available on this PC.");
+                TaskDialog.Show("Momentum", "Momentum isn't connected to your studio workspace (no tenant key found), so " + unavailable + " on this PC.");
                 return Result.Succeeded;
             }
             try
             {
-                var doc = data.Application.ActiveUIDocument?.Document;
+                var doc = uiapp?.ActiveUIDocument?.Document;
                 // Resolve the current user once — keeps every comparison downstream seeing a
                 // concrete, never-null value.
                 var userEmail = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserId) ? app.Log.AutodeskUserId : System.Environment.UserName;
                 var userName = !string.IsNullOrWhiteSpace(app.Log?.AutodeskUserName) ? app.Log.AutodeskUserName
                     : !string.IsNullOrWhiteSpace(app.Log?.UserName) ? app.Log.UserName
                     : System.Environment.UserName;
-                var win = new ProjectScheduleWindow(app.Firebase, app.Projects, doc, userEmail, userName, ProjectWindowMode.Schedule);
+                var win = new ProjectScheduleWindow(app.Firebase, app.Projects, doc, userEmail, userName, mode);
                 new System.Windows.Interop.WindowInteropHelper(win).Owner = Process.GetCurrentProcess().MainWindowHandle;
                 win.ShowDialog();
             }
             catch (Exception ex)
             {
-                Logger.Warn("OpenProjectScheduleCommand failed", ex);
-                TaskDialog.Show("Momentum", "Couldn't open the Project Schedule window:\n" + ex.Message);
+                Logger.Warn(window + " failed", ex);
+                TaskDialog.Show("Momentum", "Couldn't open " + window + ":\n" + ex.Message);
             }
             return Result.Succeeded;
         }
