@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document, ElementId viewId) { elements = document.Elements.Where(e => !(e is View)).ToList(); }
         public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType).ToList(); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { elements = elements.Where(e => !(e is ElementType)).ToList(); return this; }
-        public IList<Element> ToElements() => elements.ToList();
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }

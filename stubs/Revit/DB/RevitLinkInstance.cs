@@ -4,13 +4,13 @@ namespace Autodesk.Revit.DB
 {
     public partial class RevitLinkInstance : Element
     {
+        private readonly Document linked;
         private readonly Transform transform;
         public RevitLinkInstance(Document linked, Transform transform)
         {
-            LinkDocument = linked; this.transform = transform;
+            this.linked = linked; this.transform = transform;
         }
-        public Document LinkDocument { get; set; }
-        public Document GetLinkDocument() => LinkDocument;
+        public Document GetLinkDocument() => linked;
         public Transform GetTotalTransform() => new Transform(transform);
     }
 }
