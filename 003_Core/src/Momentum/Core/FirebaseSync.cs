@@ -118,20 +118,11 @@ namespace Momentum.Core
 
         private async Task<CaptureApiResult> CaptureRequestAsync(string path, Dictionary<string, object> body, CancellationToken cancellation)
         {
-            string token = await Broker.GetIdTokenAsync().ConfigureAwait(false);
-            if (string.IsNullOrEmpty(token)) return null;
-            using (var request = new HttpRequestMessage(HttpMethod.Post, Broker.BaseAddress + path.TrimStart('/')))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                request.Content = new StringContent(JsonMini.Serialize(body), Encoding.UTF8, "application/json");
-                using (var response = await Http.SendAsync(request, cancellation).ConfigureAwait(false))
-                {
-                    string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    Dictionary<string, object> answer = null;
-                    try { answer = JsonMini.Parse(text) as Dictionary<string, object>; } catch (FormatException) { }
-                    return new CaptureApiResult { Status = (int)response.StatusCode, Body = answer };
-                }
-            }
+            var response = await SendAsync(HttpMethod.Post, path, body, cancellation).ConfigureAwait(false);
+            if (response == null) return null;
+            Dictionary<string, object> answer = null;
+            try { answer = JsonMini.Parse(response.Item2) as Dictionary<string, object>; } catch (FormatException) { }
+            return new CaptureApiResult { Status = response.Item1, Body = answer };
         }
 
         // ---- tasks, schedule, projects ---------------------------------------------------------
@@ -151,7 +142,7 @@ namespace Momentum.Core
                     } }
                 }
             };
-            var rows = JsonMini.Parse(await ReadAsync(HttpMethod.Post, Documents + "tenants/{tenant}:runQuery", query).ConfigureAwait(false)) as List<object>;
+            var rows = await ReadAsync(HttpMethod.Post, Documents + "tenants/{tenant}:runQuery", query).ConfigureAwait(false) as List<object>;
             return rows.OfType<Dictionary<string, object>>().Select(row => Map(row, "document")).Where(d => d != null)
                 .Select(d => new TaskQueryResult { Task = Decode<TaskRecord>(d), UpdateTime = Utc(CaptureProtocol.Text(d, "updateTime")) ?? DateTime.MinValue })
                 .ToList();
@@ -171,22 +162,22 @@ namespace Momentum.Core
         /// scope review, reason and reference, open again.</summary>
         public async Task<TaskRecord> CreateTaskRevisionAsync(TaskRecord task, string title, string reason, string reference)
         {
-            var original = JsonMini.Parse(await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/tasks/" + Uri.EscapeDataString(task.Id), null).ConfigureAwait(false)) as Dictionary<string, object>;
+            var original = await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/tasks/" + Uri.EscapeDataString(task.Id), null).ConfigureAwait(false) as Dictionary<string, object>;
             var fields = new Dictionary<string, object>(Map(original, "fields") ?? new Dictionary<string, object>());
             foreach (string closed in new[] { "id", "kanbanStatus", "seenUtc", "doneUtc", "dismissedUtc", "snoozeUntilUtc", "remindAtUtc", "isComplete", "isRejected", "rejectedBy", "rejectReason", "rejectFileId" })
                 fields.Remove(closed);
             foreach (var change in new Dictionary<string, object> { ["title"] = title, ["status"] = MomentumTaskStatus.Pending.ToString(), ["scopeStatus"] = "ScopeReview",
                 ["scopeReason"] = reason, ["revisionReference"] = reference, ["revisionOf"] = task.Id, ["createdUtc"] = DateTime.UtcNow })
                 fields[change.Key] = Value(change.Value);
-            var created = JsonMini.Parse(await ReadAsync(HttpMethod.Post, Documents + "tenants/{tenant}/tasks",
-                new Dictionary<string, object> { ["fields"] = fields }).ConfigureAwait(false)) as Dictionary<string, object>;
+            var created = await ReadAsync(HttpMethod.Post, Documents + "tenants/{tenant}/tasks",
+                new Dictionary<string, object> { ["fields"] = fields }).ConfigureAwait(false) as Dictionary<string, object>;
             return Decode<TaskRecord>(created);
         }
 
         /// <summary>The schedule items of the company; drafts only for the schedule builder's view.</summary>
         public async Task<List<ScheduleItemRecord>> QueryScheduleItemsAsync(bool buildAdmin)
         {
-            var list = JsonMini.Parse(await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/schedule_items", null).ConfigureAwait(false)) as Dictionary<string, object>;
+            var list = await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/schedule_items", null).ConfigureAwait(false) as Dictionary<string, object>;
             return Rows(list).Select(Decode<ScheduleItemRecord>).Where(item => buildAdmin || !item.Draft).ToList();
         }
 
@@ -195,7 +186,7 @@ namespace Momentum.Core
         {
             try
             {
-                var list = JsonMini.Parse(await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/projects", null).ConfigureAwait(false)) as Dictionary<string, object>;
+                var list = await ReadAsync(HttpMethod.Get, Documents + "tenants/{tenant}/projects", null).ConfigureAwait(false) as Dictionary<string, object>;
                 return Rows(list).Select(Decode<MomentumProject>).ToList();
             }
             catch (Exception ex) { Logger.Warn("Project query failed", ex); return null; }
@@ -252,25 +243,34 @@ namespace Momentum.Core
 
         // ---- transport ------------------------------------------------------------------------
 
-        // Item1: 2xx; Item2: the response text (or why there is none). {tenant} in the path is the broker's tenant.
-        private async Task<Tuple<bool, string>> CallAsync(HttpMethod method, string path, object body)
+        // Item1: the HTTP status; Item2: the response text; null without an id token. {tenant} in the path is the broker's tenant.
+        private async Task<Tuple<int, string>> SendAsync(HttpMethod method, string path, object body, CancellationToken cancellation)
         {
             string token = await Broker.GetIdTokenAsync().ConfigureAwait(false);
-            if (string.IsNullOrEmpty(token)) return Tuple.Create(false, "Momentum could not sign in to the workspace.");
-            using (var request = new HttpRequestMessage(method, Broker.BaseAddress + path.Replace("{tenant}", Uri.EscapeDataString(Broker.TenantId))))
+            if (string.IsNullOrEmpty(token)) return null;
+            using (var request = new HttpRequestMessage(method, Broker.BaseAddress + path.TrimStart('/').Replace("{tenant}", Uri.EscapeDataString(Broker.TenantId))))
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 if (body != null) request.Content = new StringContent(body as string ?? JsonMini.Serialize(body), Encoding.UTF8, "application/json");
-                using (var response = await Http.SendAsync(request).ConfigureAwait(false))
-                    return Tuple.Create(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+                using (var response = await Http.SendAsync(request, cancellation).ConfigureAwait(false))
+                    return Tuple.Create((int)response.StatusCode, await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
         }
 
-        private async Task<string> ReadAsync(HttpMethod method, string path, object body)
+        // Item1: 2xx; Item2: the response text (or why there is none).
+        private async Task<Tuple<bool, string>> CallAsync(HttpMethod method, string path, object body)
+        {
+            var response = await SendAsync(method, path, body, CancellationToken.None).ConfigureAwait(false);
+            return response == null ? Tuple.Create(false, "Momentum could not sign in to the workspace.")
+                : Tuple.Create(response.Item1 >= 200 && response.Item1 < 300, response.Item2);
+        }
+
+        // The parsed answer of a request that must succeed.
+        private async Task<object> ReadAsync(HttpMethod method, string path, object body)
         {
             var response = await CallAsync(method, path, body).ConfigureAwait(false);
             if (!response.Item1) throw new InvalidOperationException("Momentum Workspace refused the request: " + Problem(response.Item2));
-            return response.Item2;
+            return JsonMini.Parse(response.Item2);
         }
 
         private static string Problem(string answer)
