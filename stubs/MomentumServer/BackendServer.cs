@@ -215,8 +215,7 @@ namespace MomentumServer
                     ? throw new Refusal(401, "UNAUTHENTICATED", "The workspace token expired.") : web;
             if (parts.Length != 3 || parts[2] != Base64Url(new HMACSHA256(_secret).ComputeHash(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))))
                 throw new Refusal(401, "UNAUTHENTICATED", "A valid id token is required.");
-            string payload = parts[1].Replace('-', '+').Replace('_', '/');
-            var claims = (Dictionary<string, object>)_json.DeserializeObject(Encoding.UTF8.GetString(Convert.FromBase64String(payload + new string('=', (4 - payload.Length % 4) % 4))));
+            var claims = (Dictionary<string, object>)_json.DeserializeObject(Encoding.UTF8.GetString(FromBase64Url(parts[1])));
             if (Convert.ToInt64(claims["exp"], CultureInfo.InvariantCulture) < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 throw new Refusal(401, "UNAUTHENTICATED", "The id token expired.");
             return claims;
@@ -340,7 +339,7 @@ namespace MomentumServer
             if (action == "enrollments")
             {
                 var key = Map(body, "publicKey");
-                string fingerprint = Hash("momentum-device-key-v1\n" + Text(key, "n") + "\n" + Text(key, "e"));
+                string fingerprint = Fingerprint(key);
                 var device = _devices.Values.FirstOrDefault(d => Text(d, "tenantId") == tenant && Text(d, "fingerprint") == fingerprint);
                 if (device == null)
                 {
@@ -461,13 +460,12 @@ namespace MomentumServer
         // with the administrator); with approve true the seat gets a new credential sealed to the link key.
         private object ApproveLink(Dictionary<string, object> body)
         {
-            string fragment = (Text(body, "request") ?? "").Replace('-', '+').Replace('_', '/');
-            var start = _json.DeserializeObject(Encoding.UTF8.GetString(Convert.FromBase64String(fragment + new string('=', (4 - fragment.Length % 4) % 4)))) as Dictionary<string, object>
+            var start = _json.DeserializeObject(Encoding.UTF8.GetString(FromBase64Url(Text(body, "request") ?? ""))) as Dictionary<string, object>
                 ?? throw new Refusal(400, "BAD_REQUEST", "The link request is unreadable.");
             string tenant = Text(body, "tenantId"), seat = Text(body, "seatId");
             if (tenant == null || !_tenants.ContainsKey(tenant) || string.IsNullOrEmpty(seat)) throw new Refusal(404, "NOT_FOUND", "No such company seat.");
             var publicKey = Map(start, "publicKey");
-            string fingerprint = Hash("momentum-device-key-v1\n" + Text(publicKey, "n") + "\n" + Text(publicKey, "e"));
+            string fingerprint = Fingerprint(publicKey);
             string linkId = Hash("momentum-device-link-v1\n" + Text(start, "requestId") + "\n" + fingerprint);
             if (!_links.TryGetValue(linkId, out var link)) _links[linkId] = link = new Dictionary<string, object>();
             if (Text(link, "status") == "approved" || Text(link, "status") == "cancelled") throw new Refusal(409, "LINK_CLOSED", "This link is already " + Text(link, "status") + ".");
@@ -560,6 +558,7 @@ namespace MomentumServer
         {
             using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
         }
+        private static string Fingerprint(Dictionary<string, object> publicKey) { return Hash("momentum-device-key-v1\n" + Text(publicKey, "n") + "\n" + Text(publicKey, "e")); }
         private static string Base64Url(byte[] bytes) { return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
         private static byte[] FromBase64Url(string text)
         {
