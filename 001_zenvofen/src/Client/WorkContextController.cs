@@ -89,6 +89,9 @@ public sealed class WorkContextController : IDisposable
     {
         var document = seen.Eligible ? documentOf?.Invoke(seen.Foreground.ProcessId) : null;
         lock (gate)
+        {
+            // A reading already under way when the person paused or turned it off is not kept.
+            if (timer == null) return;
             last = new WorkContextSnapshot
             {
                 Confirmed = seen.Eligible,
@@ -97,6 +100,7 @@ public sealed class WorkContextController : IDisposable
                 ObservedUtc = seen.ObservedUtc,
                 Message = seen.Reason
             };
+        }
     }
 
     public WorkContextSnapshot Snapshot()
