@@ -33,6 +33,9 @@ namespace MomentumAddin.Tests
             Assert.Equal("Done", done.KanbanStatus);
             Assert.NotNull(done.DoneUtc);
             Assert.Equal("Route level 3 ducts", done.Title);
+            Assert.True(done.IsComplete);                                      // My Tasks lists it under Completed, not Rejected
+            Assert.False(app.StartTaskWork(done, out string error));
+            Assert.Equal("Choose an open task to start work.", error);
             Assert.Empty(app.Tasks.ListMyTasks());
 
             Server.Dispose();                                                  // a write that fails keeps the pop-up open

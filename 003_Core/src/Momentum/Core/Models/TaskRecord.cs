@@ -20,7 +20,9 @@ namespace Momentum.Core
         public DateTime? SeenUtc { get; set; }
         public DateTime? DoneUtc { get; set; }
         public DateTime? DismissedUtc { get; set; }
-        public bool IsComplete { get; set; }
+        /// <summary>Complete when the Done write recorded it: status or kanban status Done.</summary>
+        public bool IsComplete => string.Equals(Status, "Done", StringComparison.OrdinalIgnoreCase) ||
+                                  string.Equals(KanbanStatus, "Done", StringComparison.OrdinalIgnoreCase);
         public bool IsRejected { get; set; }
         public string RejectedBy { get; set; }
         public string RejectReason { get; set; }
