@@ -38,7 +38,8 @@ namespace NavisworksHost
                 Console.WriteLine(command + " returned " + result);
             };
             Application.Run(window);
-            startup.OnUnloading();
+            try { startup.OnUnloading(); }
+            catch (Exception error) { Console.WriteLine("Unloading failed: " + error.Message); }   // Navisworks reports a plug-in's error and goes on closing.
             pane.ClosePane();
             return 0;
         }

@@ -3,6 +3,7 @@
 // Clash Detective window, whose change a host raises by setting ClashCurrentIssue.CurrentIssue.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Navisworks.Api;
 
 namespace Autodesk.Navisworks.Api.Clash
@@ -38,7 +39,8 @@ namespace Autodesk.Navisworks.Api.Clash
         public ClashResultStatus Status { get; set; }
         public ClashAssignee AssignedTo { get; set; }
         public Point3D Center { get; set; } = new Point3D(0, 0, 0);
-        public BoundingBox3D ViewBounds { get; set; } = new BoundingBox3D();
+        public BoundingBox3D ViewBounds { get { return ModelItemCollection.Union(Selection1.Concat(Selection2)); } }
+        public Viewpoint Viewpoint { get; set; }
         public IEnumerable<ModelItem> Selection1 { get { if (Item1 != null) yield return Item1; } }
         public IEnumerable<ModelItem> Selection2 { get { if (Item2 != null) yield return Item2; } }
     }
@@ -49,7 +51,7 @@ namespace Autodesk.Navisworks.Api.Clash
         public ClashResultStatus Status { get; set; }
         public ClashAssignee AssignedTo { get; set; }
         public Point3D Center { get; set; } = new Point3D(0, 0, 0);
-        public BoundingBox3D ViewBounds { get; set; } = new BoundingBox3D();
+        public BoundingBox3D ViewBounds { get { return ModelItemCollection.Union(Selection1.Concat(Selection2)); } }
         public IEnumerable<ModelItem> Selection1 { get { foreach (SavedItem child in Children) if (child is IClashResult result) foreach (ModelItem item in result.Selection1) yield return item; } }
         public IEnumerable<ModelItem> Selection2 { get { foreach (SavedItem child in Children) if (child is IClashResult result) foreach (ModelItem item in result.Selection2) yield return item; } }
     }
@@ -62,8 +64,8 @@ namespace Autodesk.Navisworks.Api.Clash
 
         public SavedItem ResolveGuid(Guid guid) { return GroupItem.Find(Tests, guid); }
 
-        // The stand-in keeps no viewpoint saved with a result; callers then zoom to its ViewBounds.
-        public Viewpoint TestsViewpointForResult(IClashResult result) { return null; }
+        // The viewpoint saved with a clash result, or null when none was saved; callers then zoom to its ViewBounds.
+        public Viewpoint TestsViewpointForResult(IClashResult result) { return (result as ClashResult)?.Viewpoint; }
     }
 
     public sealed class DocumentClash

@@ -45,6 +45,9 @@ namespace Autodesk.Navisworks.Api
         public IEnumerable<ModelItem> Children { get { return children; } }
         public List<PropertyCategory> PropertyCategories { get; } = new List<PropertyCategory>();
 
+        // The box of the item's geometry, as the model that builds it gives it; null when it has none.
+        public BoundingBox3D Bounds { get; set; }
+
         // Self first, then each parent up to the root of the tree.
         public IEnumerable<ModelItem> AncestorsAndSelf
         {
@@ -64,7 +67,16 @@ namespace Autodesk.Navisworks.Api
 
     public sealed class ModelItemCollection : Collection<ModelItem>
     {
-        public BoundingBox3D BoundingBox() { return new BoundingBox3D(); }
+        public BoundingBox3D BoundingBox() { return Union(this); }
+
+        // The box around every item's box; empty when none of them has one.
+        internal static BoundingBox3D Union(IEnumerable<ModelItem> items)
+        {
+            var boxes = items.Select(item => item.Bounds).Where(box => box != null && !box.IsEmpty).ToList();
+            if (boxes.Count == 0) return new BoundingBox3D();
+            return new BoundingBox3D(new Point3D(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                new Point3D(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)));
+        }
     }
 
     public sealed class PropertyCategory
