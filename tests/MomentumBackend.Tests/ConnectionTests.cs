@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Momentum.Auth;
 using Momentum.Core;
 using Xunit;
@@ -17,6 +20,15 @@ namespace MomentumBackend.Tests
             string linkId = CaptureProtocol.Hash("a link");
             Assert.Matches(@"^\d{4}-\d{4}$", DeviceLinkProtocol.PairCode(linkId));
             Assert.Throws<InvalidDataException>(() => DeviceLinkProtocol.PairCode("not-a-link-id"));
+
+            // A link request goes to deviceLinkAddress (unset: the first commit's address); here, the stand-in's.
+            var send = typeof(BrowserConnectionService).GetMethod("SendAsync", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal("https://device-links.example/api/device-links/", TrackerSettings.Load().DeviceLinkAddress);
+            new TrackerSettings { BackendAddress = Server.BaseAddress, DeviceLinkAddress = Server.BaseAddress + "api/device-links/" }.Save();
+            var answer = ((Task<Dictionary<string, object>>)send.Invoke(null, new object[] { "poll",
+                new Dictionary<string, object> { ["linkId"] = linkId }, CancellationToken.None })).GetAwaiter().GetResult();
+            Assert.Equal(DeviceLinkProtocol.PairCode(linkId), answer["pairCode"]);
+            Assert.Equal("awaiting-browser", answer["status"]);
 
             Assert.Equal(new DateTime(2026, 12, 10, 13, 5, 0, DateTimeKind.Utc), DeviceLinkProtocol.Time("2026-12-10T13:05:00Z"));
             Assert.Throws<InvalidDataException>(() => DeviceLinkProtocol.Time("2026-12-10 13:05"));

@@ -8,7 +8,7 @@ namespace Momentum.Core
 {
     /// <summary>
     /// Add-in settings (SMTP, recipients, report cadence, tracking, shared folder,
-    /// backend address), kept in %APPDATA%\Momentum\settings.json. The SMTP password
+    /// backend and device-link addresses), kept in %APPDATA%\Momentum\settings.json. The SMTP password
     /// is stored only encrypted for the current Windows user.
     /// </summary>
     public sealed class TrackerSettings
@@ -39,6 +39,8 @@ namespace Momentum.Core
         public Dictionary<string, string> RecipientRoutes { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Momentum Workspace backend base address (token exchange, documents, capture API).</summary>
         public string BackendAddress { get; set; } = "https://workspace.example/";
+        /// <summary>Browser device-link service address (Connect Momentum).</summary>
+        public string DeviceLinkAddress { get; set; } = "https://device-links.example/api/device-links/";
 
         public bool IsConfigured =>
             !string.IsNullOrWhiteSpace(SmtpHost) && !string.IsNullOrWhiteSpace(FromAddress) && !string.IsNullOrWhiteSpace(ToAddresses);
@@ -103,6 +105,7 @@ namespace Momentum.Core
                 s.ShowRibbon = Flag(d, "showRibbon", s.ShowRibbon);
                 s.SharedSessionsDir = Text(d, "sharedSessionsDir", s.SharedSessionsDir);
                 s.BackendAddress = Text(d, "backendAddress", s.BackendAddress);
+                s.DeviceLinkAddress = Text(d, "deviceLinkAddress", s.DeviceLinkAddress);
                 if (d.TryGetValue("recipientRoutes", out var routes) && routes is Dictionary<string, object> map)
                     foreach (var route in map)
                         if (route.Value is string to) s.RecipientRoutes[route.Key] = to;
@@ -134,7 +137,8 @@ namespace Momentum.Core
                 ["showRibbon"] = ShowRibbon,
                 ["sharedSessionsDir"] = SharedSessionsDir,
                 ["recipientRoutes"] = RecipientRoutes,
-                ["backendAddress"] = BackendAddress
+                ["backendAddress"] = BackendAddress,
+                ["deviceLinkAddress"] = DeviceLinkAddress
             }));
         }
 

@@ -15,7 +15,7 @@ namespace Momentum.Core
     // credential remains staged until the user presses Sync Now.
     internal sealed class BrowserConnectionService
     {
-        private const string Endpoint = "https://device-links.example/api/device-links/";
+        private static string Endpoint => TrackerSettings.Load().DeviceLinkAddress;
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 64L * 1024 };
         private readonly ManagedConnectionStore _store;
         private readonly Func<string, Dictionary<string, object>, CancellationToken, Task<Dictionary<string, object>>> _send;
