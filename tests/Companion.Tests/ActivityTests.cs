@@ -36,6 +36,20 @@ namespace Companion.Tests
                 Assert.Null(today[1].Document);
                 Assert.Equal(3.0 / 3600, recorder.TodayHours(), 6);
                 Assert.Equal("A connected Navisworks model is in the foreground.", recorder.Detail);
+
+                // PDF review events: only with the PDF switch on, unnamed, and no hours.
+                foreach (var pdf in new[] { false, true })
+                {
+                    recorder.SetPdfEnabled(pdf);
+                    start = start.AddSeconds(100);
+                    foreach (var (process, second) in new[] { ("Revit", 0), ("Acrobat", 1), ("Acrobat", 2), ("Revit", 3) })
+                        recorder.Record(Seen(process, false, start.AddSeconds(second), 7));
+                }
+                var events = recorder.Today().Where(s => s.State == "Event").ToList();
+                Assert.Equal(new[] { "PdfReviewStarted", "PdfReviewEnded" }, events.Select(s => s.EventKind));
+                Assert.All(events, s => Assert.Equal("Acrobat", s.Application));
+                Assert.All(events, s => Assert.Null(s.Document));
+                Assert.Equal(3.0 / 3600, recorder.TodayHours(), 6);
             }
         }
 

@@ -33,6 +33,8 @@ public sealed class ActivityRecorder : IDisposable
 
     // Two readings further apart than this are not one stretch.
     static readonly TimeSpan Continuity = TimeSpan.FromSeconds(3);
+    // The usual desktop PDF reviewers, by process name.
+    static readonly string[] PdfReviewers = { "Acrobat", "AcroRd32", "Revu", "FoxitPDFReader", "PDFXEdit" };
     readonly object gate = new();
     readonly string settingsFile;
     readonly Func<ForegroundWorkEvidence> evidence;
@@ -40,6 +42,7 @@ public sealed class ActivityRecorder : IDisposable
     readonly List<ActivitySegment> segments = new();
     Settings settings = new();
     Timer timer;
+    string pdfInFront;
 
     internal ActivityRecorder(string folder, Func<ForegroundWorkEvidence> evidence, Func<int, string> documentOf = null)
     {
@@ -115,6 +118,12 @@ public sealed class ActivityRecorder : IDisposable
         var at = seen.ObservedUtc.ToUniversalTime();
         lock (gate)
         {
+            // With the PDF switch on, a PDF reviewer coming to or leaving the foreground is a point event;
+            // the foreground confirms no document, so none is named.
+            var pdf = settings.PdfEnabled && PdfReviewers.Contains(application, StringComparer.OrdinalIgnoreCase) ? application : null;
+            if (pdfInFront != null && pdf != pdfInFront) Event("PdfReviewEnded", pdfInFront, at, "The PDF reviewer left the foreground.");
+            if (pdf != null && pdf != pdfInFront) Event("PdfReviewStarted", pdf, at, "A PDF reviewer came to the foreground.");
+            pdfInFront = pdf;
             var last = segments.LastOrDefault();
             if (last != null && last.Application == application && last.State == state && last.Document == document
                 && at - DateTime.Parse(last.EndedUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) <= Continuity)
@@ -130,6 +139,12 @@ public sealed class ActivityRecorder : IDisposable
             });
         }
     }
+
+    void Event(string kind, string application, DateTime at, string reason) => segments.Add(new ActivitySegment
+    {
+        StartedUtc = at.ToString("o"), EndedUtc = at.ToString("o"), Application = application,
+        State = "Event", Reason = reason, EventKind = kind
+    });
 
     // The work application a reading saw in front: Navisworks runs as "Roamer".
     internal static string ApplicationOf(ForegroundWorkEvidence seen)
