@@ -118,7 +118,9 @@ namespace Momentum.Commands
                 {
                     Document linked = link.GetLinkDocument();
                     if (linked == null) continue;   // unloaded link
-                    AddElements(linked.Title, new FilteredElementCollector(linked).WhereElementIsNotElementType(), link.GetTotalTransform(), fine, parts, check);
+                    Transform placed = link.GetTotalTransform();
+                    IEnumerable<Element> linkedElements = new FilteredElementCollector(linked).WhereElementIsNotElementType();
+                    AddElements(linked.Title, fromView ? ShownIn(view, linkedElements, placed) : linkedElements, placed, fine, parts, check);
                 }
 
             var disciplines = new List<object>();
@@ -160,6 +162,26 @@ namespace Momentum.Commands
             };
             File.WriteAllText(path, JsonMini.Serialize(file), new UTF8Encoding(false));
             return totals;
+        }
+
+        // A linked model's elements the way the view shows them: none of a category the view hides and, under
+        // an active section box, none whose box lies wholly outside it (the section box taken into the link's coordinates).
+        static IEnumerable<Element> ShownIn(View view, IEnumerable<Element> elements, Transform placed)
+        {
+            elements = elements.Where(e => e.Category == null || !view.GetCategoryHidden(e.Category.Id));
+            var view3D = view as View3D;
+            if (view3D == null || !view3D.IsSectionBoxActive) return elements;
+            BoundingBoxXYZ box = view3D.GetSectionBox();
+            Transform toLink = placed.Inverse.Multiply(box.Transform);
+            var corners = (from x in new[] { box.Min.X, box.Max.X } from y in new[] { box.Min.Y, box.Max.Y } from z in new[] { box.Min.Z, box.Max.Z }
+                           select toLink.OfPoint(new XYZ(x, y, z))).ToList();
+            XYZ min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z));
+            XYZ max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z));
+            return elements.Where(e =>
+            {
+                BoundingBoxXYZ b = e.get_BoundingBox(null);
+                return b == null || b.Max.X >= min.X && b.Min.X <= max.X && b.Max.Y >= min.Y && b.Min.Y <= max.Y && b.Max.Z >= min.Z && b.Min.Z <= max.Z;
+            });
         }
 
         static void AddElements(string source, IEnumerable<Element> elements, Transform transform, Options options,

@@ -41,7 +41,7 @@ namespace Momentum.Core
                     flat[pair.Key] = v == null ? null
                         : v is string s ? s
                         : v is bool b ? (b ? "true" : "false")
-                        : v is double d ? d.ToString("R", CultureInfo.InvariantCulture)
+                        : v is double d ? d.ToString("G17", CultureInfo.InvariantCulture)
                         : Serialize(v);
                 }
                 return flat;
@@ -152,7 +152,7 @@ namespace Momentum.Core
         private static void WriteNumber(StringBuilder sb, double d)
         {
             if (double.IsNaN(d) || double.IsInfinity(d)) sb.Append("null");
-            else sb.Append(d.ToString("R", CultureInfo.InvariantCulture));
+            else sb.Append(d.ToString("G17", CultureInfo.InvariantCulture));
         }
 
         private static void WriteString(StringBuilder sb, string s)

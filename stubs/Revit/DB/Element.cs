@@ -1,4 +1,5 @@
-// Stands in for the Revit API (Autodesk.Revit.DB.Element, Category): an element with its id, name and category.
+// Stands in for the Revit API (Autodesk.Revit.DB.Element, Category): an element with its id, name and category;
+// a category with its id and name.
 namespace Autodesk.Revit.DB
 {
     public partial class Element
@@ -11,6 +12,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Category
     {
+        public ElementId Id { get; set; }
         public string Name { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 // Stands in for the Revit API (RevitAPI.dll): an element's UniqueId and box, references to elements (also
-// in linked models), views and the project information element.
+// in linked models), views (with the categories they hide) and the project information element.
 using System;
+using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
@@ -29,6 +30,9 @@ namespace Autodesk.Revit.DB
 
     public partial class View : Element
     {
+        // The categories the view hides.
+        public ISet<ElementId> HiddenCategories { get; } = new HashSet<ElementId>();
+        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
     }
 
     public partial class ProjectInfo : Element

@@ -35,6 +35,8 @@ namespace Autodesk.Revit.DB
 
     public partial class BoundingBoxXYZ
     {
+        // Min and Max are in the box's own coordinates; Transform takes them into the model's.
+        public Transform Transform { get; set; } = Transform.Identity;
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
     }
