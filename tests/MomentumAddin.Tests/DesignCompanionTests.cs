@@ -9,7 +9,7 @@ using Momentum.Core;
 using Momentum.DesignCompanion;
 using Xunit;
 
-namespace DesignCompanion.Tests
+namespace MomentumAddin.Tests
 {
     public class DesignCompanionTests : IDisposable
     {
