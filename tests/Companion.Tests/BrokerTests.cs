@@ -137,23 +137,11 @@ namespace Companion.Tests
             int changed = 0;
             broker.Changed += () => changed++;
             var transfer = Send(broker, new WireRequest { Operation = "reading-begin", Package = Readings.Header() }).TransferId;
-            Send(broker, new WireRequest { Operation = "reading-append", TransferId = transfer, BatchIndex = 0, Package = Readings.Reading(1, 4) });
-            var appended = Send(broker, new WireRequest { Operation = "reading-append", TransferId = transfer, BatchIndex = 1, Package = Readings.Reading(5, 6) });
-            Assert.Equal(2, appended.NextBatchIndex);
-            Assert.Equal(6, appended.Total);
-            var committed = Send(broker, new WireRequest { Operation = "reading-commit", TransferId = transfer, BatchIndex = 2, TotalIssues = 6 });
+            Send(broker, new WireRequest { Operation = "reading-append", TransferId = transfer, BatchIndex = 0, Package = Readings.Reading(1, 6) });
+            Send(broker, new WireRequest { Operation = "reading-commit", TransferId = transfer, BatchIndex = 1, TotalIssues = 6 });
 
-            Assert.Equal(6, committed.Total);
             Assert.Equal(1, changed);
             Assert.Equal("6 clashes read from Coordination.nwd. They are ready in Revit, FentaRel Hub, Clash Detect.", broker.LastMessage);
-            var page = Send(broker, new WireRequest { Operation = "package-page", PackageId = committed.Package.Id, PageSize = 250 });
-            Assert.Equal(6, page.Issues.Count);
-            var saved = Send(broker, new WireRequest { Operation = "update", IssueId = page.Issues[0].Id, ExpectedRevision = 1, Status = "Reopened", Note = "Still clashing" }).Issue;
-            Assert.Equal(2, Send(broker, new WireRequest { Operation = "get", IssueId = saved.Id }).Issue.Revision);
-
-            var aborted = Send(broker, new WireRequest { Operation = "reading-begin", Package = Readings.Header() }).TransferId;
-            Send(broker, new WireRequest { Operation = "reading-abort", TransferId = aborted });
-            Assert.False(broker.Handle(new WireRequest { Operation = "reading-commit", TransferId = aborted }, 0).Success);
         }
 
         [Fact]

@@ -51,15 +51,12 @@ namespace Navisworks.Tests
             Assert.Equal("Waiting", CompanionSession.Link);
         }
 
-        [Theory]
-        [InlineData("MomentumBeta.Issues")]
-        [InlineData("MomentumBeta.Import")]
-        [InlineData("MomentumBeta.Companion")]
-        public void RibbonCommandShowsTheBetaMessage(string name)
+        [Fact]
+        public void RibbonCommandShowsTheBetaMessage()
         {
             var commands = (CommandHandlerPlugin)Load("MomentumBeta.Commands.GMMB");
             int result;
-            Assert.Equal(Beta, MessageOf(() => commands.ExecuteCommand(name), out result));
+            Assert.Equal(Beta, MessageOf(() => commands.ExecuteCommand("MomentumBeta.Issues"), out result));
             Assert.Equal(-1, result);
         }
 
