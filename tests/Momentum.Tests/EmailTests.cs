@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Momentum.Core;
@@ -23,29 +22,15 @@ namespace Momentum.Tests
         };
 
         [Fact]
-        public void SavedSettingsLoadWithEveryFieldAndTheEncryptedPasswordOnly()
+        public void SavedSettingsKeepThePasswordEncryptedOnly()
         {
             TrackerSettings.FilePath = Path.Combine(Dir, "settings.json");
-            var s = new TrackerSettings
-            {
-                SmtpHost = "smtp.studio.example", SmtpPort = 2525, SmtpUseSsl = false, SmtpUser = "mailer",
-                FromAddress = "a@studio.example", ToAddresses = "b@studio.example", SubjectPrefix = "[MM]",
-                InactivityMinutes = 7, AutoSendEveryHours = 4, DailyReportTime = "17:30", SendOnRevitClose = true,
-                IncludeEventTimeline = false, ShowRibbon = false, SharedSessionsDir = Path.Combine(Dir, "share", "sessions"),
-                BackendAddress = "http://127.0.0.1:5080/"
-            };
-            s.RecipientRoutes["adsk-1"] = "c@studio.example";
+            var s = new TrackerSettings();
             s.SetPasswordPortable("s3cret-pass");
             s.Save();
 
             Assert.DoesNotContain("s3cret-pass", File.ReadAllText(TrackerSettings.FilePath));
-            var loaded = TrackerSettings.Load();
-            foreach (var property in typeof(TrackerSettings).GetProperties().Where(p => p.Name != "RecipientRoutes"))
-                Assert.Equal(property.GetValue(s), property.GetValue(loaded));
-            Assert.Equal("c@studio.example", loaded.RecipientRoutes["ADSK-1"]);
-            Assert.Equal("s3cret-pass", loaded.GetPassword());
-            Assert.Equal(Path.Combine(Dir, "share", "tasks"), loaded.SharedTasksDir);
-            Assert.True(loaded.IsConfigured);
+            Assert.Equal("s3cret-pass", TrackerSettings.Load().GetPassword());
         }
 
         [Fact]

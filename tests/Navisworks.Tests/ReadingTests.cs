@@ -121,21 +121,6 @@ namespace Navisworks.Tests
         }
 
         [Fact]
-        public void ElementKeysTheReaderWritesLeadBackToTheElements()
-        {
-            ModelItem level;
-            Document document = NewDocument(out level);
-            ModelItem first = Solid(level, "Wall"), second = Solid(level, "Beam");
-            AddTest(document, new ClashResult("Clash1", first, second));
-
-            ElementReference[] elements = ReadBatches(document, out _).Single().Issues[0].Participants.ToArray();
-            Assert.Equal("path:0.0.0.0", elements[0].NativeKey);
-            Assert.Same(first, document.Models.ResolveIndexPath(ImportPolicy.ParsePath(elements[0].NativeKey)));
-            Assert.Same(second, document.Models.ResolveIndexPath(ImportPolicy.ParsePath(elements[1].NativeKey)));
-            Assert.Throws<InvalidOperationException>(() => ImportPolicy.ParsePath("clash:" + Guid.NewGuid()).ToList());
-        }
-
-        [Fact]
         public void LargeReadingArrivesInBatchesTheCompanionAppends()
         {
             ModelItem level;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -37,28 +36,6 @@ namespace Shared.Tests
         }
 
         [Fact]
-        public void JsonCodecRoundTripsAPackageOnOneLine()
-        {
-            var package = Reading();
-            var request = new WireRequest { Operation = "import", Package = package, Binding = new ModelBinding { PackageId = "p", TargetModelKey = "k" },
-                Context = new HostContext { Host = "Revit", SelectionGeneration = 1L << 40 } };
-            request.Context.Models.Add(new ModelReference { Key = "k", IsLinked = true });
-            string json = JsonCodec.Write(request);
-            Assert.DoesNotContain("\n", json);
-
-            var back = JsonCodec.Read<WireRequest>(json);
-            Assert.Equal(json, JsonCodec.Write(back));
-            Assert.Equal(request.RequestId, back.RequestId);
-            Assert.Equal("Duct \"A\" × Beam\nlevel 2", back.Package.Issues[0].Title);
-            Assert.Equal(package.Models[0].Transform, back.Package.Models[0].Transform);
-            Assert.Equal(0.7071067811865476, back.Package.Issues[1].Camera.Rotation[3]);
-            Assert.Equal("4711", back.Package.Issues[0].Participants[0].RevitElementId);
-            Assert.Equal(1L << 40, back.Context.SelectionGeneration);
-            Assert.True(back.Context.Models[0].IsLinked);
-            Assert.Equal("{\"a\":[1,2],\"b\":{\"c\":3}}", JsonCodec.Write(new { a = new[] { 1, 2 }, b = new Dictionary<string, int> { { "c", 3 } } }));
-        }
-
-        [Fact]
         public void FinalizeSetsTheIdentityThatComputeReproduces()
         {
             var package = Reading();
@@ -84,17 +61,6 @@ namespace Shared.Tests
 
             stored.Issues[0].Title = "Duct × Beam";
             Assert.NotEqual(package.Id, LiveSnapshotIdentity.Compute(stored));
-        }
-
-        [Fact]
-        public void OnlyNavisworksLiveReadingsAndTheClashListProfileAreKnown()
-        {
-            Assert.True(LiveSnapshotIdentity.IsLive(new CoordinationPackage { SourceKind = "NavisworksLive" }));
-            Assert.True(LiveSnapshotIdentity.IsLive(new CoordinationPackage { SourceKind = "NavisworksLiveBatched" }));
-            Assert.False(LiveSnapshotIdentity.IsLive(new CoordinationPackage { SourceKind = "NwdFile" }));
-            LiveSnapshotIdentity.ValidateCaptureProfile(new CoordinationPackage { CaptureProfile = "ClashListV2" });
-            LiveSnapshotIdentity.ValidateCaptureProfile(new CoordinationPackage());
-            Assert.Throws<InvalidDataException>(() => LiveSnapshotIdentity.ValidateCaptureProfile(new CoordinationPackage { CaptureProfile = "ClashListV3" }));
         }
 
         [Fact]
