@@ -20,7 +20,7 @@ namespace Momentum.Tests
             MonitoringAck.FilePath = Path.Combine(Dir, "monitoring-ack.json");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             try { Directory.Delete(Dir, true); } catch { }
         }

@@ -2,16 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using Momentum.Core;
+using Momentum.Tests;
 using Xunit;
 
 namespace MomentumAddin.Tests
 {
-    public class ObservationTests : IDisposable
+    public class ObservationTests : TestFiles
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "momentum-addin-tests", Guid.NewGuid().ToString("N"));
-
-        public ObservationTests() { Logger.Init(_dir); }
-
         [Fact]
         public void CompanionEvidenceEndsAtTheBetaCheckAndYieldsNone()
         {
@@ -22,7 +19,7 @@ namespace MomentumAddin.Tests
 
                 Assert.Null(observer.Current);
             }
-            string log = File.ReadAllText(Directory.GetFiles(_dir, "momentum-*.log").Single());
+            string log = File.ReadAllText(Directory.GetFiles(Path.Combine(Dir, "logs"), "momentum-*.log").Single());
             Assert.Contains("Companion work evidence is unavailable: Beta pilot expired or system date incorrect.", log);
         }
 
@@ -41,11 +38,6 @@ namespace MomentumAddin.Tests
             Assert.Null(ProjectLinkStore.TryRead(doc));
             Assert.False(ProjectLinkStore.Write(null, "p-tower", "Harbour Tower", "jane@ws1", out error));
             Assert.Equal("Open a project model first.", error);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch { }
         }
     }
 }

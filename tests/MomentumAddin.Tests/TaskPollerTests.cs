@@ -3,31 +3,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Momentum.Core;
+using Momentum.Tests;
 using Xunit;
 
 namespace MomentumAddin.Tests
 {
-    public class TaskPollerTests : IDisposable
+    public class TaskPollerTests : TestFiles
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "momentum-addin-tests", Guid.NewGuid().ToString("N"));
         readonly List<TaskRecord> _popped = new List<TaskRecord>();
-
-        public TaskPollerTests()
-        {
-            Directory.CreateDirectory(_dir);
-            Logger.Init(Path.Combine(_dir, "logs"));
-        }
 
         void Write(string id, string assignee, string title, string priority = "Normal", string status = "Pending", string due = null)
         {
-            File.WriteAllText(Path.Combine(_dir, id + ".json"), JsonMini.Serialize(new Dictionary<string, object>
+            File.WriteAllText(Path.Combine(Dir, id + ".json"), JsonMini.Serialize(new Dictionary<string, object>
             {
                 ["id"] = id, ["assigneeId"] = assignee, ["title"] = title, ["priority"] = priority, ["status"] = status,
                 ["createdUtc"] = "2026-12-01T09:00:00Z", ["dueUtc"] = due, ["projectId"] = "p-tower"
             }));
         }
 
-        TaskPoller Poller() => new TaskPoller(_dir, () => "jane@ws1", _popped.Add) { MinInterval = TimeSpan.Zero };
+        TaskPoller Poller() => new TaskPoller(Dir, () => "jane@ws1", _popped.Add) { MinInterval = TimeSpan.Zero };
 
         [Fact]
         public void ListsTheCurrentUsersOpenTasksByPriorityThenDueDate()
@@ -38,7 +32,7 @@ namespace MomentumAddin.Tests
             Write("t4", "jane@ws1", "Fix clashes", "Normal");
             Write("t5", "jane@ws1", "Finished", "High", "Done");
             Write("t6", "sam@ws2", "Not Jane's", "High");
-            File.WriteAllText(Path.Combine(_dir, "broken.json"), "{ not json");
+            File.WriteAllText(Path.Combine(Dir, "broken.json"), "{ not json");
 
             var poller = Poller();
 
@@ -65,26 +59,21 @@ namespace MomentumAddin.Tests
             Assert.True(poller.UpdateTaskStatus(_popped[0], MomentumTaskStatus.Seen));
             poller.Tick();
             Assert.Single(_popped);
-            var stored = (Dictionary<string, object>)JsonMini.Parse(File.ReadAllText(Path.Combine(_dir, "t1.json")));
+            var stored = (Dictionary<string, object>)JsonMini.Parse(File.ReadAllText(Path.Combine(Dir, "t1.json")));
             Assert.Equal("Seen", stored["status"]);
             Assert.Equal("jane@ws1", stored["assigneeId"]);
 
             Write("t1", "jane@ws1", "Route ducts on level 3");
-            File.SetLastWriteTimeUtc(Path.Combine(_dir, "t1.json"), DateTime.UtcNow.AddSeconds(5));
+            File.SetLastWriteTimeUtc(Path.Combine(Dir, "t1.json"), DateTime.UtcNow.AddSeconds(5));
             poller.Tick();
             Assert.Equal(new[] { "Route ducts", "Route ducts on level 3" }, _popped.Select(t => t.Title));
 
             Assert.True(poller.SnoozeTask(_popped[1], TimeSpan.FromHours(1)));
-            File.SetLastWriteTimeUtc(Path.Combine(_dir, "t1.json"), DateTime.UtcNow.AddSeconds(10));
+            File.SetLastWriteTimeUtc(Path.Combine(Dir, "t1.json"), DateTime.UtcNow.AddSeconds(10));
             poller.Tick();
             Assert.Equal(2, _popped.Count);                                  // snoozed: not popped again
             Assert.True(poller.UpdateTaskStatus(_popped[1], MomentumTaskStatus.Dismissed));
             Assert.DoesNotContain(poller.ListMyTasks(), t => t.Id == "t1");
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch { }
         }
     }
 }

@@ -1,17 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Momentum.Core;
+using Momentum.Tests;
 using MomentumServer;
-using Xunit;
-
-// The add-in keeps its state in per-user folders and one monitoring acknowledgement: tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MomentumBackend.Tests
 {
@@ -21,20 +15,16 @@ namespace MomentumBackend.Tests
     /// 127.0.0.1 port; the settings point the add-in at it and a legacy tenant key file holds the seat's key.
     /// MomentumAddin.Tests compiles this file too.
     /// </summary>
-    public abstract class BackendTest : IDisposable
+    public abstract class BackendTest : TestFiles
     {
         protected const string Jane = "jane@ws1";
         protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
-        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "momentum-backend-tests", Guid.NewGuid().ToString("N"));
         protected readonly BackendServer Server;
 
         protected BackendTest()
         {
-            Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "local"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "roaming"));
-            Logger.Init(Path.Combine(Dir, "logs"));
-            MonitoringAck.FilePath = Path.Combine(Dir, "monitoring-ack.json");
             File.WriteAllText(Path.Combine(Dir, "seed.json"), JsonMini.Serialize(Seed()));
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
@@ -51,26 +41,6 @@ namespace MomentumBackend.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "# Momentum tenant key\n" + key + "\n");
             return TenantTokenBroker.TryLoadFromFile(path);
-        }
-
-        /// <summary>A document as the stand-in holds it (tenants/acme/...), or null.</summary>
-        protected Dictionary<string, object> Stored(TenantTokenBroker broker, string path)
-        {
-            using (var http = new HttpClient())
-            using (var request = new HttpRequestMessage(HttpMethod.Get, Server.BaseAddress + "v1/projects/momentum/databases/(default)/documents/" + path))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", broker.GetIdTokenAsync().GetAwaiter().GetResult());
-                var response = http.SendAsync(request).GetAwaiter().GetResult();
-                return response.IsSuccessStatusCode ? JsonMini.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult()) as Dictionary<string, object> : null;
-            }
-        }
-
-        protected static string Field(Dictionary<string, object> document, string name)
-        {
-            var fields = (Dictionary<string, object>)document["fields"];
-            if (!fields.TryGetValue(name, out object value)) return null;
-            foreach (var typed in (Dictionary<string, object>)value) return Convert.ToString(typed.Value, CultureInfo.InvariantCulture);
-            return null;
         }
 
         protected static string Day(int offset) { return DateTime.Now.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
@@ -126,10 +96,10 @@ namespace MomentumBackend.Tests
             };
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Server.Dispose();
-            try { Directory.Delete(Dir, true); } catch { }
+            base.Dispose();
         }
     }
 }
