@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using ZenvoFen.Companion.Shared;
 
@@ -42,14 +41,13 @@ namespace ZenvoFen.Companion.Navisworks
         // The same rule as the Companion's LocalStore.Hash.
         public static string Hash(string text)
         {
-            using (var sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
+            return LiveSnapshotIdentity.Hash(text);
         }
 
         // The id the Companion gives a clash of a reading (LiveSnapshotIdentity.Finalize, LocalStore).
         public static string IssueId(string packageId, string sourceId)
         {
-            return Hash(packageId + "|" + sourceId);
+            return LiveSnapshotIdentity.IssueId(packageId, sourceId);
         }
 
         // Returns what the Companion asks this window to do: "AutoImport", "ReadSelection" or another

@@ -44,11 +44,17 @@ namespace ZenvoFen.Companion.Shared
             foreach (var issue in package.Issues)
             {
                 issue.PackageId = package.Id;
-                issue.Id = Hash(package.Id + "|" + issue.SourceId);
+                issue.Id = IssueId(package.Id, issue.SourceId);
             }
         }
 
-        private static string Hash(string value)
+        // The id the Companion gives a clash of a reading (LocalStore does the same).
+        public static string IssueId(string packageId, string sourceId)
+        {
+            return Hash(packageId + "|" + sourceId);
+        }
+
+        public static string Hash(string value)
         {
             using (var sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "").ToLowerInvariant();
