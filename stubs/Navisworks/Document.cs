@@ -1,6 +1,6 @@
 // Stand-in for Autodesk Navisworks (Autodesk.Navisworks.Api.dll): a document with its models, saved viewpoints,
 // current viewpoint and selection, its file facts and the events the plug-in listens to. Values are stored as
-// given; BeginTransaction/EndTransaction raise what an edit in Navisworks raises.
+// given.
 using System;
 using Autodesk.Navisworks.Api.DocumentParts;
 
@@ -42,14 +42,6 @@ namespace Autodesk.Navisworks.Api
         public event EventHandler<EventArgs> FilesUpdating;
         public event EventHandler<EventArgs> FilesUpdated;
         public event EventHandler<EventArgs> UnitsChanged;
-
-        public void BeginTransaction() { TransactionBeginning?.Invoke(this, EventArgs.Empty); }
-
-        public void EndTransaction()
-        {
-            IsModified = true;
-            TransactionEnded?.Invoke(this, EventArgs.Empty);
-        }
     }
 }
 
