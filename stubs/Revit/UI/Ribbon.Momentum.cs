@@ -40,9 +40,8 @@ namespace Autodesk.Revit.UI
 
     public partial class RibbonItem
     {
-        private object image, largeImage;
-        public object Image { get => image; set => image = value; }
-        public object LargeImage { get => largeImage; set => largeImage = value; }
+        public object Image { get; set; }
+        public object LargeImage { get; set; }
     }
 
     public partial class PulldownButtonData : RibbonItemData
@@ -54,14 +53,8 @@ namespace Autodesk.Revit.UI
 
     public partial class PulldownButton : RibbonItem
     {
-        private readonly List<RibbonItem> items = new List<RibbonItem>();
         internal PulldownButton(string name) : base(name) { }
-        public PushButton AddPushButton(PushButtonData buttonData)
-        {
-            var button = (PushButton)buttonData.Create();
-            items.Add(button);
-            return button;
-        }
+        public PushButton AddPushButton(PushButtonData buttonData) => (PushButton)buttonData.Create();
         public void AddSeparator() { }
     }
 }
