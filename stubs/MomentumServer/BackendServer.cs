@@ -40,13 +40,11 @@ namespace MomentumServer
         private readonly Dictionary<string, Dictionary<string, object>> _keys = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _documents = new Dictionary<string, Dictionary<string, object>>(StringComparer.Ordinal);
         private readonly Dictionary<string, Dictionary<string, object>> _devices = new Dictionary<string, Dictionary<string, object>>();
-        private readonly Dictionary<string, Dictionary<string, object>> _enrollments = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _chunks = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _files = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _links = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, Dictionary<string, object>> _webTokens = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, List<object>> _library = new Dictionary<string, List<object>>();
-        private readonly List<Dictionary<string, object>> _health = new List<Dictionary<string, object>>();
 
         public string BaseAddress { get; }
 
@@ -186,14 +184,11 @@ namespace MomentumServer
         {
             string keyText = Text(body, "key");
             if (keyText == null || !_keys.TryGetValue(keyText, out var key)) throw new Refusal(401, "UNKNOWN_KEY", "The tenant key or credential is not recognised.");
-            if (Text(body, "modelerHint") != null) key["modelerHint"] = Text(body, "modelerHint");
             string tenantId = Text(key, "tenantId");
             var tenant = _tenants.TryGetValue(tenantId, out var found) ? found : new Dictionary<string, object>();
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var claims = new Dictionary<string, object> { ["tenantId"] = tenantId, ["seatId"] = Text(key, "seatId") ?? "", ["uid"] = Text(key, "memberUid") ?? "", ["iat"] = now, ["exp"] = now + 3600 };
             string unsigned = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes(_json.Serialize(claims)));
-            object policy = tenant.TryGetValue("trackingPolicy", out object configured) ? configured : new Dictionary<string, object>
-            { ["schemaVersion"] = 1, ["tenantId"] = tenantId, ["revisionId"] = "default-v1", ["inactivityMinutes"] = 10, ["issuedUtc"] = null };
             return new Dictionary<string, object>
             {
                 ["idToken"] = unsigned + "." + Base64Url(new HMACSHA256(_secret).ComputeHash(Encoding.ASCII.GetBytes(unsigned))),
@@ -201,7 +196,7 @@ namespace MomentumServer
                 ["captureRequired"] = tenant.TryGetValue("captureRequired", out object required) && required is bool yes && yes,
                 ["access"] = Text(tenant, "access") ?? "", ["accessTitle"] = Text(tenant, "accessTitle") ?? "", ["accessMessage"] = Text(tenant, "accessMessage") ?? "",
                 ["requiredMinTier"] = tenant.TryGetValue("requiredMinTier", out object tier) ? tier : 2,
-                ["trackingPolicy"] = policy
+                ["trackingPolicy"] = tenant.TryGetValue("trackingPolicy", out object policy) ? policy : null
             };
         }
 
@@ -341,11 +336,7 @@ namespace MomentumServer
                 var key = Map(body, "publicKey");
                 string fingerprint = Fingerprint(key);
                 var device = _devices.Values.FirstOrDefault(d => Text(d, "tenantId") == tenant && Text(d, "fingerprint") == fingerprint);
-                if (device == null)
-                {
-                    device = NewDevice(tenant, seat, Text(claims, "uid"), fingerprint);
-                    _enrollments[Text(device, "deviceId")] = body;
-                }
+                if (device == null) device = NewDevice(tenant, seat, Text(claims, "uid"), fingerprint);
                 return Text(device, "seatId") == seat ? device : throw new Refusal(409, "CAPTURE_DEVICE_CONFLICT", "The device is enrolled for another seat.");
             }
             if (!_devices.TryGetValue(Text(body, "deviceId") ?? "", out var known) || Text(known, "tenantId") != tenant)
@@ -379,7 +370,6 @@ namespace MomentumServer
             {
                 if (Hash(Text(body, "payloadJson") ?? "") != Text(body, "payloadSha256")) throw new Refusal(400, "CAPTURE_PAYLOAD_HASH", "The payload hash does not match.");
                 body["receivedUtc"] = Stamp(DateTime.UtcNow);
-                _health.Add(body);
                 return new Dictionary<string, object>
                 {
                     ["schemaVersion"] = 1, ["deviceId"] = body["deviceId"], ["runId"] = body["runId"], ["healthSequence"] = body["healthSequence"],
@@ -477,7 +467,7 @@ namespace MomentumServer
                 string credential = "cred-" + Guid.NewGuid().ToString("N");
                 _keys[credential] = new Dictionary<string, object> { ["key"] = credential, ["tenantId"] = tenant, ["seatId"] = seat, ["memberUid"] = memberUid };
                 var device = ApproveDevice(Text(NewDevice(tenant, seat, memberUid, fingerprint), "deviceId")) as Dictionary<string, object>;
-                var enrollment = _enrollments[Text(device, "deviceId")] = new Dictionary<string, object>
+                var enrollment = new Dictionary<string, object>
                 {
                     ["schemaVersion"] = 1, ["requestId"] = Text(start, "requestId"), ["tenantId"] = tenant, ["seatId"] = seat,
                     ["deviceInstallId"] = Text(start, "deviceInstallId"), ["deviceLabel"] = Text(start, "deviceLabel"), ["clientVersion"] = Text(start, "clientVersion"), ["publicKey"] = publicKey
