@@ -17,11 +17,6 @@ namespace Momentum.Core
 
         private static readonly object _gate = new object();
 
-        // The parsed file, kept while its path and last write time stay the same: it is asked per captured event.
-        private static Dictionary<string, object> _saved;
-        private static string _savedPath;
-        private static DateTime _savedStamp;
-
         internal static bool IsAcknowledged()
         {
             var saved = Read();
@@ -64,18 +59,12 @@ namespace Momentum.Core
         internal static void Acknowledge(MonitoringTier tier)
         {
             lock (_gate)
-            {
-                string json = JsonMini.Serialize(new Dictionary<string, object>
+                AtomicSessionFile.Write(FilePath, JsonMini.Serialize(new Dictionary<string, object>
                 {
                     ["acknowledged"] = true,
                     ["tier"] = tier,
                     ["acknowledgedUtc"] = DateTime.UtcNow
-                });
-                AtomicSessionFile.Write(FilePath, json);
-                _saved = JsonMini.Parse(json) as Dictionary<string, object>;
-                _savedPath = FilePath;
-                _savedStamp = File.GetLastWriteTimeUtc(FilePath);
-            }
+                }));
         }
 
         private static Dictionary<string, object> Read()
@@ -84,12 +73,7 @@ namespace Momentum.Core
             {
                 try
                 {
-                    DateTime stamp = File.GetLastWriteTimeUtc(FilePath);
-                    if (FilePath == _savedPath && stamp == _savedStamp) return _saved;
-                    _saved = File.Exists(FilePath) ? JsonMini.Parse(File.ReadAllText(FilePath)) as Dictionary<string, object> : null;
-                    _savedPath = FilePath;
-                    _savedStamp = stamp;
-                    return _saved;
+                    return File.Exists(FilePath) ? JsonMini.Parse(File.ReadAllText(FilePath)) as Dictionary<string, object> : null;
                 }
                 catch (Exception ex)
                 {
