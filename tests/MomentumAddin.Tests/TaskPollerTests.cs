@@ -17,7 +17,7 @@ namespace MomentumAddin.Tests
             File.WriteAllText(Path.Combine(Dir, id + ".json"), JsonMini.Serialize(new Dictionary<string, object>
             {
                 ["id"] = id, ["assigneeId"] = assignee, ["title"] = title, ["priority"] = priority, ["status"] = status,
-                ["createdUtc"] = "2026-12-01T09:00:00Z", ["dueUtc"] = due, ["projectId"] = "p-tower"
+                ["createdUtc"] = "2026-12-01T09:00:00Z", ["dueUtc"] = due, ["projectId"] = "p-tower", ["isComplete"] = status == "Done"
             }));
         }
 

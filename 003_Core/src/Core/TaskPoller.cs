@@ -123,7 +123,7 @@ namespace Momentum.Core
         private static TaskRecord ToTask(Dictionary<string, object> map)
         {
             var task = new TaskRecord();
-            foreach (var p in typeof(TaskRecord).GetProperties())
+            foreach (var p in typeof(TaskRecord).GetProperties().Where(p => p.CanWrite))
             {
                 string key = char.ToLowerInvariant(p.Name[0]) + p.Name.Substring(1);
                 if (!map.TryGetValue(key, out object raw) || raw == null) continue;
