@@ -165,7 +165,8 @@ namespace Momentum.Commands
         }
 
         // A linked model's elements the way the view shows them: none of a category the view hides and, under
-        // an active section box, none whose box lies wholly outside it (the section box taken into the link's coordinates).
+        // an active section box, none whose box lies wholly outside it, judged along the link's axes (the section box
+        // taken into the link's coordinates) and along the section box's own (the element's box taken into them).
         static IEnumerable<Element> ShownIn(View view, IEnumerable<Element> elements, Transform placed)
         {
             elements = elements.Where(e => e.Category == null || !view.GetCategoryHidden(e.Category.Id));
@@ -173,15 +174,20 @@ namespace Momentum.Commands
             if (view3D == null || !view3D.IsSectionBoxActive) return elements;
             BoundingBoxXYZ box = view3D.GetSectionBox();
             Transform toLink = placed.Inverse.Multiply(box.Transform);
-            var corners = (from x in new[] { box.Min.X, box.Max.X } from y in new[] { box.Min.Y, box.Max.Y } from z in new[] { box.Min.Z, box.Max.Z }
-                           select toLink.OfPoint(new XYZ(x, y, z))).ToList();
-            XYZ min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z));
-            XYZ max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z));
             return elements.Where(e =>
             {
                 BoundingBoxXYZ b = e.get_BoundingBox(null);
-                return b == null || b.Max.X >= min.X && b.Min.X <= max.X && b.Max.Y >= min.Y && b.Min.Y <= max.Y && b.Max.Z >= min.Z && b.Min.Z <= max.Z;
+                return b == null || Reaches(box.Min, box.Max, toLink, b.Min, b.Max) && Reaches(b.Min, b.Max, toLink.Inverse, box.Min, box.Max);
             });
+        }
+
+        // Whether the box low..high, its corners moved by the transform, overlaps min..max on each axis.
+        static bool Reaches(XYZ low, XYZ high, Transform transform, XYZ min, XYZ max)
+        {
+            var corners = (from x in new[] { low.X, high.X } from y in new[] { low.Y, high.Y } from z in new[] { low.Z, high.Z }
+                           select transform.OfPoint(new XYZ(x, y, z))).ToList();
+            return corners.Max(p => p.X) >= min.X && corners.Min(p => p.X) <= max.X && corners.Max(p => p.Y) >= min.Y
+                && corners.Min(p => p.Y) <= max.Y && corners.Max(p => p.Z) >= min.Z && corners.Min(p => p.Z) <= max.Z;
         }
 
         static void AddElements(string source, IEnumerable<Element> elements, Transform transform, Options options,

@@ -148,7 +148,7 @@ namespace MomentumAddin.Tests
             Assert.Equal(8 * 3, Count(Discipline(path, "mechanical"), "vertices"));
 
             // "Current 3D view" reads a link as the view shows it: not the hidden Duct Fittings (element 22), not the box
-            // wholly outside the section box (21); the box's z 9..12 is 0..2 in the link. The whole model takes them all.
+            // wholly outside the section box (21); the box's z 9..12 is -1..2 in the link. The whole model takes them all.
             Func<double, BoundingBoxXYZ> boxAt = x => new BoundingBoxXYZ { Min = new XYZ(x, 0, 0), Max = new XYZ(x + 1, 1, 1) };
             linked.GetElement(new ElementId(20)).BoundingBox = boxAt(-1);
             Add(linked, 21, "Ducts", Box(50, 0, 0, 51, 1, 1)).BoundingBox = boxAt(50);
@@ -158,6 +158,13 @@ namespace MomentumAddin.Tests
             var view = new View3D { IsSectionBoxActive = true, SectionBox = new BoundingBoxXYZ { Min = new XYZ(-2, -1, 9), Max = new XYZ(5, 5, 12) } };
             view.HiddenCategories.Add(hidden.Category.Id);
             var inView = new ExportChoice { Scope = "view", Links = true, Disciplines = new HashSet<string> { "mechanical" } };
+            ExportToDesignCompanionCommand.Export(doc, view, inView, new ElementId[0], path, Roomy);
+            Assert.Equal((14 + 8) * 3, Count(Discipline(path, "mechanical"), "vertices"));
+            // A section box turned 45 degrees along the diagonal from the origin: 21 lies in its square outline, not in it.
+            double r = Math.Sqrt(0.5);
+            view.SectionBox = new BoundingBoxXYZ { Min = new XYZ(0, -1, 9), Max = new XYZ(80, 1, 12) };
+            view.SectionBox.Transform.BasisX = new XYZ(r, r, 0);
+            view.SectionBox.Transform.BasisY = new XYZ(-r, r, 0);
             ExportToDesignCompanionCommand.Export(doc, view, inView, new ElementId[0], path, Roomy);
             Assert.Equal((14 + 8) * 3, Count(Discipline(path, "mechanical"), "vertices"));
             ExportToDesignCompanionCommand.Export(doc, view, Choice(true, "mechanical"), new ElementId[0], path, Roomy);
