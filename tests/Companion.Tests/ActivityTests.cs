@@ -45,8 +45,13 @@ namespace Companion.Tests
                     foreach (var (process, second) in new[] { ("Revit", 0), ("Acrobat", 1), ("Acrobat", 2), ("Revit", 3) })
                         recorder.Record(Seen(process, false, start.AddSeconds(second), 7));
                 }
+                // Turning the switch off while a reviewer is in front ends no review and splits no stretch.
+                recorder.Record(Seen("Acrobat", false, start.AddSeconds(4), 7));
+                recorder.SetPdfEnabled(false);
+                recorder.Record(Seen("Acrobat", false, start.AddSeconds(5), 7));
+                Assert.Equal(start.AddSeconds(4).ToString("o"), recorder.Today().Last().StartedUtc);
                 var events = recorder.Today().Where(s => s.State == "Event").ToList();
-                Assert.Equal(new[] { "PdfReviewStarted", "PdfReviewEnded" }, events.Select(s => s.EventKind));
+                Assert.Equal(new[] { "PdfReviewStarted", "PdfReviewEnded", "PdfReviewStarted" }, events.Select(s => s.EventKind));
                 Assert.All(events, s => Assert.Equal("Acrobat", s.Application));
                 Assert.All(events, s => Assert.Null(s.Document));
                 Assert.Equal(3.0 / 3600, recorder.TodayHours(), 6);

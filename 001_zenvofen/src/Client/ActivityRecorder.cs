@@ -121,10 +121,10 @@ public sealed class ActivityRecorder : IDisposable
             // With the PDF switch on, a PDF reviewer coming to or leaving the foreground is a point event;
             // the foreground confirms no document, so none is named.
             var pdf = settings.PdfEnabled && PdfReviewers.Contains(application, StringComparer.OrdinalIgnoreCase) ? application : null;
-            if (pdfInFront != null && pdf != pdfInFront) Event("PdfReviewEnded", pdfInFront, at, "The PDF reviewer left the foreground.");
+            if (pdfInFront != null && pdf != pdfInFront && settings.PdfEnabled) Event("PdfReviewEnded", pdfInFront, at, "The PDF reviewer left the foreground.");
             if (pdf != null && pdf != pdfInFront) Event("PdfReviewStarted", pdf, at, "A PDF reviewer came to the foreground.");
             pdfInFront = pdf;
-            var last = segments.LastOrDefault();
+            var last = segments.LastOrDefault(s => s.State != "Event");
             if (last != null && last.Application == application && last.State == state && last.Document == document
                 && at - DateTime.Parse(last.EndedUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) <= Continuity)
             {
