@@ -59,7 +59,11 @@ namespace NavisworksHost
 
         private static ClashResult Clash(string name, ModelItem first, ModelItem second, ClashResultStatus status)
         {
-            return new ClashResult(name, first, second) { Status = status, Center = new Point3D(4.2, 7.5, 3.1) };
+            // The clash lies in the middle of where the two items' boxes meet.
+            BoundingBox3D a = first.Bounds, b = second.Bounds;
+            var meet = new BoundingBox3D(new Point3D(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z)),
+                new Point3D(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
+            return new ClashResult(name, first, second) { Status = status, Center = meet.Center };
         }
     }
 }
