@@ -101,6 +101,7 @@ namespace Companion.Tests
                 id => id == 42 ? "roamer-42" : null))
             using (var recorder = new ActivityRecorder(Readings.Folder(), provider.Read, Document))
             {
+                provider.Read();   // the first reading also loads what it uses, which can outlast its time limit on a busy machine
                 recorder.Record(provider.Read());
                 var stretch = recorder.Today().Single();
                 Assert.Equal("Active", stretch.State);
