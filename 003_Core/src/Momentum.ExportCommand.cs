@@ -173,21 +173,30 @@ namespace Momentum.Commands
             var view3D = view as View3D;
             if (view3D == null || !view3D.IsSectionBoxActive) return elements;
             BoundingBoxXYZ box = view3D.GetSectionBox();
-            Transform toLink = placed.Inverse.Multiply(box.Transform);
+            Transform toLink = placed.Inverse.Multiply(box.Transform), toBox = toLink.Inverse;
+            BoundingBoxXYZ inLink = Moved(box.Min, box.Max, toLink);
             return elements.Where(e =>
             {
                 BoundingBoxXYZ b = e.get_BoundingBox(null);
-                return b == null || Reaches(box.Min, box.Max, toLink, b.Min, b.Max) && Reaches(b.Min, b.Max, toLink.Inverse, box.Min, box.Max);
+                return b == null || Overlaps(inLink, b.Min, b.Max) && Overlaps(Moved(b.Min, b.Max, toBox), box.Min, box.Max);
             });
         }
 
-        // Whether the box low..high, its corners moved by the transform, overlaps min..max on each axis.
-        static bool Reaches(XYZ low, XYZ high, Transform transform, XYZ min, XYZ max)
+        // The box along the axes around low..high with its corners moved by the transform.
+        static BoundingBoxXYZ Moved(XYZ low, XYZ high, Transform transform)
         {
             var corners = (from x in new[] { low.X, high.X } from y in new[] { low.Y, high.Y } from z in new[] { low.Z, high.Z }
                            select transform.OfPoint(new XYZ(x, y, z))).ToList();
-            return corners.Max(p => p.X) >= min.X && corners.Min(p => p.X) <= max.X && corners.Max(p => p.Y) >= min.Y
-                && corners.Min(p => p.Y) <= max.Y && corners.Max(p => p.Z) >= min.Z && corners.Min(p => p.Z) <= max.Z;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)),
+                Max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z))
+            };
+        }
+
+        static bool Overlaps(BoundingBoxXYZ a, XYZ min, XYZ max)
+        {
+            return a.Max.X >= min.X && a.Min.X <= max.X && a.Max.Y >= min.Y && a.Min.Y <= max.Y && a.Max.Z >= min.Z && a.Min.Z <= max.Z;
         }
 
         static void AddElements(string source, IEnumerable<Element> elements, Transform transform, Options options,
