@@ -101,9 +101,11 @@ namespace RevitHost
             if (!string.IsNullOrEmpty(button.AvailabilityClassName))
             {
                 var availability = (IExternalCommandAvailability)assembly.CreateInstance(button.AvailabilityClassName, false);
+                if (availability == null) { message = button.AvailabilityClassName + " is not in " + button.AssemblyName + "."; return Result.Failed; }
                 if (!availability.IsCommandAvailable(ui, new CategorySet())) { message = "The command is not available now."; return Result.Cancelled; }
             }
             var command = (IExternalCommand)assembly.CreateInstance(button.ClassName, false);
+            if (command == null) { message = button.ClassName + " is not in " + button.AssemblyName + "."; return Result.Failed; }
             return command.Execute(new ExternalCommandData(ui), ref message, new ElementSet());
         }
     }
