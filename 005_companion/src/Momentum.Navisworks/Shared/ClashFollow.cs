@@ -76,7 +76,7 @@ namespace ZenvoFen.Companion.Navisworks
 
         private static void Disable(Exception error)
         {
-            disabled = true; subscribed = false;
+            disabled = true;
             if (reported) return;
             reported = true;
             AdapterDiagnostics.Record("follow", "Following Clash Detective is off for this session: " + error.GetType().Name + ": " + error.Message);
