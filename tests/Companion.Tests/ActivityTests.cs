@@ -147,6 +147,16 @@ namespace Companion.Tests
                 again.SetEnabled(false);
                 Assert.False(again.Paused);
             }
+            // A timer reading whose document lookup fails, or that gets no evidence, is shown, not left to end the Companion.
+            using (var failing = new WorkContextController(Readings.Folder(), () => seen, _ => throw new IOException("The host list is busy.")))
+            using (var empty = new WorkContextController(Readings.Folder(), () => null, Document))
+            {
+                failing.SetEnabled(true);
+                empty.SetEnabled(true);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => failing.Snapshot().Message == "The host list is busy."
+                    && empty.Snapshot().Message == "The foreground work application could not be confirmed.", 5000));
+                Assert.False(failing.Snapshot().Confirmed);
+            }
         }
     }
 }

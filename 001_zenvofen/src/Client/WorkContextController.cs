@@ -78,10 +78,9 @@ public sealed class WorkContextController : IDisposable
 
     void Observe()
     {
-        ForegroundWorkEvidence seen;
-        try { seen = evidence(); }
-        catch (Exception error) { seen = new ForegroundWorkEvidence { ObservedUtc = DateTime.UtcNow, Reason = error.Message }; }
-        Observed(seen);
+        // A reading that fails, the document lookup included, is noted as not confirmed: it runs on a timer thread.
+        try { Observed(evidence() ?? throw new InvalidDataException("The foreground work application could not be confirmed.")); }
+        catch (Exception error) { Observed(new ForegroundWorkEvidence { ObservedUtc = DateTime.UtcNow, Reason = error.Message }); }
         Changed?.Invoke();
     }
 
