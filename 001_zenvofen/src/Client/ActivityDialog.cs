@@ -63,7 +63,9 @@ public sealed class ActivityDialog : DarkDialog
             }
             catch (Exception error)
             {
+                enabled.Checked = activity.Enabled;
                 state.Text = error.Message;
+                return;
             }
             Reload();
         };
@@ -77,7 +79,9 @@ public sealed class ActivityDialog : DarkDialog
             }
             catch (Exception error)
             {
+                pdfEnabled.Checked = activity.PdfEnabled;
                 state.Text = error.Message;
+                return;
             }
             Reload();
         };

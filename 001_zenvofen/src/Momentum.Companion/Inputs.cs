@@ -77,8 +77,8 @@ namespace ZenvoFen.Companion
             cue.BringToFront();
             cue.Click += (_, __) => Box.Focus();
             Box.TextChanged += (_, __) => ShowCue();
-            Box.GotFocus += (_, __) => ShowCue();
-            Box.LostFocus += (_, __) => ShowCue();
+            Box.GotFocus += (_, __) => { ShowCue(); Invalidate(); };
+            Box.LostFocus += (_, __) => { ShowCue(); Invalidate(); };
             Layout += (_, __) => cue.SetBounds(Padding.Left, Padding.Top, Math.Max(1, ClientSize.Width - Padding.Horizontal), Box.Font.Height + 2);
             Click += (_, __) => Box.Focus();
         }

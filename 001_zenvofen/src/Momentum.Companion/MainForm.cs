@@ -141,9 +141,9 @@ namespace ZenvoFen.Companion
             searchDelay.Tick += (_, __) => { searchDelay.Stop(); ApplyFilter(); };
             noticeTimer.Tick += (_, __) =>
             {
-                noticeTimer.Stop();
                 if (broker.Store.ReadError == null && activity.Error == null)
                 {
+                    noticeTimer.Stop();   // a store or activity error keeps it ticking until the error clears
                     notice.Text = "";
                     FitText();
                 }
@@ -275,7 +275,7 @@ namespace ZenvoFen.Companion
             var trouble = broker.Store.ReadError ?? activity.Error;
             if (trouble != null)
             {
-                if (notice.Text != trouble) { noticeTimer.Stop(); Set(notice, trouble); }
+                if (notice.Text != trouble) { Set(notice, trouble); if (!renderFixture) noticeTimer.Start(); }
             }
             else if (warns && serial != toldSerial && DateTime.UtcNow - messageUtc < TimeSpan.FromSeconds(60))
                 ShowNotice(message);

@@ -243,8 +243,8 @@ namespace ZenvoFen.Companion
                 .Where(r => string.IsNullOrEmpty(packageId) || r.Package.Id == packageId)
                 .SelectMany(r => r.Package.Issues)
                 .Where(i => string.IsNullOrEmpty(query) || (i.Title + " " + i.TestName + " " + i.Assignee + " " + i.GroupPath).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
-            total = items.Count() + readings.Values.Where(r => string.IsNullOrEmpty(packageId) || r.Header.Id == packageId)
-                .Sum(r => r.Header.IssueCount);
+            total = items.Count() + (!string.IsNullOrEmpty(query) ? 0 : readings.Values.Where(r => string.IsNullOrEmpty(packageId) || r.Header.Id == packageId)
+                .Sum(r => r.Header.IssueCount));
             return items.OrderBy(i => i.Title).Take(500)
                 .Select(i => new CoordinationIssue { Id = i.Id, PackageId = i.PackageId, Title = i.Title, OriginalStatus = i.OriginalStatus, Status = i.Status, Revision = i.Revision, Assignee = i.Assignee }).ToList();
         }
@@ -497,7 +497,10 @@ namespace ZenvoFen.Companion
             work.Used = ++connectionClock;
             if (!work.Task.IsCompleted) { pending = true; return null; }
             if (work.Task.IsFaulted)
+            {
+                connectionProofs.Remove(packageId);   // the next request verifies again
                 throw new InvalidDataException("The saved model connection could not be verified. " + work.Task.Exception.GetBaseException().Message);
+            }
             var result = work.Task.Result;
             if (!ProofFilesUnchanged(result))
             {

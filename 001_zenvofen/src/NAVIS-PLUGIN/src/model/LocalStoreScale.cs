@@ -430,45 +430,53 @@ namespace ZenvoFen.Companion
             var package = PackageHeader(id) ?? throw new InvalidOperationException("Select a reading first.");
             var directory = Path.GetDirectoryName(Path.GetFullPath(path));
             var temporary = Path.Combine(directory, ".export-" + Guid.NewGuid().ToString("N") + ".pending");
-            using (var output = new StreamWriter(temporary, false, new UTF8Encoding(false)))
+            try
             {
-                output.Write("{\"format\":\"Momentum coordination review\",\"schemaVersion\":2,\"header\":");
-                output.Write(JsonCodec.Write(package)); output.Write(",\"issues\":[");
-                bool first = true; int offset = 0, revision = 0;
-                do
+                using (var output = new StreamWriter(temporary, false, new UTF8Encoding(false)))
                 {
-                    var response = ExportPage(id, offset, ref revision, gate);
-                    foreach (var issue in response.Issues) { if (!first) output.Write(','); output.Write(JsonCodec.Write(issue)); first = false; }
-                    offset = response.NextOffset;
-                } while (offset >= 0);
-                output.Write("]}");
+                    output.Write("{\"format\":\"Momentum coordination review\",\"schemaVersion\":2,\"header\":");
+                    output.Write(JsonCodec.Write(package)); output.Write(",\"issues\":[");
+                    bool first = true; int offset = 0, revision = 0;
+                    do
+                    {
+                        var response = ExportPage(id, offset, ref revision, gate);
+                        foreach (var issue in response.Issues) { if (!first) output.Write(','); output.Write(JsonCodec.Write(issue)); first = false; }
+                        offset = response.NextOffset;
+                    } while (offset >= 0);
+                    output.Write("]}");
+                }
+                if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
             }
-            if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
+            catch { try { File.Delete(temporary); } catch { } throw; }   // a failed export leaves no pending file behind
         }
         public void StreamReportPackage(string id, string path, object gate = null)
         {
             Writable(); var package = PackageHeader(id) ?? throw new InvalidOperationException("Select a reading first.");
             var directory = Path.GetDirectoryName(Path.GetFullPath(path));
             var temporary = Path.Combine(directory, ".export-" + Guid.NewGuid().ToString("N") + ".pending");
-            using (var output = new StreamWriter(temporary, false, new UTF8Encoding(false)))
+            try
             {
-                output.WriteLine("MOMENTUM COORDINATION REVIEW\r\nLocal review; the coordinator's file was not changed.\r\nFILE: " + package.FileName);
-                int offset = 0, revision = 0;
-                do
+                using (var output = new StreamWriter(temporary, false, new UTF8Encoding(false)))
                 {
-                    var response = ExportPage(id, offset, ref revision, gate);
-                    foreach (var issue in response.Issues)
+                    output.WriteLine("MOMENTUM COORDINATION REVIEW\r\nLocal review; the coordinator's file was not changed.\r\nFILE: " + package.FileName);
+                    int offset = 0, revision = 0;
+                    do
                     {
-                        output.WriteLine("\r\n" + issue.Title + " [" + issue.Id + "]");
-                        output.WriteLine("Clash test / group: " + issue.TestName + " / " + issue.GroupPath);
-                        output.WriteLine("Coordinator status: " + issue.OriginalStatus + " | Status: " + issue.Status + " | Assigned to: " + issue.Assignee);
-                        foreach (var note in issue.Notes)
-                            output.WriteLine(note.CreatedUtc + " " + note.Author + " [" + note.Status + "] " + note.Text);
-                    }
-                    offset = response.NextOffset;
-                } while (offset >= 0);
+                        var response = ExportPage(id, offset, ref revision, gate);
+                        foreach (var issue in response.Issues)
+                        {
+                            output.WriteLine("\r\n" + issue.Title + " [" + issue.Id + "]");
+                            output.WriteLine("Clash test / group: " + issue.TestName + " / " + issue.GroupPath);
+                            output.WriteLine("Coordinator status: " + issue.OriginalStatus + " | Status: " + issue.Status + " | Assigned to: " + issue.Assignee);
+                            foreach (var note in issue.Notes)
+                                output.WriteLine(note.CreatedUtc + " " + note.Author + " [" + note.Status + "] " + note.Text);
+                        }
+                        offset = response.NextOffset;
+                    } while (offset >= 0);
+                }
+                if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
             }
-            if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
+            catch { try { File.Delete(temporary); } catch { } throw; }   // a failed export leaves no pending file behind
         }
         private sealed class ReadingNaturalComparer : IComparer<string>
         {
