@@ -86,6 +86,17 @@ namespace Momentum.Tests
             Assert.Contains("observation-delayed", gap.Detail);
             Assert.Equal(before, DateTime.Parse((string)((Dictionary<string, object>)JsonMini.Parse(gap.Detail))["startUtc"],
                 null, System.Globalization.DateTimeStyles.AdjustToUniversal));
+
+            // Locked, its idle span closed by Flush, then observed again minutes later: idle from the last observation.
+            monitor.SetWorkstationAbsence(WorkstationAbsence.Locked, true);
+            monitor.Flush();
+            var flushed = _now;
+            _events.Clear();
+            _now = _now.AddMinutes(2);
+            monitor.Tick();
+            var idle = _events.Single();
+            Assert.Equal(ActivityKind.IdleSpanStart, idle.Kind);
+            Assert.Equal(flushed, idle.TimestampUtc);
         }
     }
 }

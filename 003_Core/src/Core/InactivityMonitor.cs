@@ -461,8 +461,9 @@ namespace Momentum.Core
 
             if (inputSilence.HasValue && inputSilence.Value >= _threshold)
             {
-                // Record the delay up to the last input as a gap, then start an idle span from there.
-                DateTime idleStart = now - inputSilence.Value;
+                // Record the delay up to the last input as a gap, then start an idle span from there
+                // (an absent workstation's silence has no last input: it starts at the last observation).
+                DateTime idleStart = inputSilence.Value == TimeSpan.MaxValue ? previous : now - inputSilence.Value;
                 if (idleStart > previous) Gap(previous, idleStart, "observation-delayed");
                 if (idleStart > _lastActivityUtc) _lastActivityUtc = idleStart;
                 _idleStartedUtc = _lastActivityUtc;
