@@ -72,6 +72,12 @@ namespace MomentumAddin.Tests
             File.SetLastWriteTimeUtc(Path.Combine(Dir, "t1.json"), DateTime.UtcNow.AddSeconds(10));
             poller.Tick();
             Assert.Equal(2, _popped.Count);                                  // snoozed: not popped again
+            Assert.True(poller.SnoozeTask(_popped[1], TimeSpan.FromSeconds(1)));
+            poller.Tick();
+            System.Threading.Thread.Sleep(1100);
+            poller.Tick();
+            poller.Tick();
+            Assert.Equal(3, _popped.Count);                                  // the snooze ended: popped once more
             Assert.True(poller.UpdateTaskStatus(_popped[1], MomentumTaskStatus.Dismissed));
             Assert.DoesNotContain(poller.ListMyTasks(), t => t.Id == "t1");
         }

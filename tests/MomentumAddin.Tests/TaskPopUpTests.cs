@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Momentum;
 using Momentum.Core;
 using Momentum.UI;
@@ -20,10 +22,32 @@ namespace MomentumAddin.Tests
             typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(firebase, () => Jane, t => { }));
             lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
 
+            // The listener pops a new task once: the pop's own Seen write is not an edit, and an ended snooze pops it again.
+            var popped = new List<string>();
+            TaskListener listener = null;
+            listener = new TaskListener(firebase, () => Jane, t => { popped.Add(t.Id); listener.UpdateTaskStatus(t, MomentumTaskStatus.Seen); }) { MinInterval = TimeSpan.Zero };
+            void Poll()
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var last = listener.LastTickUtc;
+                    Assert.True(SpinWait.SpinUntil(() => { listener.Tick(); Thread.Sleep(10); return listener.LastTickUtc != last; }, Wait));
+                }
+            }
+            Poll();
+            Poll();
+            Assert.Equal(new[] { "t1" }, popped);
+            Assert.True(listener.SnoozeTask(StoredTask("t1"), TimeSpan.FromSeconds(2)));
+            Poll();
+            Assert.Single(popped);
+            Thread.Sleep(StoredTask("t1").SnoozeUntilUtc.Value - DateTime.UtcNow + TimeSpan.FromMilliseconds(100));
+            Poll();
+            Assert.Equal(new[] { "t1", "t1" }, popped);
+
             var handleNewTask = typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic);
             handleNewTask.Invoke(app, new object[] { StoredTask("t1") });
             Assert.Equal("Seen", StoredTask("t1").Status);
-            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });     // the Seen write reads back as an edit
+            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });     // popped again while its notice waits
             var notice = TaskNotificationWindow.Pending.Single();
             Assert.True(notice.Snooze(notice.Task, TimeSpan.FromMinutes(15)));
             Assert.InRange(StoredTask("t1").SnoozeUntilUtc.Value, DateTime.UtcNow.AddMinutes(14), DateTime.UtcNow.AddMinutes(16));

@@ -25,6 +25,9 @@ namespace Momentum.Core
         private readonly Dictionary<string, DateTime> _firedReminders =
             new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
 
+        // Tasks whose next update-time advance is this listener's own Seen write, not an edit.
+        private readonly HashSet<string> _ownSeenWrites = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Minimum gap between Tick() passes, even if Tick() is called
         /// aggressively.</summary>
         public TimeSpan MinInterval { get; set; } = TimeSpan.FromSeconds(5);
@@ -140,6 +143,7 @@ namespace Momentum.Core
                 DateTime prevUpdate;
                 var hadBefore = _processed.TryGetValue(t.Id, out prevUpdate);
                 var updateAdvanced = r.UpdateTime > (hadBefore ? prevUpdate : DateTime.MinValue);
+                if (updateAdvanced && hadBefore && _ownSeenWrites.Remove(t.Id)) updateAdvanced = false;
                 _processed[t.Id] = r.UpdateTime;
 
                 bool pop = false;
@@ -162,11 +166,12 @@ namespace Momentum.Core
                 // Remind-at fire check. The reminder fires on `remindAt` OR `snoozedUntil`,
                 // whichever is LATER, and re-fires only when that moment has advanced past
                 // what was already fired for this task.
-                if (!pop && t.RemindAtUtc.HasValue)
+                if (!pop && (t.RemindAtUtc.HasValue || t.SnoozeUntilUtc.HasValue))
                 {
                     var snoozeUntil = t.SnoozeUntilUtc ?? DateTime.MinValue;
-                    var effectiveFire = snoozeUntil > t.RemindAtUtc.Value
-                        ? snoozeUntil : t.RemindAtUtc.Value;
+                    var remindAt = t.RemindAtUtc ?? DateTime.MinValue;
+                    var effectiveFire = snoozeUntil > remindAt
+                        ? snoozeUntil : remindAt;
                     if (now >= effectiveFire)
                     {
                         var last = _firedReminders.TryGetValue(t.Id, out var lf) ? lf : DateTime.MinValue;
@@ -207,7 +212,12 @@ namespace Momentum.Core
         /// </summary>
         public bool UpdateTaskStatus(TaskRecord task, MomentumTaskStatus newStatus)
         {
-            return WriteStatus(task, newStatus, updates => _firebase.PatchTaskAsync(task.Id, updates).GetAwaiter().GetResult());
+            return WriteStatus(task, newStatus, updates =>
+            {
+                bool ok = _firebase.PatchTaskAsync(task.Id, updates).GetAwaiter().GetResult();
+                if (ok && newStatus == MomentumTaskStatus.Seen) _ownSeenWrites.Add(task.Id);
+                return ok;
+            });
         }
 
         /// <summary>

@@ -50,7 +50,9 @@ namespace Momentum.Core
                 var status = t.GetStatus();
                 if (status == MomentumTaskStatus.Done || status == MomentumTaskStatus.Dismissed) continue;
                 if (t.SnoozeUntilUtc.HasValue && t.SnoozeUntilUtc.Value > now) continue;
-                if (known && m.WrittenUtc <= written) continue;
+                bool snoozeEnded = t.SnoozeUntilUtc > written && t.SnoozeUntilUtc > m.WrittenUtc;   // pops the task once more
+                if (snoozeEnded) _processed[t.Id] = t.SnoozeUntilUtc.Value;
+                if (known && m.WrittenUtc <= written && !snoozeEnded) continue;
                 try { _onNewTask?.Invoke(t); }
                 catch (Exception ex) { Logger.Warn("TaskPoller onNewTask handler failed", ex); }
             }

@@ -31,7 +31,7 @@ namespace Momentum.UI
             if (task == null) return;
             lock (Pending)
             {
-                // A task already on screen or waiting (its own Seen write reads back as an edit) is not queued twice.
+                // A task already on screen or waiting (edited or due again meanwhile) is not queued twice.
                 if (task.Id != null && (task.Id == _openId || Pending.Any(p => p.Task.Id == task.Id))) return;
                 Pending.Enqueue(new Notice { Task = task, SetStatus = setStatus, Snooze = snooze });
             }
