@@ -19,13 +19,11 @@ namespace MomentumAddin.Tests
             var firebase = FirebaseSync.FromBroker(BrokerFor("acme-seat-key-1"));
             TaskRecord StoredTask(string id) => firebase.QueryTasksByAssigneeAsync(Jane).GetAwaiter().GetResult().Select(r => r.Task).Single(t => t.Id == id);
             var app = new TrackerApplication();
-            typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, new TaskListener(firebase, () => Jane, t => { }));
-            lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
-
-            // The listener pops a new task once: the pop's own Seen write is not an edit, and an ended snooze pops it again.
+            var handleNewTask = typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic);
             var popped = new List<string>();
-            TaskListener listener = null;
-            listener = new TaskListener(firebase, () => Jane, t => { popped.Add(t.Id); listener.UpdateTaskStatus(t, MomentumTaskStatus.Seen); }) { MinInterval = TimeSpan.Zero };
+            var listener = new TaskListener(firebase, () => Jane, t => { popped.Add(t.Id); handleNewTask.Invoke(app, new object[] { t }); }) { MinInterval = TimeSpan.Zero };
+            typeof(TrackerApplication).GetProperty("Tasks").SetValue(app, listener);
+            lock (TaskNotificationWindow.Pending) TaskNotificationWindow.Pending.Clear();
             void Poll()
             {
                 for (int i = 0; i < 2; i++)
@@ -34,20 +32,17 @@ namespace MomentumAddin.Tests
                     Assert.True(SpinWait.SpinUntil(() => { listener.Tick(); Thread.Sleep(10); return listener.LastTickUtc != last; }, Wait));
                 }
             }
+
             Poll();
-            Poll();
+            Poll();                                                            // the pop's own Seen write is no edit
             Assert.Equal(new[] { "t1" }, popped);
+            Assert.Equal("Seen", StoredTask("t1").Status);
             Assert.True(listener.SnoozeTask(StoredTask("t1"), TimeSpan.FromSeconds(2)));
             Poll();
             Assert.Single(popped);
             Thread.Sleep(StoredTask("t1").SnoozeUntilUtc.Value - DateTime.UtcNow + TimeSpan.FromMilliseconds(100));
-            Poll();
+            Poll();                                                            // the snooze ended: popped again, its notice already waits
             Assert.Equal(new[] { "t1", "t1" }, popped);
-
-            var handleNewTask = typeof(TrackerApplication).GetMethod("HandleNewTask", BindingFlags.Instance | BindingFlags.NonPublic);
-            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });
-            Assert.Equal("Seen", StoredTask("t1").Status);
-            handleNewTask.Invoke(app, new object[] { StoredTask("t1") });     // popped again while its notice waits
             var notice = TaskNotificationWindow.Pending.Single();
             Assert.True(notice.Snooze(notice.Task, TimeSpan.FromMinutes(15)));
             Assert.InRange(StoredTask("t1").SnoozeUntilUtc.Value, DateTime.UtcNow.AddMinutes(14), DateTime.UtcNow.AddMinutes(16));
