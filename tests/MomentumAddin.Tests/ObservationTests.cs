@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
+using Momentum;
 using Momentum.Core;
 using Momentum.Tests;
 using Xunit;
@@ -38,6 +42,27 @@ namespace MomentumAddin.Tests
             Assert.Null(ProjectLinkStore.TryRead(doc));
             Assert.False(ProjectLinkStore.Write(null, "p-tower", "Harbour Tower", "jane@ws1", out error));
             Assert.Equal("Open a project model first.", error);
+
+            // Two linked models of two projects open: the session log follows the active one, back and forth.
+            var ui = new UIApplication(new Application());
+            var depot = ui.OpenAndActivateDocument("Bus Depot.rvt").Document;
+            Assert.True(ProjectLinkStore.Write(doc, "p-tower", "Harbour Tower", "jane@ws1", out error), error);
+            Assert.True(ProjectLinkStore.Write(depot, "p-depot", "Bus Depot", "jane@ws1", out error), error);
+            var key = Path.Combine(Dir, "tenant-api-key.txt");
+            File.WriteAllText(key, "acme-seat-key-1\n");
+            var projects = new ProjectResolver(FirebaseSync.FromBroker(TenantTokenBroker.TryLoadFromFile(key)));
+            projects.AcceptFreshProjects(new List<MomentumProject> { new MomentumProject { Id = "p-tower" }, new MomentumProject { Id = "p-depot" } });
+            MonitoringAck.Acknowledge(MonitoringTier.Full);
+            var log = new ActivityLog(Path.Combine(Dir, "session.json"));
+            var app = new TrackerApplication();
+            typeof(TrackerApplication).GetProperty("Projects").SetValue(app, projects);
+            typeof(TrackerApplication).GetProperty("Log").SetValue(app, log);
+            foreach (var (active, project) in new[] { (doc, "p-tower"), (depot, "p-depot"), (doc, "p-tower") })
+            {
+                ui.ActiveUIDocument = new UIDocument(active);
+                app.ResolveActiveProjectLink(ui);
+                Assert.Equal(project, log.LinkedProjectId);
+            }
         }
     }
 }

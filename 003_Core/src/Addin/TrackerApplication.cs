@@ -1466,6 +1466,12 @@ namespace Momentum
                 foreach (MomentumProject p in projects)
                     if (p.Id == cached) { known = true; break; }
                 ActiveLinkedProjectId = !known || string.IsNullOrEmpty(cached) ? null : cached;
+                if (recordSessionLink && Log != null)
+                {
+                    // Back on a model already resolved, the session log follows it again, by the same rule as below.
+                    string storedId = ProjectLinkStore.TryRead(doc)?.ProjectId;
+                    if (storedId == null || ActiveLinkedProjectId != null) Log.LinkedProjectId = storedId != null ? ActiveLinkedProjectId : null;
+                }
                 ActiveDocUnlinked = string.IsNullOrEmpty(ActiveLinkedProjectId);
                 if (ActiveDocUnlinked) MaybeShowLinkInvite(doc, key);
                 return;
