@@ -67,7 +67,8 @@ namespace Momentum.Core
                 if (!File.Exists(dest) || !HashMatches(dest, sha256))
                 {
                     var tmp = dest + ".part";
-                    using (var resp = await Http.GetAsync(url).ConfigureAwait(false))
+                    // Streamed to the file: the client's timeout covers the response headers, not the whole installer.
+                    using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                     {
                         resp.EnsureSuccessStatusCode();
                         using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
