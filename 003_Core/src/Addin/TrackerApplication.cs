@@ -1313,10 +1313,15 @@ namespace Momentum
                 !TimeSpan.TryParseExact(Settings.DailyReportTime, @"hh\:mm", CultureInfo.InvariantCulture, out sendAt))
                 return;
             DateTime local = nowUtc.ToLocalTime();
+            // The local date last sent is kept beside the settings, so a restart later that day sends no second report.
+            string sentFile = Path.Combine(Path.GetDirectoryName(TrackerSettings.FilePath), "daily-report-sent.txt");
+            if (_lastDailySentDate == DateTime.MinValue && File.Exists(sentFile))
+                DateTime.TryParseExact(File.ReadAllText(sentFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _lastDailySentDate);
             if (_lastDailySentDate.Date == local.Date) return;
             if (local.TimeOfDay < sendAt) return;
             _lastDailySentDate = local;
             SendReportAsync("Daily");
+            File.WriteAllText(sentFile, local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
 
         public void SendReportAsync(string reason)

@@ -72,7 +72,7 @@ namespace Momentum.Core
                         entity.Set("ProjectId", projectId);
                         entity.Set("ProjectName", projectName ?? "");
                         entity.Set("LinkedBy", linkedBy ?? "");
-                        entity.Set("LinkedUtc", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                        entity.Set("LinkedUtc", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
                         info.SetEntity(entity);
                     }
                     t.Commit();

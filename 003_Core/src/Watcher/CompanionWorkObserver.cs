@@ -51,7 +51,7 @@ namespace Momentum.Core
                 lock (_gate) document = _document;
                 var response = WireClient.Send(new WireRequest { Operation = "work-evidence", Note = document, SourceGeneration = _foregroundEpoch() }, 1000);
                 var evidence = response != null && response.Success ? Read(JsonMini.ParseFlatObject(response.Message)) : null;
-                lock (_gate) _latest = evidence;
+                lock (_gate) if (document == _document) _latest = evidence;   // not for a document set meanwhile
             }
             catch (Exception ex)
             {

@@ -79,7 +79,8 @@ namespace Momentum.Core
             try
             {
                 if (_idToken != null && DateTime.UtcNow < _idTokenExpiresUtc) return _idToken;
-                var body = new Dictionary<string, object> { ["key"] = _key, ["modelerHint"] = _modelerHint };
+                string hint = _modelerHint;
+                var body = new Dictionary<string, object> { ["key"] = _key, ["modelerHint"] = hint };
                 using (var response = await Http.PostAsync(BaseAddress + "auth/token",
                     new StringContent(JsonMini.Serialize(body), Encoding.UTF8, "application/json")).ConfigureAwait(false))
                 {
@@ -106,7 +107,7 @@ namespace Momentum.Core
                     RequiredMinTier = (int)CaptureProtocol.Number(answer, "requiredMinTier", 2);
                     answer.TryGetValue("trackingPolicy", out object policy);
                     _policy.Accept(policy, tenant, DateTime.UtcNow);
-                    _idToken = token;
+                    _idToken = hint == _modelerHint ? token : null;   // a hint set meanwhile goes with the next exchange
                     _idTokenExpiresUtc = DateTime.UtcNow.AddSeconds(Math.Max(60, CaptureProtocol.Number(answer, "expiresIn", 3600)) - 30);
                     return token;
                 }

@@ -799,7 +799,7 @@ namespace Momentum.UI
         // Flat button with a hover border
         private static Button ActionButton(string label)
         {
-            var border = new FrameworkElementFactory(typeof(Border));
+            var border = new FrameworkElementFactory(typeof(Border), "Bd");
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
             border.SetBinding(Border.BackgroundProperty, new Binding("Background") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
             border.SetBinding(Border.BorderBrushProperty, new Binding("BorderBrush") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
@@ -815,7 +815,7 @@ namespace Momentum.UI
             template.Triggers.Add(new Trigger
             {
                 Property = UIElement.IsMouseOverProperty, Value = true,
-                Setters = { new Setter(Control.BorderBrushProperty, B("#38BDF8")) }
+                Setters = { new Setter(Border.BorderBrushProperty, B("#38BDF8"), "Bd") }
             });
             template.Triggers.Add(new Trigger
             {

@@ -63,7 +63,7 @@ namespace Momentum.UI
             IntPtr cbPtr = Marshal.GetFunctionPointerForDelegate(cb);
             var bi = new BROWSEINFO
             {
-                hwndOwner = new WindowInteropHelper(this).Owner,
+                hwndOwner = new WindowInteropHelper(this).Handle,
                 lpszTitle = title,
                 ulFlags = BIF_RETURNONLYFSDIRS | BIF_USENEWUI,
                 lpfn = cbPtr
