@@ -143,7 +143,7 @@ namespace Momentum.Core
                 DateTime prevUpdate;
                 var hadBefore = _processed.TryGetValue(t.Id, out prevUpdate);
                 var updateAdvanced = r.UpdateTime > (hadBefore ? prevUpdate : DateTime.MinValue);
-                if (updateAdvanced && hadBefore && _ownSeenWrites.Remove(t.Id)) updateAdvanced = false;
+                if (updateAdvanced && _ownSeenWrites.Remove(t.Id) && hadBefore) updateAdvanced = false;
                 _processed[t.Id] = r.UpdateTime;
 
                 bool pop = false;
