@@ -79,7 +79,7 @@ public sealed class WorkContextController : IDisposable
     void Observe()
     {
         // A reading that fails, the document lookup included, is noted as not confirmed: it runs on a timer thread.
-        try { Observed(evidence() ?? throw new InvalidDataException("The foreground work application could not be confirmed.")); }
+        try { Observed(evidence() ?? new ForegroundWorkEvidence { ObservedUtc = DateTime.UtcNow, Reason = "The foreground work application could not be confirmed." }); }
         catch (Exception error) { Observed(new ForegroundWorkEvidence { ObservedUtc = DateTime.UtcNow, Reason = error.Message }); }
         Changed?.Invoke();
     }

@@ -1313,15 +1313,15 @@ namespace Momentum
                 !TimeSpan.TryParseExact(Settings.DailyReportTime, @"hh\:mm", CultureInfo.InvariantCulture, out sendAt))
                 return;
             DateTime local = nowUtc.ToLocalTime();
-            // The local date last sent is kept beside the settings, so a restart later that day sends no second report.
-            string sentFile = Path.Combine(Path.GetDirectoryName(TrackerSettings.FilePath), "daily-report-sent.txt");
-            if (_lastDailySentDate == DateTime.MinValue && File.Exists(sentFile))
-                DateTime.TryParseExact(File.ReadAllText(sentFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _lastDailySentDate);
             if (_lastDailySentDate.Date == local.Date) return;
             if (local.TimeOfDay < sendAt) return;
             _lastDailySentDate = local;
+            // The local date last sent is kept beside the settings, so a restart later that day sends no second report.
+            string sentFile = Path.Combine(Path.GetDirectoryName(TrackerSettings.FilePath), "daily-report-sent.txt");
+            string today = local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            if (File.Exists(sentFile) && File.ReadAllText(sentFile).Trim() == today) return;
             SendReportAsync("Daily");
-            File.WriteAllText(sentFile, local.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            File.WriteAllText(sentFile, today);
         }
 
         public void SendReportAsync(string reason)
@@ -1474,8 +1474,8 @@ namespace Momentum
                 if (recordSessionLink && Log != null)
                 {
                     // Back on a model already resolved, the session log follows it again, by the same rule as below.
-                    string storedId = ProjectLinkStore.TryRead(doc)?.ProjectId;
-                    if (storedId == null || ActiveLinkedProjectId != null) Log.LinkedProjectId = storedId != null ? ActiveLinkedProjectId : null;
+                    bool linked = ProjectLinkStore.TryRead(doc) != null;
+                    if (!linked || ActiveLinkedProjectId != null) Log.LinkedProjectId = linked ? ActiveLinkedProjectId : null;
                 }
                 ActiveDocUnlinked = string.IsNullOrEmpty(ActiveLinkedProjectId);
                 if (ActiveDocUnlinked) MaybeShowLinkInvite(doc, key);
