@@ -1,5 +1,5 @@
 // Stand-in for the Momentum Workspace backend, which cannot be had here. It serves on 127.0.0.1 what the
-// Momentum add-in (003_Core) calls: the token exchange (TenantTokenBroker), the Firestore documents that
+// Momentum add-in (Momentum/) calls: the token exchange (TenantTokenBroker), the Firestore documents that
 // FirebaseSync reads and writes (sessions, tasks, projects with checklists, schedule_items), drawings and
 // project files, the workspace token, the capture API (CaptureDeliveryService) and the device-link poll and
 // cancel (BrowserConnectionService), plus the approve steps a browser and an administrator take. For the Sheets
