@@ -119,18 +119,18 @@ namespace ZenvoFen.Pilot.Install
         }
         static int SelfTest()
         {
-            int pass = 0; Action<bool, string> eq = (v, label) => { if (!v) throw new Exception("Fixture failed: " + label); pass++; };
+            int pass = 0; Action<bool, string> check = (v, label) => { if (!v) throw new Exception("Fixture failed: " + label); pass++; };
             var c = new Candidate { Id = "Revit2025", Path = @"D:\Custom Revit\Revit.exe", ExpectedMajor = 25 };
-            eq(Decide(c, true, 25, true, true, false, false).Install, "custom path accepted");
-            eq(Decide(c, false, 0, false, true, false, false).Status == "Skipped", "absent host skipped");
-            eq(!Decide(c, true, 24, true, true, false, false).Install, "wrong year rejected");
-            eq(!Decide(c, true, 25, false, true, false, false).Install, "missing API rejected");
-            eq(!Decide(c, true, 25, true, false, false, false).Install, "runtime mismatch rejected");
-            eq(Decide(c, true, 25, true, true, true, false).Status == "Deferred", "running host deferred");
-            eq(Decide(c, true, 25, true, true, false, true).Status == "Deferred", "unknown process deferred");
-            c.Edition = "Freedom"; eq(!Decide(c, true, 25, true, true, false, false).Install, "Freedom excluded");
-            c.Edition = "Simulate"; eq(!Decide(c, true, 25, true, true, false, false).Install, "Simulate excluded");
-            c.Edition = "Manage"; eq(Decide(c, true, 25, true, true, false, false).Install, "Manage accepted");
+            check(Decide(c, true, 25, true, true, false, false).Install, "custom path accepted");
+            check(Decide(c, false, 0, false, true, false, false).Status == "Skipped", "absent host skipped");
+            check(!Decide(c, true, 24, true, true, false, false).Install, "wrong year rejected");
+            check(!Decide(c, true, 25, false, true, false, false).Install, "missing API rejected");
+            check(!Decide(c, true, 25, true, false, false, false).Install, "runtime mismatch rejected");
+            check(Decide(c, true, 25, true, true, true, false).Status == "Deferred", "running host deferred");
+            check(Decide(c, true, 25, true, true, false, true).Status == "Deferred", "unknown process deferred");
+            c.Edition = "Freedom"; check(!Decide(c, true, 25, true, true, false, false).Install, "Freedom excluded");
+            c.Edition = "Simulate"; check(!Decide(c, true, 25, true, true, false, false).Install, "Simulate excluded");
+            c.Edition = "Manage"; check(Decide(c, true, 25, true, true, false, false).Install, "Manage accepted");
             Console.WriteLine("Host plan fixtures passed: " + pass); return 0;
         }
         public static int Main(string[] args)
