@@ -7,7 +7,7 @@ namespace ZenvoFen.Companion.Revit;
 /// <summary>
 /// Outcome receipts destined for the server. They are made while Revit
 /// holds elements dispatched from Momentum (which stays locked until that
-/// exchange — and so its Revit background operation — finishes, mom-v2-06),
+/// exchange — and so its Revit background operation — finishes),
 /// so a transient failure is not reported yet: it waits here, and the
 /// addin's heartbeat timer re-sends it until the server takes it. A
 /// definitive Refused answer means the server ignored the Show/LeaveAlone
