@@ -14,7 +14,7 @@ internal sealed class ModelCatalog
         d => { try { return d is not null && d.IsValidObject; } catch { return false; } },
         (a, b) => Same(a, b));
     internal readonly List<Target> Targets = new();
-    private int _documents = -1;
+    private int _documentCount = -1;
 
     internal string? OwnerKey { get; private set; }
     internal Document? Owner { get; private set; }
@@ -53,7 +53,7 @@ internal sealed class ModelCatalog
         try
         {
             Document? d = app.ActiveUIDocument?.Document;
-            if (CountDocuments(app) != _documents)
+            if (CountDocuments(app) != _documentCount)
             {
                 return false;
             }
@@ -74,7 +74,7 @@ internal sealed class ModelCatalog
         Targets.Clear();
         Owner = app.ActiveUIDocument?.Document;
         OwnerKey = ReadIdentity(Owner);
-        _documents = CountDocuments(app);
+        _documentCount = CountDocuments(app);
         ZenvoFen.Companion.Shared.HostContext context = new()
         {
             ClientId = clientId,
