@@ -13,7 +13,7 @@ using ApplicationServices = Autodesk.Revit.ApplicationServices;
 using Momentum.Commands;
 using Momentum.Core;
 using Momentum.UI;
-using RevitTask = System.Threading.Tasks.Task;
+using System.Threading.Tasks;
 
 namespace Momentum
 {
@@ -25,7 +25,7 @@ namespace Momentum
     {
         /// <summary>Set in OnStartup so the Ribbon panel and the IExternalCommands (which all
         /// run on Revit's thread) can reach the broker + connection-recovery paths. Static so
-        /// SheetCommands can read Firebase.Broker without threading it through every entry point.</summary>
+        /// OpenSheetsCommand can read Firebase.Broker without threading it through every entry point.</summary>
         public static TrackerApplication Current { get; private set; }
 
         /// <summary>The Revit window thread. Wizard apply, Sync now sign-in, session replacement,
@@ -461,7 +461,7 @@ namespace Momentum
                 if (Settings != null && Settings.SendOnRevitClose && Settings.IsConfigured)
                 {
                     var report = ReportBuilder.Build(Log, Settings.IncludeEventTimeline, "Revit close");
-                    var t = RevitTask.Run(() => EmailSender.Send(Settings, Log?.AutodeskUserId, report.Subject, report.Html, report.PlainText, connectTimeoutMs: 5000));
+                    var t = Task.Run(() => EmailSender.Send(Settings, Log?.AutodeskUserId, report.Subject, report.Html, report.PlainText, connectTimeoutMs: 5000));
                     if (!t.Wait(TimeSpan.FromSeconds(6)))
                         Logger.Warn("OnShutdown: report email send timed out; letting Revit close");
                 }
@@ -636,7 +636,7 @@ namespace Momentum
 
             // Fire and forget. All failure paths inside it are silent — this must not be able to
             // surface as an error to a modeler who has not asked about updates.
-            RevitTask.Run(() => AddinUpdateService.CheckAndStageAsync(running));
+            Task.Run(() => AddinUpdateService.CheckAndStageAsync(running));
         }
 
         void PromptForUpdate()
@@ -653,26 +653,26 @@ namespace Momentum
                 CommonButtons = TaskDialogCommonButtons.None,
                 AllowCancellation = !mandatory
             };
-            dlg.AddCommandLink((TaskDialogCommandLinkId)1001, "Install when I close Revit  (recommended)",
+            dlg.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Install when I close Revit  (recommended)",
                 "The update applies automatically the next time you exit Revit.");
-            dlg.AddCommandLink((TaskDialogCommandLinkId)1002, "Install now",
+            dlg.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Install now",
                 "Save your work first — Revit will close to finish the update, then reopen.");
             if (!mandatory)
-                dlg.AddCommandLink((TaskDialogCommandLinkId)1003, "Skip this version",
+                dlg.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Skip this version",
                     "Don't offer " + v + " again. You can still update later from the dashboard.");
 
             TaskDialogResult res = dlg.Show();
-            if ((int)res == 1001)
+            if (res == TaskDialogResult.CommandLink1)
             {
                 AddinUpdateService.InstallOnExit = true;
                 Logger.Info("Update " + v + ": install on exit");
             }
-            else if ((int)res == 1002)
+            else if (res == TaskDialogResult.CommandLink2)
             {
                 Logger.Info("Update " + v + ": install now");
                 AddinUpdateService.RunStagedInstaller(closeRevitNow: true);
             }
-            else if ((int)res == 1003)
+            else if (res == TaskDialogResult.CommandLink3)
             {
                 AddinUpdateService.SkipVersion(v);
                 Logger.Info("Update " + v + ": skipped by user");
@@ -713,17 +713,17 @@ namespace Momentum
                 // delegates return the created PushButton so its icon can
                 // be set right after.
                 Func<RibbonPanel, string, string, Type, string, string, string, string, PushButton> addPush
-                    = (p2, id, label, cmd, tip, longDesc, icon, color) =>
+                    = (panel, id, label, cmd, tip, longDesc, icon, color) =>
                 {
                     var bd = new PushButtonData(id, label, asm, cmd.FullName)
                     {
                         ToolTip = tip,
                         LongDescription = longDesc,
                     };
-                    var btn2 = (PushButton)p2.AddItem(bd);
-                    btn2.LargeImage = MomentumIcons.Render(icon, 32, color);
-                    btn2.Image      = MomentumIcons.Render(icon, 16, color);
-                    return btn2;
+                    var button = (PushButton)panel.AddItem(bd);
+                    button.LargeImage = MomentumIcons.Render(icon, 32, color);
+                    button.Image      = MomentumIcons.Render(icon, 16, color);
+                    return button;
                 };
 
                 addPush(tasks, "MomentumConnect", "Connect\nMomentum", typeof(ConnectMomentumCommand),
@@ -776,10 +776,10 @@ namespace Momentum
                 // All drawings pinned first, then the trades in the order field users expect,
                 // which puts MEP up top rather than Architecture.
                 Func<PulldownButton, string, string, Type, string, string, string, PushButton> addItem
-                    = (pd2, id, label, cmd, tip, icon, color) =>
+                    = (menu, id, label, cmd, tip, icon, color) =>
                 {
                     var bd = new PushButtonData(id, label, asm, cmd.FullName) { ToolTip = tip };
-                    var item = pd2.AddPushButton(bd);
+                    var item = menu.AddPushButton(bd);
                     item.Image = MomentumIcons.Render(icon, 16, color);
                     item.LargeImage = MomentumIcons.Render(icon, 32, color);
                     return item;
