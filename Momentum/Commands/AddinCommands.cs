@@ -12,7 +12,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class ConnectMomentumCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -26,7 +26,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenMyTasksCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -39,7 +39,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenChecklistCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             return OpenProjectScheduleCommand.Open(data.Application, ProjectWindowMode.Checklist, "Project Checklist isn't available", "Project Checklist");
         }
@@ -48,7 +48,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class LinkProjectCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             return Open(data.Application);
         }

@@ -14,7 +14,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenTasksInReviewCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -26,7 +26,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenTasksCompletedCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -38,7 +38,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenTasksRejectedCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -278,7 +278,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class SendReportNowCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -313,7 +313,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class ShowActivityCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -328,7 +328,7 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenSettingsCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null) { TaskDialog.Show("Momentum", "Addin not initialized."); return Result.Failed; }
@@ -344,98 +344,98 @@ namespace Momentum.Commands
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeMechanicalCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "mechanical"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "mechanical"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeMechPipingCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "mech-piping"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "mech-piping"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeMechDemoCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "mech-demo"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "mech-demo"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradePlumbingCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "plumbing"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "plumbing"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradePlumbDemoCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "plumb-demo"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "plumb-demo"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeElectricalCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "electrical"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "electrical"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeFireProtectionCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "fire-protection"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "fire-protection"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeFireAlarmCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "fire-alarm"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "fire-alarm"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeArchitecturalCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "architectural"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "architectural"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeStructuralCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "structural"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "structural"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeCivilCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "civil"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "civil"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeLowVoltageCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "low-voltage"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "low-voltage"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeGeneralCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData cd, ref string m, ElementSet a)
-        { return OpenSheetsCommand.Open(cd, ref m, "general"); }
+        public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
+        { return OpenSheetsCommand.Open(cd, ref message, "general"); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenProjectScheduleCommand : IExternalCommand
     {
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             return Open(data.Application, ProjectWindowMode.Schedule, "project schedules aren't available", "the Project Schedule window");
         }

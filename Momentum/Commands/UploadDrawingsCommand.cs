@@ -28,7 +28,7 @@ namespace Momentum.Commands
         const long PlanMaxBytes = 25L * 1024 * 1024;
         const long ChunkBase64Budget = 20L * 1024 * 1024;   // base64 payload budget per request
 
-        public Result Execute(ExternalCommandData data, ref string msg, ElementSet a)
+        public Result Execute(ExternalCommandData data, ref string msg, ElementSet elements)
         {
             var app = TrackerApplication.Current;
             if (app == null)
