@@ -82,7 +82,7 @@ namespace Momentum.Commands
             try
             {
                 var pane = SheetPane.Instance;
-                SheetPane.MessageHandler bridge = string.Equals(filter, "sub", StringComparison.Ordinal)
+                SheetPane.MessageHandler bridge = string.Equals(filter, TradeScopes.Submittals, StringComparison.Ordinal)
                     ? HandleSubmittalsBridgeMessage
                     : HandleBridgeMessage;
                 pane.ShowSheet(projectId, null, bridge, filter);
@@ -270,7 +270,7 @@ namespace Momentum.Commands
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         {
-            return OpenSheetsCommand.Open(cd, ref message, "sub");
+            return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Submittals);
         }
     }
 
@@ -345,91 +345,91 @@ namespace Momentum.Commands
     public class OpenTradeMechanicalCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "mechanical"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Mechanical); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeMechPipingCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "mech-piping"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.MechPiping); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeMechDemoCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "mech-demo"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.MechDemo); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradePlumbingCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "plumbing"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Plumbing); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradePlumbDemoCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "plumb-demo"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.PlumbDemo); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeElectricalCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "electrical"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Electrical); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeFireProtectionCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "fire-protection"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.FireProtection); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeFireAlarmCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "fire-alarm"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.FireAlarm); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeArchitecturalCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "architectural"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Architectural); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeStructuralCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "structural"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Structural); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeCivilCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "civil"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.Civil); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeLowVoltageCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "low-voltage"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.LowVoltage); }
     }
 
     [Transaction(TransactionMode.Manual)]
     public class OpenTradeGeneralCommand : IExternalCommand
     {
         public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
-        { return OpenSheetsCommand.Open(cd, ref message, "general"); }
+        { return OpenSheetsCommand.Open(cd, ref message, TradeScopes.General); }
     }
 
     [Transaction(TransactionMode.Manual)]
