@@ -9,7 +9,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Momentum.Core;
 using Momentum.UI;
-using RevitColorDepthType = Autodesk.Revit.DB.ColorDepthType;
 
 namespace Momentum.Commands
 {
@@ -140,7 +139,7 @@ namespace Momentum.Commands
                             ZoomType = ZoomType.FitToPage,
                             ZoomPercentage = 100,
                             PaperPlacement = PaperPlacementType.Center,
-                            ColorDepth = RevitColorDepthType.Color,
+                            ColorDepth = ColorDepthType.Color,
                             RasterQuality = RasterQualityType.High,        // raster elements 300 dpi
                             HideCropBoundaries = true,
                             HideScopeBoxes = true,
@@ -248,7 +247,7 @@ namespace Momentum.Commands
 
         private static string SheetLabel(ViewSheet vs)
         {
-            try { return ((vs.SheetNumber + " " + vs.Name)).Trim(); }
+            try { return (vs.SheetNumber + " " + vs.Name).Trim(); }
             catch { return "(sheet)"; }
         }
 
