@@ -257,8 +257,8 @@ namespace Momentum.UI
         /// straight from the task row.</summary>
         void OnViewAttachmentClick(object sender, RoutedEventArgs e)
         {
-            var fileId = (sender as Button)?.Tag as string;
-            var task = string.IsNullOrEmpty(fileId) ? null : FindTask(fileId);
+            var taskId = (sender as Button)?.Tag as string;
+            var task = string.IsNullOrEmpty(taskId) ? null : FindTask(taskId);
             var fb = _app?.Firebase;
             if(task == null || string.IsNullOrEmpty(task.RejectFileId) || string.IsNullOrEmpty(task.ProjectId) || fb == null)
                 return;
