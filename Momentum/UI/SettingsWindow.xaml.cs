@@ -14,7 +14,7 @@ namespace Momentum.UI
     /// </summary>
     public partial class SettingsWindow : Window
     {
-        private readonly TrackerSettings _s;
+        private readonly TrackerSettings _settings;
         private readonly bool _companyTracking;
         // ***** Sentinel rendered in the password box when an encrypted
         // password already exists. Real passwords never round-trip via the UI.
@@ -79,9 +79,9 @@ namespace Momentum.UI
             finally { CoTaskMemFree(pidl); }
         }
 
-        public SettingsWindow(TrackerSettings s)
+        public SettingsWindow(TrackerSettings settings)
         {
-            _s = s ?? new TrackerSettings();
+            _settings = settings ?? new TrackerSettings();
             _companyTracking = TrackerApplication.Current?.Firebase != null;
             InitializeComponent();
             Bind();
@@ -89,16 +89,16 @@ namespace Momentum.UI
 
         void Bind()
         {
-            HostBox.Text = _s.SmtpHost ?? "";
-            PortBox.Text = _s.SmtpPort.ToString(CultureInfo.InvariantCulture);
-            SslBox.IsChecked = _s.SmtpUseSsl;
-            UserBox.Text = _s.SmtpUser ?? "";
-            if (!string.IsNullOrEmpty(_s.SmtpPasswordEncrypted))
+            HostBox.Text = _settings.SmtpHost ?? "";
+            PortBox.Text = _settings.SmtpPort.ToString(CultureInfo.InvariantCulture);
+            SslBox.IsChecked = _settings.SmtpUseSsl;
+            UserBox.Text = _settings.SmtpUser ?? "";
+            if (!string.IsNullOrEmpty(_settings.SmtpPasswordEncrypted))
                 PassBox.Password = PasswordPlaceholder;
-            FromBox.Text = _s.FromAddress ?? "";
-            ToBox.Text = _s.ToAddresses ?? "";
-            PrefixBox.Text = _s.SubjectPrefix ?? "";
-            InactBox.Text = _s.InactivityMinutes.ToString(CultureInfo.InvariantCulture);
+            FromBox.Text = _settings.FromAddress ?? "";
+            ToBox.Text = _settings.ToAddresses ?? "";
+            PrefixBox.Text = _settings.SubjectPrefix ?? "";
+            InactBox.Text = _settings.InactivityMinutes.ToString(CultureInfo.InvariantCulture);
             var app = TrackerApplication.Current;
             TrackingPolicyText.Text = app?.TrackingPolicyStatus ?? "Tracking settings apply to the next Revit session.";
             if (_companyTracking)
@@ -108,11 +108,11 @@ namespace Momentum.UI
                 InactBox.Background = System.Windows.Media.Brushes.AliceBlue;
                 InactBox.ToolTip = "Company admins manage this in Admin Console > Setup. Changes apply after Revit restarts.";
             }
-            EveryBox.Text = _s.AutoSendEveryHours.ToString(CultureInfo.InvariantCulture);
-            DailyBox.Text = _s.DailyReportTime ?? "";
-            SendOnCloseBox.IsChecked = _s.SendOnRevitClose;
-            IncludeTimelineBox.IsChecked = _s.IncludeEventTimeline;
-            SharedDirBox.Text = _s.SharedSessionsDir ?? "";
+            EveryBox.Text = _settings.AutoSendEveryHours.ToString(CultureInfo.InvariantCulture);
+            DailyBox.Text = _settings.DailyReportTime ?? "";
+            SendOnCloseBox.IsChecked = _settings.SendOnRevitClose;
+            IncludeTimelineBox.IsChecked = _settings.IncludeEventTimeline;
+            SharedDirBox.Text = _settings.SharedSessionsDir ?? "";
             SharedDirBox.TextChanged += (_, __) => UpdateTasksHint();
             UpdateTasksHint();
         }
@@ -136,37 +136,37 @@ namespace Momentum.UI
         bool Collect(out string error)
         {
             error = null;
-            _s.SmtpHost = HostBox.Text.Trim();
-            _s.SmtpUseSsl = SslBox.IsChecked == true;
-            _s.SmtpUser = UserBox.Text.Trim();
-            _s.FromAddress = FromBox.Text.Trim();
-            _s.ToAddresses = ToBox.Text.Trim();
-            _s.SubjectPrefix = PrefixBox.Text.Trim();
-            _s.DailyReportTime = DailyBox.Text.Trim();
-            _s.SendOnRevitClose = SendOnCloseBox.IsChecked == true;
-            _s.IncludeEventTimeline = IncludeTimelineBox.IsChecked == true;
-            _s.SharedSessionsDir = (SharedDirBox.Text ?? "").Trim();
+            _settings.SmtpHost = HostBox.Text.Trim();
+            _settings.SmtpUseSsl = SslBox.IsChecked == true;
+            _settings.SmtpUser = UserBox.Text.Trim();
+            _settings.FromAddress = FromBox.Text.Trim();
+            _settings.ToAddresses = ToBox.Text.Trim();
+            _settings.SubjectPrefix = PrefixBox.Text.Trim();
+            _settings.DailyReportTime = DailyBox.Text.Trim();
+            _settings.SendOnRevitClose = SendOnCloseBox.IsChecked == true;
+            _settings.IncludeEventTimeline = IncludeTimelineBox.IsChecked == true;
+            _settings.SharedSessionsDir = (SharedDirBox.Text ?? "").Trim();
 
             if (!int.TryParse(PortBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int port))
             { error = "Port must be an integer."; return false; }
-            _s.SmtpPort = port;
+            _settings.SmtpPort = port;
 
             if (!_companyTracking)
             {
                 if (int.TryParse(InactBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int inact) && inact >= 1)
-                    _s.InactivityMinutes = inact;
+                    _settings.InactivityMinutes = inact;
                 else { error = "Inactivity threshold must be a positive integer."; return false; }
             }
 
             if (int.TryParse(EveryBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int every) && every >= 0)
-                _s.AutoSendEveryHours = every;
+                _settings.AutoSendEveryHours = every;
             else { error = "Auto-send hours must be zero or a positive integer."; return false; }
 
             // ***** Only re-encrypt when the user actually typed something different
             // from the placeholder.
             var pw = PassBox.Password ?? "";
             if (pw.Length > 0 && pw != PasswordPlaceholder)
-                _s.SetPasswordPortable(pw);
+                _settings.SetPasswordPortable(pw);
 
             return true;
         }
@@ -218,7 +218,7 @@ namespace Momentum.UI
                 StatusText.Text = err;
                 return;
             }
-            if (!_s.IsConfigured)
+            if (!_settings.IsConfigured)
             {
                 StatusText.Foreground = System.Windows.Media.Brushes.Crimson;
                 StatusText.Text = "Fill in Host, From, and To before sending a test.";
@@ -236,7 +236,7 @@ namespace Momentum.UI
             {
                 string html = "<p>This is a test from <b>Momentum</b>.</p>"
                             + "<p>If you see this, SMTP works.</p>";
-                var r = EmailSender.Send(_s, null, "Test", html, "Test from Momentum.", 30000);
+                var r = EmailSender.Send(_settings, null, "Test", html, "Test from Momentum.", 30000);
                 Dispatcher.Invoke(() =>
                 {
                     TestBtn.IsEnabled = true;
