@@ -16,10 +16,10 @@ namespace Momentum.UI
     {
         private readonly TrackerSettings _settings;
         private readonly bool _companyTracking;
-        // ***** Sentinel rendered in the password box when an encrypted
+        // Sentinel rendered in the password box when an encrypted
         // password already exists. Real passwords never round-trip via the UI.
         private const string PasswordPlaceholder = "••••••••";
-        // ***** Native folder picker.
+        // Native folder picker.
         private const uint BIF_RETURNONLYFSDIRS = 0x00000001;
         private const uint BIF_NEWDIALOGSTYLE = 0x00000040;
         private const uint BIF_EDITBOX = 0x00000010;
@@ -59,7 +59,7 @@ namespace Momentum.UI
         {
             _pickerInitialPath = initialPath;
             BrowseCallbackProc cb = BrowseCallback;
-            // ***** Keep the delegate alive for the whole modal dialog.
+            // Keep the delegate alive for the whole modal dialog.
             IntPtr cbPtr = Marshal.GetFunctionPointerForDelegate(cb);
             var bi = new BROWSEINFO
             {
@@ -162,7 +162,7 @@ namespace Momentum.UI
                 _settings.AutoSendEveryHours = every;
             else { error = "Auto-send hours must be zero or a positive integer."; return false; }
 
-            // ***** Only re-encrypt when the user actually typed something different
+            // Only re-encrypt when the user actually typed something different
             // from the placeholder.
             var pw = PassBox.Password ?? "";
             if (pw.Length > 0 && pw != PasswordPlaceholder)
@@ -226,12 +226,12 @@ namespace Momentum.UI
             }
             StatusText.Foreground = System.Windows.Media.Brushes.DimGray;
             StatusText.Text = "Sending test message...";
-            // ***** Disable both buttons during the async send so a double-click
+            // Disable both buttons during the async send so a double-click
             // can't fire two test messages.
             TestBtn.IsEnabled = false;
             SaveBtn.IsEnabled = false;
 
-            // ***** Off-thread to keep the dispatcher pumping during the SMTP round-trip.
+            // Off-thread to keep the dispatcher pumping during the SMTP round-trip.
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 string html = "<p>This is a test from <b>Momentum</b>.</p>"

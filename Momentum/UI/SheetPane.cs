@@ -61,7 +61,7 @@ namespace Momentum.UI
             _webView = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.White };
             Content = _webView;
             Background = Brushes.White;
-            // ***** Lazy init: initialize the WebView2 core only once the pane is
+            // Lazy init: initialize the WebView2 core only once the pane is
             // actually shown, so the pane DLL never loads WebView2 runtime
             // at Revit startup if the user never opens it.
             Loaded += async (_, __) => await EnsureCoreAsync();
@@ -181,7 +181,7 @@ namespace Momentum.UI
             catch { json = e.WebMessageAsJson; }
             if (string.IsNullOrWhiteSpace(json)) return;
 
-            // ***** Correlate reply by an opaque id the workspace adds to every message.
+            // Correlate reply by an opaque id the workspace adds to every message.
             string id = "?";
             try
             {
