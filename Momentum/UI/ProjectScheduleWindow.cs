@@ -117,17 +117,17 @@ namespace Momentum.UI
             });
 
             var pickerRow = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
-            var linkBtn = new Button
+            _linkBtn = new Button
             {
                 Content = "Link model", Padding = new Thickness(10, 3, 10, 3),
                 Margin = new Thickness(8, 0, 0, 0),
                 Background = B("#0EA5E9"), Foreground = Brushes.White, BorderBrush = B("#0284C7"),
                 Cursor = Cursors.Hand, ToolTip = "Store the selected project on this model so schedule popups and this window scope to it for every modeler"
             };
-            _linkBtn = linkBtn; linkBtn.Click += (s, e) => SaveLink();
+            _linkBtn.Click += (s, e) => SaveLink();
             DockPanel.SetDock(_linkBtn, Dock.Right);
             pickerRow.Children.Add(_linkBtn);
-            var unlinkBtn = new Button
+            _unlinkBtn = new Button
             {
                 Content = "Unlink", Padding = new Thickness(8, 3, 8, 3),
                 Margin = new Thickness(6, 0, 0, 0),
@@ -135,7 +135,7 @@ namespace Momentum.UI
                 Cursor = Cursors.Hand, ToolTip = "Remove the stored project link from this model",
                 Visibility = Visibility.Collapsed
             };
-            _unlinkBtn = unlinkBtn; unlinkBtn.Click += (s, e) => RemoveLink();
+            _unlinkBtn.Click += (s, e) => RemoveLink();
             DockPanel.SetDock(_unlinkBtn, Dock.Right);
             pickerRow.Children.Add(_unlinkBtn);
             _projectCombo = new ComboBox { FontSize = 13, Padding = new Thickness(8, 5, 8, 5) };
@@ -146,13 +146,12 @@ namespace Momentum.UI
             _linkStatus = new TextBlock { FontSize = 11, Foreground = B("#78716C"), Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap };
             top.Children.Add(_linkStatus);
 
-            var allTypes = new CheckBox
+            _allTypes = new CheckBox
             {
                 Content = "Include Construction and BIM activities",
                 IsChecked = true, Foreground = B("#57534E"), FontSize = 11,
                 Margin = new Thickness(0, 0, 0, 6)
             };
-            _allTypes = allTypes;
             _allTypes.Checked += (s, e) => RenderAll();
             _allTypes.Unchecked += (s, e) => RenderAll();
             top.Children.Add(_allTypes);
