@@ -19,7 +19,6 @@ using System.Globalization;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfColors = System.Windows.Media.Colors;
-using WebView2Dialog = Microsoft.Win32.OpenFileDialog;
 using WpfVisibility = System.Windows.Visibility;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfRow = System.Windows.Controls.RowDefinition;
@@ -40,7 +39,6 @@ using System.Linq;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
-#region Momentum Policy Capture Core
 namespace Momentum.Core
 {
     public sealed class CompanyTrackingPolicy
@@ -311,4 +309,3 @@ namespace Momentum.Core
         private static Dictionary<string, object> Read(string path, int maximum) { Safe(path); if (new FileInfo(path).Length > maximum) throw new InvalidDataException("Saved queue metadata exceeds its size limit."); return JsonMini.Parse(File.ReadAllText(path)) as Dictionary<string, object> ?? throw new InvalidDataException("Saved metadata is invalid."); }
     }
 }
-#endregion
