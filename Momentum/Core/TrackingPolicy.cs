@@ -71,10 +71,10 @@ namespace Momentum.Core
             else
             {
                 if (revision == null || !Regex.IsMatch(revision, "^[a-f0-9]{64}$")) return null;
-                string value2 = Text(item, "issuedUtc");
+                string issuedText = Text(item, "issuedUtc");
                 DateTime parsed;
-                if (value2 == null || !value2.EndsWith("Z", StringComparison.Ordinal) ||
-                    !DateTime.TryParseExact(value2, new[] { "yyyy-MM-dd'T'HH:mm:ss'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'" },
+                if (issuedText == null || !issuedText.EndsWith("Z", StringComparison.Ordinal) ||
+                    !DateTime.TryParseExact(issuedText, new[] { "yyyy-MM-dd'T'HH:mm:ss'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'" },
                         CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out parsed) || parsed.Year < 2020)
                     return null;
                 issued = parsed;
