@@ -113,7 +113,7 @@ namespace Momentum.Core
     public sealed class CapturedTrackingPolicy
     {
         public int SchemaVersion { get { return 1; } }
-        public string ActivityEligibility { get { return "revit-navisworks-outlook-verified-pdf-meetings-v2"; } }
+        public string ActivityEligibility { get { return SupportedWorkApplication.PolicyId; } }
         public string TenantId { get; }
         public string RevisionId { get; }
         public int InactivityMinutes { get; }
