@@ -363,14 +363,14 @@ namespace Momentum.Core
                 if (payload == null || CaptureProtocol.Hash(payload) != CaptureProtocol.Text(wrapped, "payloadSha256")) throw new InvalidDataException("Observation checksum failed.");
                 var data = JsonMini.Parse(payload) as Dictionary<string, object>;
                 var poll = CaptureProtocol.Text(data, "lastTaskPollUtc");
-                var thrown = CaptureProtocol.Text(data, "observedThroughUtc");
+                var throughText = CaptureProtocol.Text(data, "observedThroughUtc");
                 if (CaptureProtocol.Text(data, "sessionId") != SessionId || CaptureProtocol.Number(data, "lastDurableEventSequence", -1) > _eventSequence ||
-                    (poll != null && !CaptureProtocol.ValidUtc(poll) || !CaptureProtocol.ValidUtc(thrown)))
+                    (poll != null && !CaptureProtocol.ValidUtc(poll) || !CaptureProtocol.ValidUtc(throughText)))
                     throw new InvalidDataException("Observation identity or time is invalid.");
                 _metadataDirty |= poll != _lastTaskPollUtc || CaptureProtocol.Text(data, "linkedProjectId") != _linkedProjectId;
                 _lastTaskPollUtc = poll; _linkedProjectId = CaptureProtocol.Text(data, "linkedProjectId");
                 if (CaptureProtocol.Number(data, "lastDurableEventSequence", -1) == _eventSequence)
-                    _observedThroughUtc = DateTime.Parse(thrown, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                    _observedThroughUtc = DateTime.Parse(throughText, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
             } catch (Exception ex) {
                 _recoveryRequired = true; _problem = "Saved observation metadata needs recovery; its original bytes were retained.";
                 Logger.Warn(_problem, ex);
