@@ -188,17 +188,17 @@ namespace Momentum.Core
                             if (length < 2 || length > 256 * 1024 || file.Length - file.Position < length + 64)
                                 throw new InvalidDataException("Interrupted or oversized journal frame.");
                             var body = CaptureProtocol.Utf8.GetString(reader.ReadBytes(length));
-                            var crc = Encoding.ASCII.GetString(reader.ReadBytes(64));
+                            var checksum = Encoding.ASCII.GetString(reader.ReadBytes(64));
                             var actual = CaptureProtocol.Hash("momentum-journal-frame-v1\n" + _frameHash + "\n" + body);
                             var dictionary = JsonMini.Parse(body) as Dictionary<string, object>;
-                            if (crc != actual || CaptureProtocol.Number(dictionary, "eventSequence", -1) != _eventSequence + 1 ||
+                            if (checksum != actual || CaptureProtocol.Number(dictionary, "eventSequence", -1) != _eventSequence + 1 ||
                                 !CaptureProtocol.ValidUtc(CaptureProtocol.Text(dictionary, "timestampUtc")))
                                 throw new InvalidDataException("Journal sequence or checksum mismatch.");
                             if ((_eventSequence == 0 && (CaptureProtocol.Text(dictionary, "kind") != "SessionStart" ||
                                  CaptureProtocol.Text(dictionary, "timestampUtc") != CaptureProtocol.Text(_header, "sessionStartUtc"))) ||
                                 (_eventSequence > 0 && (CaptureProtocol.Text(dictionary, "kind") == "SessionStart" || _closed)))
                                 throw new InvalidDataException("Journal session boundaries are invalid.");
-                            _frameHash = crc; _eventSequence++;
+                            _frameHash = checksum; _eventSequence++;
                             if (Enrolled && _sign != null && _eventSequence > _sealedEventSequence) _pending.Add(dictionary);
                             var stamp = DateTime.Parse(CaptureProtocol.Text(dictionary, "timestampUtc"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
                             if (stamp > _lastCapturedUtc) _lastCapturedUtc = stamp;
