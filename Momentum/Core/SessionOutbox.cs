@@ -196,11 +196,11 @@ internal sealed class SessionOutbox
                     _otherConnectionScanFailed = true;
                     continue;
                 }
-                foreach (string tenant in Directory.GetDirectories(root))
-                    if ((File.GetAttributes(tenant) & FileAttributes.ReparsePoint) != 0)
+                foreach (string queue in Directory.GetDirectories(root))
+                    if ((File.GetAttributes(queue) & FileAttributes.ReparsePoint) != 0)
                         _otherConnectionScanFailed = true;
-                    else if (Directory.GetFiles(tenant, "*.json").Length != 0 ||
-                        Directory.GetFiles(tenant, "*.tmp").Length != 0)
+                    else if (Directory.GetFiles(queue, "*.json").Length != 0 ||
+                        Directory.GetFiles(queue, "*.tmp").Length != 0)
                         _otherConnectionPending = true;
             }
         }
