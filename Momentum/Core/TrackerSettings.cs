@@ -66,7 +66,7 @@ namespace Momentum.Core
         public static bool IsAdminMode() =>
             File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(FilePath)), "admin.flag"));
 
-        public void SetPasswordPortable(string password)
+        public void SetPassword(string password)
         {
             SmtpPasswordEncrypted = string.IsNullOrEmpty(password) ? "" :
                 "DPAPI1:" + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password),

@@ -166,7 +166,7 @@ namespace Momentum.UI
             // from the placeholder.
             var pw = PassBox.Password ?? "";
             if (pw.Length > 0 && pw != PasswordPlaceholder)
-                _s.SetPasswordPortable(pw);
+                _s.SetPassword(pw);
 
             return true;
         }

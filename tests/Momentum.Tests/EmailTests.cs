@@ -26,7 +26,7 @@ namespace Momentum.Tests
         {
             TrackerSettings.FilePath = Path.Combine(Dir, "settings.json");
             var s = new TrackerSettings();
-            s.SetPasswordPortable("s3cret-pass");
+            s.SetPassword("s3cret-pass");
             s.Save();
 
             Assert.DoesNotContain("s3cret-pass", File.ReadAllText(TrackerSettings.FilePath));
