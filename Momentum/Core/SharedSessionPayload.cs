@@ -23,16 +23,16 @@ namespace Momentum.Core
                     throw new InvalidDataException("The saved shared-session events are invalid.");
 
                 var retained = new List<object>();
-                foreach (var event_ in events)
+                foreach (var entry in events)
                 {
-                    if (!(event_ is Dictionary<string, object> eventInfo) ||
+                    if (!(entry is Dictionary<string, object> eventInfo) ||
                         !eventInfo.TryGetValue("kind", out var kindValue) ||
                         !(kindValue is string kindText) ||
                         !System.Enum.TryParse<ActivityKind>(kindText, out var kind) ||
                         !System.Enum.IsDefined(typeof(ActivityKind), kind))
                         throw new InvalidDataException("A saved shared-session event cannot be checked against the current monitoring tier.");
 
-                    if (shouldCapture(kind)) retained.Add(event_);
+                    if (shouldCapture(kind)) retained.Add(entry);
                 }
                 root["events"] = retained;
             }
