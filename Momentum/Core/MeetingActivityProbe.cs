@@ -35,7 +35,7 @@ namespace Momentum.Core
             using (var store = Registry.CurrentUser.OpenSubKey(MicrophoneStore))
             {
                 if (store == null) return false;
-                foreach (string app in store.GetSubKeyNames().Concat(Sub(store, "NonPackaged")))
+                foreach (string app in store.GetSubKeyNames().Concat(SubKeyPaths(store, "NonPackaged")))
                 {
                     if (!MeetingApps.Any(m => app.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
                     using (var key = store.OpenSubKey(app))
@@ -46,7 +46,7 @@ namespace Momentum.Core
             return false;
         }
 
-        private static string[] Sub(RegistryKey store, string name)
+        private static string[] SubKeyPaths(RegistryKey store, string name)
         {
             using (var key = store.OpenSubKey(name))
                 return key == null ? new string[0] : key.GetSubKeyNames().Select(n => name + @"\" + n).ToArray();
