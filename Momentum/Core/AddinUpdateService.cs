@@ -41,14 +41,14 @@ namespace Momentum.Core
                     // An empty body is treated as no update, without a warning.
                     return;
                 }
-                var obj = JsonMini.ParseFlatObject(raw);
-                if (obj == null) return;
+                var manifest = JsonMini.ParseFlatObject(raw);
+                if (manifest == null) return;
 
-                var latest = obj.TryGet("version");
-                var url = obj.TryGet("url");
-                var sha256 = (obj.TryGet("sha256") ?? "").Replace("-", "").Trim();
-                var mandatory = string.Equals(obj.TryGet("mandatory", "false"), "true", StringComparison.OrdinalIgnoreCase);
-                var notes = obj.TryGet("notes");
+                var latest = manifest.TryGet("version");
+                var url = manifest.TryGet("url");
+                var sha256 = (manifest.TryGet("sha256") ?? "").Replace("-", "").Trim();
+                var mandatory = string.Equals(manifest.TryGet("mandatory", "false"), "true", StringComparison.OrdinalIgnoreCase);
+                var notes = manifest.TryGet("notes");
 
                 if (string.IsNullOrWhiteSpace(latest) || string.IsNullOrWhiteSpace(url)) return;
                 if (!url.StartsWith("https://updates.example/", StringComparison.OrdinalIgnoreCase))
