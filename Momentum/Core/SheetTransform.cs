@@ -49,8 +49,8 @@ namespace Momentum.Core
                 var view = doc.GetElement(vp.ViewId) as View;
                 if (view == null) continue;
 
-                Transform p2s;
-                try { p2s = new Transform(vp.GetProjectionToSheetTransform()); } catch { continue; }
+                Transform projectionToSheet;
+                try { projectionToSheet = new Transform(vp.GetProjectionToSheetTransform()); } catch { continue; }
 
                 IList<TransformWithBoundary> mods;
                 try { mods = view.GetModelToProjectionTransforms(); } catch { continue; }
@@ -60,11 +60,11 @@ namespace Momentum.Core
                 // point wins.
                 foreach (var mod in mods)
                 {
-                    Transform ms;
-                    try { ms = mod.GetModelToProjectionTransform(); } catch { continue; }
-                    Transform comp;
-                    try { comp = p2s.Multiply(ms).Inverse; } catch { continue; }
-                    var modelPoint = comp.OfPoint(pt);
+                    Transform modelToProjection;
+                    try { modelToProjection = mod.GetModelToProjectionTransform(); } catch { continue; }
+                    Transform sheetToModel;
+                    try { sheetToModel = projectionToSheet.Multiply(modelToProjection).Inverse; } catch { continue; }
+                    var modelPoint = sheetToModel.OfPoint(pt);
 
                     CurveLoop boundary = null;
                     try { boundary = mod.GetBoundary(); } catch { /* treat as unknown */ }
