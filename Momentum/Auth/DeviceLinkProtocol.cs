@@ -58,7 +58,7 @@ namespace Momentum.Auth
         /// <summary>Eight digits derived from the link id, shown by the add-in and by the browser.</summary>
         internal static string PairCode(string linkId)
         {
-            if (!CaptureProtocol.Sha(linkId)) throw new InvalidDataException("Invalid link id.");
+            if (!CaptureProtocol.ValidSha(linkId)) throw new InvalidDataException("Invalid link id.");
             string digits = (ulong.Parse(linkId.Substring(0, 12), NumberStyles.HexNumber, CultureInfo.InvariantCulture) % 100000000UL).ToString("D8", CultureInfo.InvariantCulture);
             return digits.Substring(0, 4) + "-" + digits.Substring(4);
         }

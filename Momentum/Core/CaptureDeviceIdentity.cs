@@ -390,7 +390,7 @@ namespace Momentum.Core
                 CaptureProtocol.Text(response, "tenantId") != tenantId ||
                 CaptureProtocol.Text(response, "seatId") != seatId ||
                 CaptureProtocol.Text(response, "fingerprint") != Fingerprint ||
-                !CaptureProtocol.Sha(CaptureProtocol.Text(response, "deviceId")) ||
+                !CaptureProtocol.ValidSha(CaptureProtocol.Text(response, "deviceId")) ||
                 !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(response, "memberUid")) ||
                 !response.TryGetValue("captureRequired", out object requiredValue) ||
                 !(requiredValue is bool))
@@ -399,7 +399,7 @@ namespace Momentum.Core
             if (status != "pending" && status != "approved" && status != "revoked") return false;
             if (status == "approved" &&
                 ((bool)requiredValue != true ||
-                 !CaptureProtocol.Sha(CaptureProtocol.Text(response, "revisionId")) ||
+                 !CaptureProtocol.ValidSha(CaptureProtocol.Text(response, "revisionId")) ||
                  !CaptureProtocol.ValidUtc(CaptureProtocol.Text(response, "approvedUtc")) ||
                  !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(response, "accountingUserId"))))
                 return false;

@@ -55,7 +55,7 @@ namespace Momentum.Core
             }
         }
 
-        internal static bool Sha(string value) => value != null && HexSha.IsMatch(value);
+        internal static bool ValidSha(string value) => value != null && HexSha.IsMatch(value);
 
         internal static bool SafeIdentity(string value) =>
             value != null && Identity.IsMatch(value) && value != "." && value != "..";
@@ -104,7 +104,7 @@ namespace Momentum.Core
             foreach (var key in new[] { "tenantId", "seatId", "deviceId", "sessionId" })
                 if (Text(receipt, key) == null || Text(receipt, key) != Text(envelope, key)) return false;
             return Number(receipt, "chunkSequence", -1) == Number(envelope, "chunkSequence", -2) &&
-                   Sha(Text(receipt, "payloadSha256")) &&
+                   ValidSha(Text(receipt, "payloadSha256")) &&
                    Text(receipt, "payloadSha256") == Text(envelope, "payloadSha256") &&
                    ValidUtc(Text(receipt, "receivedUtc"));
         }

@@ -239,7 +239,7 @@ namespace Momentum.Core
         internal static string Check(string scope, string localRoot = null)
         {
             if (scope == null) return "";
-            if (!CaptureProtocol.Sha(scope)) return "The previous connection identity needs recovery.";
+            if (!CaptureProtocol.ValidSha(scope)) return "The previous connection identity needs recovery.";
             string root = localRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Momentum");
             var locks = new List<FileStream>();
             try
@@ -262,7 +262,7 @@ namespace Momentum.Core
                         continue;
                     }
                     var membership = binding as Dictionary<string, object>;
-                    if (membership == null || !CaptureProtocol.Sha(CaptureProtocol.Text(membership, "deviceId")) || !CaptureProtocol.Sha(CaptureProtocol.Text(membership, "fingerprint")) ||
+                    if (membership == null || !CaptureProtocol.ValidSha(CaptureProtocol.Text(membership, "deviceId")) || !CaptureProtocol.ValidSha(CaptureProtocol.Text(membership, "fingerprint")) ||
                         !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "tenantId")) || !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "seatId")) || !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "memberUid")))
                         return Recovery;
                     if (File.Exists(Path.Combine(directory, "recovery.json")) || Directory.EnumerateFiles(directory, "*.tmp").Any()) return Recovery;
