@@ -23,7 +23,7 @@ namespace Momentum.Core
             _threshold = threshold ?? throw new ArgumentNullException("threshold");
             _onError = onError ?? throw new ArgumentNullException("onError");
             _timer = schedule == null
-                ? (IDisposable)new Timer(Observe, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5))
+                ? new Timer(Observe, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5))
                 : schedule(Observe);
         }
 
