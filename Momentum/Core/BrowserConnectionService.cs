@@ -85,8 +85,7 @@ namespace Momentum.Core
                         if (flowState == "waiting" || flowState == "ready") { RefreshStatus(); return; }
                         // Terminal identities are retained. A fresh Connect creates a new identity.
                     }
-                    Guid flowGuid = Guid.NewGuid();
-                    string flowId = flowGuid.ToString("N");
+                    string flowId = Guid.NewGuid().ToString("N");
                     string flowRoot = Path.Combine(_store.RootPath, "links", flowId);
                     _key = new CaptureDeviceIdentity(flowRoot, "browser-link:" + flowId);
                     if (!_key.Available) { throw new InvalidOperationException(_key.Problem); }
