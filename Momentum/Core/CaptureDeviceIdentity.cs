@@ -86,8 +86,7 @@ namespace Momentum.Core
                     }
                     else
                     {
-                        var created = CreateState(scope, Guid.NewGuid().ToString());
-                        Write(created);
+                        Write(CreateState(scope, Guid.NewGuid().ToString()));
                         _state = Read();
                     }
                     Fingerprint = KeyFingerprint(Map(_state, "publicKey"));
