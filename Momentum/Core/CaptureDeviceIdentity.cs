@@ -86,8 +86,7 @@ namespace Momentum.Core
                     }
                     else
                     {
-                        var created = CreateState(scope, Guid.NewGuid().ToString());
-                        Write(created);
+                        Write(CreateState(scope, Guid.NewGuid().ToString()));
                         _state = Read();
                     }
                     Fingerprint = KeyFingerprint(Map(_state, "publicKey"));
@@ -390,7 +389,7 @@ namespace Momentum.Core
                 CaptureProtocol.Text(response, "tenantId") != tenantId ||
                 CaptureProtocol.Text(response, "seatId") != seatId ||
                 CaptureProtocol.Text(response, "fingerprint") != Fingerprint ||
-                !CaptureProtocol.Sha(CaptureProtocol.Text(response, "deviceId")) ||
+                !CaptureProtocol.ValidSha(CaptureProtocol.Text(response, "deviceId")) ||
                 !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(response, "memberUid")) ||
                 !response.TryGetValue("captureRequired", out object requiredValue) ||
                 !(requiredValue is bool))
@@ -399,7 +398,7 @@ namespace Momentum.Core
             if (status != "pending" && status != "approved" && status != "revoked") return false;
             if (status == "approved" &&
                 ((bool)requiredValue != true ||
-                 !CaptureProtocol.Sha(CaptureProtocol.Text(response, "revisionId")) ||
+                 !CaptureProtocol.ValidSha(CaptureProtocol.Text(response, "revisionId")) ||
                  !CaptureProtocol.ValidUtc(CaptureProtocol.Text(response, "approvedUtc")) ||
                  !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(response, "accountingUserId"))))
                 return false;

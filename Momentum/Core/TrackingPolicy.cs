@@ -19,7 +19,6 @@ using System.Globalization;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfColors = System.Windows.Media.Colors;
-using WebView2Dialog = Microsoft.Win32.OpenFileDialog;
 using WpfVisibility = System.Windows.Visibility;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfRow = System.Windows.Controls.RowDefinition;
@@ -40,7 +39,6 @@ using System.Linq;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
-#region Momentum Policy Capture Core
 namespace Momentum.Core
 {
     public sealed class CompanyTrackingPolicy
@@ -73,10 +71,10 @@ namespace Momentum.Core
             else
             {
                 if (revision == null || !Regex.IsMatch(revision, "^[a-f0-9]{64}$")) return null;
-                string value2 = Text(item, "issuedUtc");
+                string issuedText = Text(item, "issuedUtc");
                 DateTime parsed;
-                if (value2 == null || !value2.EndsWith("Z", StringComparison.Ordinal) ||
-                    !DateTime.TryParseExact(value2, new[] { "yyyy-MM-dd'T'HH:mm:ss'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'" },
+                if (issuedText == null || !issuedText.EndsWith("Z", StringComparison.Ordinal) ||
+                    !DateTime.TryParseExact(issuedText, new[] { "yyyy-MM-dd'T'HH:mm:ss'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'" },
                         CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out parsed) || parsed.Year < 2020)
                     return null;
                 issued = parsed;
@@ -115,7 +113,7 @@ namespace Momentum.Core
     public sealed class CapturedTrackingPolicy
     {
         public int SchemaVersion { get { return 1; } }
-        public string ActivityEligibility { get { return "revit-navisworks-outlook-verified-pdf-meetings-v2"; } }
+        public string ActivityEligibility { get { return SupportedWorkApplication.PolicyId; } }
         public string TenantId { get; }
         public string RevisionId { get; }
         public int InactivityMinutes { get; }
@@ -241,7 +239,7 @@ namespace Momentum.Core
         internal static string Check(string scope, string localRoot = null)
         {
             if (scope == null) return "";
-            if (!CaptureProtocol.Sha(scope)) return "The previous connection identity needs recovery.";
+            if (!CaptureProtocol.ValidSha(scope)) return "The previous connection identity needs recovery.";
             string root = localRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Momentum");
             var locks = new List<FileStream>();
             try
@@ -264,7 +262,7 @@ namespace Momentum.Core
                         continue;
                     }
                     var membership = binding as Dictionary<string, object>;
-                    if (membership == null || !CaptureProtocol.Sha(CaptureProtocol.Text(membership, "deviceId")) || !CaptureProtocol.Sha(CaptureProtocol.Text(membership, "fingerprint")) ||
+                    if (membership == null || !CaptureProtocol.ValidSha(CaptureProtocol.Text(membership, "deviceId")) || !CaptureProtocol.ValidSha(CaptureProtocol.Text(membership, "fingerprint")) ||
                         !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "tenantId")) || !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "seatId")) || !CaptureProtocol.SafeIdentity(CaptureProtocol.Text(membership, "memberUid")))
                         return Recovery;
                     if (File.Exists(Path.Combine(directory, "recovery.json")) || Directory.EnumerateFiles(directory, "*.tmp").Any()) return Recovery;
@@ -311,4 +309,3 @@ namespace Momentum.Core
         private static Dictionary<string, object> Read(string path, int maximum) { Safe(path); if (new FileInfo(path).Length > maximum) throw new InvalidDataException("Saved queue metadata exceeds its size limit."); return JsonMini.Parse(File.ReadAllText(path)) as Dictionary<string, object> ?? throw new InvalidDataException("Saved metadata is invalid."); }
     }
 }
-#endregion
