@@ -280,12 +280,12 @@ namespace ZenvoFen.Companion
             else if (warns && serial != toldSerial && DateTime.UtcNow - messageUtc < TimeSpan.FromSeconds(60))
                 ShowNotice(message);
             toldSerial = serial;
-            var footerText = message == "Open the coordinator's NWD in Navisworks. Momentum reads its clashes by itself."
+            var footerText = message == Broker.Idle
                 ? "Closing this window keeps Momentum Companion running in the Windows tray."
                 : message;
             Set(footer, footerText);
             var recentProblem = warns
-                && message != "Open the coordinator's NWD in Navisworks. Momentum reads its clashes by itself."
+                && message != Broker.Idle
                 && DateTime.UtcNow - messageUtc < TimeSpan.FromSeconds(60);
             var footerColour = recentProblem ? Theme.Warn : Theme.Muted;
             if (footer.ForeColor != footerColour) footer.ForeColor = footerColour;
