@@ -646,12 +646,12 @@ namespace ZenvoFen.Companion
         // typed; the panel shows what is now on the coordinator's NWD.
         private void Refreshed(CoordinationIssue latest)
         {
-            bool s = (statusChoice.SelectedItem as string ?? selected.Status) != selected.Status;
-            bool a = (assignee.Text ?? "").Trim() != (selected.Assignee ?? "").Trim();
+            bool statusEdited = (statusChoice.SelectedItem as string ?? selected.Status) != selected.Status;
+            bool assigneeEdited = (assignee.Text ?? "").Trim() != (selected.Assignee ?? "").Trim();
             selected = latest;
             filling = true;
-            if (!s) statusChoice.SelectedItem = latest.Status;
-            if (!a) assignee.Text = latest.Assignee ?? "";
+            if (!statusEdited) statusChoice.SelectedItem = latest.Status;
+            if (!assigneeEdited) assignee.Text = latest.Assignee ?? "";
             filling = false;
             ShowDetails(latest);
         }
