@@ -22,9 +22,9 @@ namespace ZenvoFen.Companion
         }
         private void LoadBatchedReadings()
         {
-            var root = Path.Combine(this.root, "readings");
-            Directory.CreateDirectory(root);
-            foreach (var dir in Directory.GetDirectories(root))
+            var readingsFolder = Path.Combine(root, "readings");
+            Directory.CreateDirectory(readingsFolder);
+            foreach (var dir in Directory.GetDirectories(readingsFolder))
             {
                 var id = Path.GetFileName(dir);
                 if (!IsHash(id)) continue;
