@@ -382,7 +382,7 @@ namespace ZenvoFen.Companion.Navisworks
             Document document = Autodesk.Navisworks.Api.Application.ActiveDocument;
             HostContext context = new HostContext
             {
-                ClientId = ClientId, Host = "Navisworks", HostYear = 2026,
+                ClientId = ClientId, Host = "Navisworks", HostYear = NativeDocumentReader.HostYear,
                 ProcessId = Process.GetCurrentProcess().Id,
                 CapturedUtc = DateTime.UtcNow.ToString("o"),
                 ActiveIssueId = activeIssue,

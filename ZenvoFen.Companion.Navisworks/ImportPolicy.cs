@@ -240,7 +240,7 @@ namespace ZenvoFen.Companion.Navisworks
                 {
                     if (e == null || !modelIds.Contains(e.SourceModelId ?? "")) throw new InvalidDataException("A clash names a model that is not in this file.");
                     TextLimit(e.RevitUniqueId, 160, "Element identity"); TextLimit(e.RevitElementId, 40, "Element number");
-                    if (e.Properties == null || e.Properties.Count > 64) throw new InvalidDataException("An element has too many properties.");
+                    if (e.Properties == null || e.Properties.Count > EvidenceKeeper.MaxProperties) throw new InvalidDataException("An element has too many properties.");
                     foreach (PropertyEvidence property in e.Properties) TextLimit(property.Value, 2000, "Element property");
                 }
                 if (issue.Camera != null) { Finite(issue.Camera.Position); Finite(issue.Camera.Rotation); }

@@ -226,7 +226,7 @@ namespace ZenvoFen.Companion.Navisworks
           walk.Chunk.Warn("Saved viewpoints carry a camera and comments only. They have no clash location or elements.");
         walk.Chunk.LowerBound += ImportPolicy.LowerBound(issue);
         walk.Summary.Total++;
-        if (walk.Chunk.Package.Issues.Count >= 250 || walk.Chunk.LowerBound >= 2097152L)
+        if (walk.Chunk.Package.Issues.Count >= BatchLimits.MaxIssues || walk.Chunk.LowerBound >= 2097152L)
           await FlushBatchAsync(walk);
       }
       if (item is NW.GroupItem group)

@@ -18,7 +18,7 @@ namespace ZenvoFen.Companion.Navisworks
             var result = new ZenvoFen.Companion.Shared.NavisSelectionSnapshot
             {
                 RequestId = action == null ? null : action.Id, ClientId = CompanionSession.ClientId,
-                NavisYear = 2026, CapturedUtc = DateTime.UtcNow.ToString("o")
+                NavisYear = NativeDocumentReader.HostYear, CapturedUtc = DateTime.UtcNow.ToString("o")
             };
             try
             {
@@ -109,13 +109,13 @@ namespace ZenvoFen.Companion.Navisworks
         {
             HostThread.Verify(); source.Verify();
             var items = source.Document.CurrentSelection.SelectedItems;
-            if (items.Count > 256)
+            if (items.Count > SelectionCapturePolicy.MaxBranches)
                 throw new InvalidOperationException("Choose up to 256 branches in the Navisworks Selection Tree, or select their parent branches.");
             var branches = new List<ZenvoFen.Companion.Shared.NavisSelectionBranch>();
             foreach (ModelItem item in items)
             {
                 var path = source.Document.Models.CreateIndexPath(item).ToArray();
-                if (path.Length == 0 || path.Length > 64)
+                if (path.Length == 0 || path.Length > SelectionCapturePolicy.MaxDepth)
                     throw new InvalidOperationException("A selected branch is too deep in the model. Select a parent branch in the Selection Tree.");
                 Model model = null; int hops = 0;
                 foreach (ModelItem node in item.AncestorsAndSelf)
