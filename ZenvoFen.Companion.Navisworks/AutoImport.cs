@@ -214,8 +214,8 @@ namespace ZenvoFen.Companion.Navisworks
             PendingChoice = null;
             Interlocked.Increment(ref phase);
             string sampledKey;
-            bool samplingDied = TryDocumentKey(out sampledKey);
-            bool blocked = interruptions.Interrupted(documentKey, sampledKey, samplingDied);
+            bool readable = TryDocumentKey(out sampledKey);
+            bool blocked = interruptions.Interrupted(documentKey, sampledKey, readable);
             if (blocked) AdapterDiagnostics.Record("reading paused", "Repeated same-document changes; stage=" + DiagnosticStage + "; last=" + LiveDocumentState.LastChange + "; pending=" + LiveDocumentState.PendingChanges + "; sampled origin=" + LiveDocumentState.DiagnosticOrigin);
             bool enabled = CompanionSession.Settings.AutoRead;
             Set(!enabled ? "Off" : blocked ? "Failed" : "Waiting",

@@ -260,14 +260,14 @@ namespace ZenvoFen.Companion.Navisworks
                     }
                     else if (!stopped && poll.Success && poll.HostAction != null)
                     {
-                        string host = ImportPolicy.ValidateHostAction(
+                        string action = ImportPolicy.ValidateHostAction(
                             poll.HostAction, ClientId, DateTime.UtcNow);
                         HostThread.Verify();
-                        if (host == "AutoImport")
+                        if (action == "AutoImport")
                         {
                             AutoImport.Launch(true);
                         }
-                        else if (host == "ReadSelection")
+                        else if (action == "ReadSelection")
                         {
                             NativeSelectionReader.Launch(poll.HostAction, lifetime.Token);
                         }
@@ -449,10 +449,10 @@ namespace ZenvoFen.Companion.Navisworks
         public static Task<WireResponse> SendAsync(WireRequest request)
         {
             request.ClientId = ClientId;
-            bool readingRead = request.Operation == "import" || request.Operation == "package"
+            bool readingTransfer = request.Operation == "import" || request.Operation == "package"
                 || request.Operation == "package-page" || request.Operation == "reading-append"
                 || request.Operation == "reading-begin";
-            int timeout = request.Operation == "reading-commit" ? 120000 : (readingRead ? 15000 : 3000);
+            int timeout = request.Operation == "reading-commit" ? 120000 : (readingTransfer ? 15000 : 3000);
             return Task.Run(() => Shared.WireClient.Send(request, timeout));
         }
 

@@ -264,14 +264,14 @@ namespace ZenvoFen.Companion.Navisworks
         private void ShowChooser()
         {
             var context = CompanionSession.LastContext;
-            string lastSent = null, lastSupplier = null;
+            string publisher = null, author = null;
             if (context != null && context.HasOpenDocument)
                 NativeDocumentReader.ReadPublishLabels(
                     Autodesk.Navisworks.Api.Application.ActiveDocument,
-                    out lastSent, out lastSupplier);
+                    out publisher, out author);
             chooser.Open(AutoImport.PendingChoice,
                 ImportPolicy.DefaultProject(context?.DocumentPath),
-                ImportPolicy.DefaultSupplier(lastSent, lastSupplier));
+                ImportPolicy.DefaultSupplier(publisher, author));
             board.Visible = false;
             chooser.Visible = true;
             chooser.BringToFront();
