@@ -120,10 +120,10 @@ namespace ZenvoFen.Companion.Navisworks
 
         public static string ReadResult(int count, int total, bool revitConnected, string revitTitle)
         {
-            string suffix = ReadCount(count, total);
+            string counted = ReadCount(count, total);
             string name = RevitName(revitTitle);
-            if (revitConnected && name.Length > 0) return suffix + " Revit is connected: " + name;
-            return suffix + (revitConnected ? " Revit is connected." : " Open the Revit model to go to a clash.");
+            if (revitConnected && name.Length > 0) return counted + " Revit is connected: " + name;
+            return counted + (revitConnected ? " Revit is connected." : " Open the Revit model to go to a clash.");
         }
 
         public static BoardStatus Compose(BoardInput input)

@@ -121,9 +121,9 @@ namespace ZenvoFen.Companion.Navisworks
                 return;
             string packageId = CompanionSession.CurrentPackageId;
             if (string.IsNullOrEmpty(packageId)) return;
-            string issue = ReadCurrentClashKey();
-            if (issue == null) return;
-            pendingId = ImportPolicy.IssueId(packageId, issue);
+            string clashKey = ReadCurrentClashKey();
+            if (clashKey == null) return;
+            pendingId = ImportPolicy.IssueId(packageId, clashKey);
             pendingPackage = packageId;
             if (null == debounce)
             {

@@ -125,9 +125,9 @@ namespace ZenvoFen.Companion.Navisworks
 
         private static TreeNode BuildNode(ImportNode node)
         {
-            var tree = new TreeNode(node.ToString()) { Tag = node };
-            foreach (var child in node.Children) tree.Nodes.Add(BuildNode(child));
-            return tree;
+            var item = new TreeNode(node.ToString()) { Tag = node };
+            foreach (var child in node.Children) item.Nodes.Add(BuildNode(child));
+            return item;
         }
 
         private async Task RunAsync(Func<Task> action)

@@ -33,10 +33,10 @@ namespace ZenvoFen.Companion.Navisworks
             {
                 Guid clashGuid; if (!Guid.TryParse(nativeKey.Substring(nativeKey.IndexOf(':') + 1), out clashGuid))
                     throw new InvalidOperationException("This clash cannot be found in the open NWD.");
-                var test = document.GetClash().TestsData.ResolveGuid(clashGuid) as IClashResult;
-                if (test == null) throw new InvalidOperationException("This clash is not in the open NWD.");
+                var clash = document.GetClash().TestsData.ResolveGuid(clashGuid) as IClashResult;
+                if (clash == null) throw new InvalidOperationException("This clash is not in the open NWD.");
                 var selection = new ModelItemCollection();
-                foreach (var item in test.Selection1.Concat(test.Selection2))
+                foreach (var item in clash.Selection1.Concat(clash.Selection2))
                 {
                     if (selection.Count >= 20000)
                         throw new InvalidOperationException(
@@ -44,9 +44,9 @@ namespace ZenvoFen.Companion.Navisworks
                     selection.Add(item);
                 }
                 if (selection.Count > 0) document.CurrentSelection.CopyFrom(selection);
-                var view = document.GetClash().TestsData.TestsViewpointForResult(test);
+                var view = document.GetClash().TestsData.TestsViewpointForResult(clash);
                 if (view != null) document.CurrentViewpoint.CopyFrom(view);
-                else { var copy = document.CurrentViewpoint.CreateCopy(); copy.ZoomBox(test.ViewBounds);
+                else { var copy = document.CurrentViewpoint.CreateCopy(); copy.ZoomBox(clash.ViewBounds);
                     document.CurrentViewpoint.CopyFrom(copy); }
                 return nativeKey.StartsWith("group:", StringComparison.Ordinal)
                     ? "Showing the clash group in Navisworks."
@@ -54,7 +54,7 @@ namespace ZenvoFen.Companion.Navisworks
             }
             if (request.Elements == null || request.Elements.Count == 0)
                 throw new InvalidOperationException("This clash has nothing to show in Navisworks.");
-            var models = new ModelItemCollection();
+            var elements = new ModelItemCollection();
             foreach (var evidence in request.Elements)
             {
                 var path = document.Models.ResolveIndexPath(ImportPolicy.ParsePath(evidence.NativeKey));
@@ -65,12 +65,12 @@ namespace ZenvoFen.Companion.Navisworks
                         StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException(
                         "An element of this clash changed in the open NWD. Nothing was selected.");
-                models.Add(path);
+                elements.Add(path);
             }
-            document.CurrentSelection.CopyFrom(models);
-            var view2 = document.CurrentViewpoint.CreateCopy();
-            view2.ZoomBox(models.BoundingBox());
-            document.CurrentViewpoint.CopyFrom(view2);
+            document.CurrentSelection.CopyFrom(elements);
+            var framed = document.CurrentViewpoint.CreateCopy();
+            framed.ZoomBox(elements.BoundingBox());
+            document.CurrentViewpoint.CopyFrom(framed);
             return "Showing the clash elements in Navisworks.";
         }
     }
