@@ -335,8 +335,7 @@ namespace ZenvoFen.Companion.Navisworks
                 string author;
                 NativeDocumentReader.ReadPublishLabels(Autodesk.Navisworks.Api.Application.ActiveDocument, out publisher, out author);
                 Stage("source capture");
-                SourceStamp before = await NativeDocumentReader.FingerprintAsync(token, null);
-                reading = before;
+                reading = await NativeDocumentReader.FingerprintAsync(token, null);
                 await HostThread.SwitchTo();
                 token.ThrowIfCancellationRequested();
                 reading.Verify();

@@ -605,12 +605,11 @@ namespace ZenvoFen.Companion.Navisworks
             header.SetBounds(left, y, width, headerHeight); y += headerHeight + gap;
             if (barHeight > 0)
             {
-                const int barHeightConst = 30;
                 int actionWidth = current.Action != BoardAction.None ? statusAction.Width : 0;
                 if (current.ShowProgress)
                 {
                     int progressWidth = width - (actionWidth > 0 ? actionWidth + gap : 0);
-                    progress.SetBounds(left, y + (S(barHeightConst) - S(8)) / 2, progressWidth, S(8));
+                    progress.SetBounds(left, y + (S(30) - S(8)) / 2, progressWidth, S(8));
                     if (current.Action != BoardAction.None)
                         statusAction.Location = new Point(left + progressWidth + gap, y);
                 }
@@ -618,7 +617,7 @@ namespace ZenvoFen.Companion.Navisworks
                 {
                     statusAction.Location = new Point(left, y);
                 }
-                y += S(barHeightConst) + gap;
+                y += S(30) + gap;
             }
 
             // The list and the clash record share what the fixed rows leave.

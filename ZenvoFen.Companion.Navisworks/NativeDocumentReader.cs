@@ -378,7 +378,7 @@ namespace ZenvoFen.Companion.Navisworks
       var issue = new CoordinationIssue
       {
         Id = new string('0', 64), PackageId = new string('0', 64), SourceId = key, NativeKey = key,
-        Title = ImportPolicy.Limit(item.DisplayName, 1024), TestName = ImportPolicy.Limit((test as NW.SavedItem)?.DisplayName, 1024),
+        Title = ImportPolicy.Limit(item.DisplayName, 1024), TestName = ImportPolicy.Limit(test?.DisplayName, 1024),
         SourceTestId = test == null ? null : Key(test), SourceParentId = parentId, GroupPath = ImportPolicy.Limit(groupPath, 2048),
         Kind = item is Clash.ClashResultGroup ? "Group" : (item is Clash.ClashResult ? "Clash" : "Viewpoint"),
         OriginalNotes = ReadComments(item.Comments)
