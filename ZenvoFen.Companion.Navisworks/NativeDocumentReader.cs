@@ -226,7 +226,7 @@ namespace ZenvoFen.Companion.Navisworks
           walk.Chunk.Warn("Saved viewpoints carry a camera and comments only. They have no clash location or elements.");
         walk.Chunk.LowerBound += ImportPolicy.LowerBound(issue);
         walk.Summary.Total++;
-        if (walk.Chunk.Package.Issues.Count >= 250 || walk.Chunk.LowerBound >= 2097152L)
+        if (walk.Chunk.Package.Issues.Count >= BatchLimits.MaxIssues || walk.Chunk.LowerBound >= 2097152L)
           await FlushBatchAsync(walk);
       }
       if (item is NW.GroupItem group)
@@ -378,7 +378,7 @@ namespace ZenvoFen.Companion.Navisworks
       var issue = new CoordinationIssue
       {
         Id = new string('0', 64), PackageId = new string('0', 64), SourceId = key, NativeKey = key,
-        Title = ImportPolicy.Limit(item.DisplayName, 1024), TestName = ImportPolicy.Limit((test as NW.SavedItem)?.DisplayName, 1024),
+        Title = ImportPolicy.Limit(item.DisplayName, 1024), TestName = ImportPolicy.Limit(test?.DisplayName, 1024),
         SourceTestId = test == null ? null : Key(test), SourceParentId = parentId, GroupPath = ImportPolicy.Limit(groupPath, 2048),
         Kind = item is Clash.ClashResultGroup ? "Group" : (item is Clash.ClashResult ? "Clash" : "Viewpoint"),
         OriginalNotes = ReadComments(item.Comments)
