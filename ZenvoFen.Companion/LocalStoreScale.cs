@@ -33,7 +33,7 @@ namespace ZenvoFen.Companion
                 if (new FileInfo(file).Length > 24L * 1024 * 1024) throw new InvalidDataException("A reading manifest is too large.");
                 var manifest = JsonCodec.Read<ReadingManifest>(File.ReadAllText(file));
                 if (manifest?.Header?.Id != id || !manifest.Header.Complete || manifest.Parts == null ||
-                    manifest.Parts.Where((p, n) => p.Index != n || p.Count < 1 || p.Count > 250 || !IsHash(p.Digest) || !IsHash(p.IndexDigest)).Any() ||
+                    manifest.Parts.Where((p, n) => p.Index != n || p.Count < 1 || p.Count > BatchLimits.MaxIssues || !IsHash(p.Digest) || !IsHash(p.IndexDigest)).Any() ||
                     manifest.Parts.Sum(p => p.Count) != manifest.Header.IssueCount)
                     throw new InvalidDataException("A completed reading manifest is incomplete.");
                 LiveSnapshotIdentity.ValidateCaptureProfile(manifest.Header);
@@ -77,8 +77,8 @@ namespace ZenvoFen.Companion
             Writable();
             var t = FindTransfer(transferId);
             if (t.Committing || t.Aborted) throw new InvalidOperationException("This reading is already completing or cancelled.");
-            if (batch == null || batch.SourceKind != "NavisworksLive" || batch.Issues == null || batch.Issues.Count < 1 || batch.Issues.Count > 250 ||
-                Encoding.UTF8.GetByteCount(JsonCodec.Write(batch)) > 4L * 1024 * 1024) throw new InvalidDataException("This batch is too large. Momentum must send a smaller batch.");
+            if (batch == null || batch.SourceKind != "NavisworksLive" || batch.Issues == null || batch.Issues.Count < 1 || batch.Issues.Count > BatchLimits.MaxIssues ||
+                Encoding.UTF8.GetByteCount(JsonCodec.Write(batch)) > BatchLimits.MaxBytes) throw new InvalidDataException("This batch is too large. Momentum must send a smaller batch.");
             ValidatePackage(batch, true);
             if (!SameSource(t.Manifest.Header, batch)) throw new InvalidDataException("The model changed between batches. The previous reading is unchanged.");
             if (batchIndex < 0 || batchIndex > t.Manifest.Parts.Count) throw new InvalidDataException("A batch is missing. Retry the expected batch.");
@@ -198,7 +198,7 @@ namespace ZenvoFen.Companion
         private static CoordinationPackage ReadRawPart(string directory, ReadingPart part)
         {
             var file = Path.Combine(directory, PartName(part.Index, ".json"));
-            if (new FileInfo(file).Length > 4194304) throw new InvalidDataException("A stored batch exceeds its size limit.");
+            if (new FileInfo(file).Length > BatchLimits.MaxBytes) throw new InvalidDataException("A stored batch exceeds its size limit.");
             var package = JsonCodec.Read<CoordinationPackage>(File.ReadAllText(file)); ValidatePackage(package, false);
             if (package.Id != part.Digest || package.Issues.Count != part.Count) throw new InvalidDataException("A stored batch does not match its manifest.");
             return package;
