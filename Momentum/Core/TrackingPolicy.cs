@@ -23,7 +23,6 @@ using WpfVisibility = System.Windows.Visibility;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfRow = System.Windows.Controls.RowDefinition;
 using WpfDock = System.Windows.Controls.Dock;
-using WpfEventHandler = System.EventHandler;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfThickness = System.Windows.Thickness;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
