@@ -617,7 +617,7 @@ namespace ZenvoFen.Companion.Navisworks
                 {
                     statusAction.Location = new Point(left, y);
                 }
-                y += S(30) + gap;
+                y += barHeight;
             }
 
             // The list and the clash record share what the fixed rows leave.
